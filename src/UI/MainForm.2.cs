@@ -1,0 +1,426 @@
+using BradaBex.Core;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BTN = System.Windows.Forms.Button;
+using DGV = System.Windows.Forms.DataGridView;
+using DGVALT = System.Windows.Forms.DataGridViewAutoSizeColumnMode;
+using DGVS = System.Windows.Forms.DataGridViewAutoSizeColumnsMode;
+using DGVSEL = System.Windows.Forms.DataGridViewSelectionMode;
+using DSK = System.Windows.Forms.DockStyle;
+using DGVC = System.Windows.Forms.DataGridViewColumn;
+using CB = System.Windows.Forms.ComboBox;
+using LBL = System.Windows.Forms.Label;
+using PN = System.Windows.Forms.Panel;
+using FLP = System.Windows.Forms.FlowLayoutPanel;
+using NUD = System.Windows.Forms.NumericUpDown;
+using CHK = System.Windows.Forms.CheckBox;
+using PG = System.Windows.Forms.PropertyGrid;
+using FORM = System.Windows.Forms.Form;
+using SC = System.IO.SearchOption;
+using GB = System.Windows.Forms.GroupBox;
+using NI = System.Windows.Forms.NotifyIcon;
+using SysIcon = System.Drawing.SystemIcons;
+using OFD = System.Windows.Forms.OpenFileDialog;
+using MB = System.Windows.Forms.MessageBox;
+using Panel = System.Windows.Forms.Panel;
+using Label = System.Windows.Forms.Label;
+using TextBox = System.Windows.Forms.TextBox;
+using Button = System.Windows.Forms.Button;
+using NumericUpDown = System.Windows.Forms.NumericUpDown;
+using ComboBox = System.Windows.Forms.ComboBox;
+using CheckBox = System.Windows.Forms.CheckBox;
+using DataGridView = System.Windows.Forms.DataGridView;
+using FlowLayoutPanel = System.Windows.Forms.FlowLayoutPanel;
+using PropertyGrid = System.Windows.Forms.PropertyGrid;
+using Timer = System.Windows.Forms.Timer;
+
+namespace BradaBex.UI
+{
+    public partial class MainForm : FORM
+    {
+        async Task Tick()
+        {
+            // Re-entrancy guard: the status timer can fire again while the previous awaited
+            // Status/WatchTick is still running, and this flag drops the overlapping tick instead
+            // of queueing a second one. It is cleared in finally, so an exception cannot leave it
+            // stuck true.
+            if (ticking) return;
+            ticking = true;
+            try
+            {
+                // Status runs for the current profile only. Servers other than P are polled by the
+                // dashboard tick through their own Supervisors.
+                var s = await sup.Status(true);
+                lStatus.Text = $"{P.Id}: {s.State}   PID {s.Pid?.ToString() ?? "-"}   RCON {(s.RconOk ? "OK" : (s.RconListening ? "listening" : "down"))}   players {s.Players?.ToString() ?? "-"}   uptime {s.UptimeMin?.ToString("0") ?? "-"} min   RAM {s.RamMB?.ToString("0") ?? "-"} MB   auto-restart {(P.AutoRestart ? "ON" : "OFF")}";
+                // Any state other than Running, Crashed or Stopped falls through to Khaki.
+                lStatus.ForeColor = s.State switch { SrvState.Running => Color.LightGreen, SrvState.Crashed => Color.IndianRed, SrvState.Stopped => Color.Silver, _ => Color.Khaki };
+                // The watchdog step only runs while watching is on, and it runs after the label is
+                // updated. A slow or failing WatchTick therefore still leaves the fresh status on
+                // screen.
+                if (watching) await sup.WatchTick();
+            }
+            catch (Exception ex) { lStatus.Text = "Status error: " + SafeLog.Redact(ex.Message); }
+            finally { ticking = false; }
+        }
+
+        void BuildServer(Control p)
+        {
+            lStatus = new Label { Left = 12, Top = 10, Width = 1100, Height = 26, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
+            p.Controls.Add(lStatus);
+            lSched = new Label { Left = 12, Top = 40, Width = 470, Height = 22, ForeColor = Color.Khaki };
+            p.Controls.Add(lSched);
+            B(p, "▶ Start", 12, 68, 110, async () => { var log = new List<string>(); var r = await sup.Start(log); L(p, string.Join("\n", log)); });
+            B(p, "■ Stop (SaveWorld → DoExit)", 130, 68, 220, async () => { var log = new List<string>(); var r = await sup.Stop(log); L(p, string.Join("\n", log)); });
+            B(p, "⟳ Restart", 358, 68, 110, async () => { var log = new List<string>(); var r = await sup.Restart(log); L(p, string.Join("\n", log)); });
+            // The warned restart is scheduled for DateTime.Now, so the countdown starts at once.
+            // DashRestart differs by pushing the target out by the largest warning interval.
+            B(p, "Restart with warnings", 476, 68, 180, async () => await new Scheduler(sup).Run("Admin menu restart", DateTime.Now));
+            // BackupAndSaveProfile runs before Tick so the status line reflects the saved profile,
+            // including auto-restart ON/OFF.
+            B(p, "Save settings", 664, 68, 120, async () => { BackupAndSaveProfile(P); L(p, "Profile saved to " + ManagerConfig.CfgPath); await Tick(); });
+            B(p, "Test Discord", 792, 68, 120, async () => L(p, await new Notifier(P.Discord).Test("BradaBex UI test")));
+            // The false argument makes Updater.Run a dry run. The button below passes true to run
+            // the full warn → stop → steamcmd → start sequence.
+            B(p, "Check for update (dry run)", 12, 104, 210, async () => { var log = new List<string>(); await new Updater(sup, P, cfg.SteamCmdPath).Run(false, log); L(p, string.Join("\n", log)); });
+            B(p, "Update now (warn → stop → steamcmd → start)", 230, 104, 330, async () => { var log = new List<string>(); await new Updater(sup, P, cfg.SteamCmdPath).Run(true, log); L(p, string.Join("\n", log)); });
+            // A null zip path adds no ZIP line, but the messages already logged are still shown.
+            B(p, "World backup now", 568, 104, 160, async () => { var log = new List<string>(); var z = await WorldBackup.Run(P, sup, msg => log.Add(msg)); if (z != null) log.Add("ZIP: " + z); L(p, string.Join("\n", log)); });
+            // Errors from creating the folder or launching explorer are swallowed, so the button
+            // does nothing visible when either fails.
+            B(p, "Open world backups", 736, 104, 160, () => { try { Directory.CreateDirectory(P.WorldBackupDir); Process.Start(new ProcessStartInfo("explorer.exe", P.WorldBackupDir)); } catch { } return Task.CompletedTask; });
+            var lAsa = new Label { Left = 12, Top = 144, Width = 560, Height = 22, ForeColor = Color.Khaki };
+            p.Controls.Add(lAsa);
+            // The AsaApi label is read once, when the tab is built. It does not change after an
+            // install or update until the form is rebuilt, and a failure leaves the label empty.
+            try { var inst = Directory.Exists(P.AsaApiRoot) && File.Exists(Path.Combine(P.AsaApiRoot, "AsaApiLoader.exe")); lAsa.Text = "AsaApi: " + (inst ? "installed" : "not installed") + "   |   AutoCheck: " + (P.AutoCheckAsaApi ? "ON" : "OFF"); } catch { }
+            B(p, "Check AsaApi", 580, 140, 120, async () => { var log = new List<string>(); await new AsaApiUpdater(sup, P, SafeLog.DataDir).Run(false, false, log); L(p, string.Join("\n", log)); });
+            B(p, "Update AsaApi now (warn → stop → install → start)", 708, 140, 360, async () => { var log = new List<string>(); await new AsaApiUpdater(sup, P, SafeLog.DataDir).Run(true, false, log); L(p, string.Join("\n", log)); });
+            L(p, "Settings (ExePath / LaunchArgs: copy from ArkASM). Secrets are masked; RCON password is read from GameUserSettings.ini. RestartCron e.g. \"0 5 * * *\".", 12, 176);
+            // The PropertyGrid edits P in place. Changes reach the live profile object right away
+            // but are only written to disk by "Save settings".
+            var pg = new PropertyGrid { Left = 12, Top = 200, Width = 1100, Height = 300, SelectedObject = P, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, HelpVisible = false, ToolbarVisible = false };
+            p.Controls.Add(pg);
+        }
+
+        /// <summary>Dashboard/automation helpers share one Supervisor per server (lazy, reused).</summary>
+        public Supervisor SupFor(string? id)
+        {
+            // A null id, or an id that cfg.Get does not find, makes every Dash* action a no-op
+            // because the caller sees null.
+            var prof = id == null ? null : cfg.Get(id);
+            if (prof == null) return null;
+            // The active profile must reuse the form's own sup. Two Supervisors on the same server
+            // would keep separate state for the same process.
+            if (ReferenceEquals(prof, P)) return sup;
+            // Other servers get a Supervisor created on first use and cached by Id in dashSups, so
+            // later dashboard actions reuse it.
+            if (!dashSups.TryGetValue(prof.Id, out var s)) dashSups[prof.Id] = s = new Supervisor(prof, Cli.NotifierFor(prof));
+            return s;
+        }
+
+        /// <summary>Timestamped backup of the on-disk merged config (tool-managed copy only — never a real AsaApi config).</summary>
+        public void BackupAndSaveProfile(ServerProfile p)
+        {
+            try
+            {
+                // The backup step is best effort. Any IO failure is only logged and the save still
+                // goes ahead.
+                Directory.CreateDirectory(ManagerConfig.BackupDir);
+                // The timestamp is resolved to the second, and overwrite is true, so two saves
+                // within the same second keep only the later backup.
+                if (File.Exists(ManagerConfig.CfgPath))
+                    File.Copy(ManagerConfig.CfgPath, Path.Combine(ManagerConfig.BackupDir, "bradabex.bak-ui-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json"), true);
+            }
+            catch (Exception e) { SafeLog.Write("Config backup warning: " + SafeLog.Redact(e.Message)); }
+            // Ports are written into LaunchArgs before Guard.Check, so the check sees the final
+            // arguments and an exception stops the save.
+            p.ApplyPortsToLaunchArgs();
+            Guard.Check(p);
+            ManagerConfig.SaveMerged(p);
+        }
+
+        /// <summary>
+        /// Each Dash* action resolves its Supervisor through SupFor and returns a completed task
+        /// for an unknown id. The grid buttons and the quick strip can therefore call them without
+        /// checking.
+        /// </summary>
+        public Task DashStart(string id) => SupFor(id) is { } s ? DoStart(s) : Task.CompletedTask;
+        public Task DashStop(string id) => SupFor(id) is { } s ? DoStop(s) : Task.CompletedTask;
+        public Task DashKill(string id) => SupFor(id) is { } s ? DoKill(s) : Task.CompletedTask;
+        public Task DashUpdate(string id) => SupFor(id) is { } s ? DoUpdate(s) : Task.CompletedTask;
+
+        public async Task DashRestart(string id)
+        {
+            var s = SupFor(id);
+            if (s == null) return;
+            // The countdown length is the largest configured warning minute, so every warning gets
+            // sent. It falls back to 1 minute when WarnMinutes parses to nothing. For example,
+            // "15,5,1" gives a 15-minute countdown.
+            var w = Scheduler.ParseWarn(s.P.WarnMinutes).DefaultIfEmpty(1).Max();
+            if (!Confirm($"Warn players and restart {s.P.Name} in {w} min?")) return;
+            await new Scheduler(s).Run("dashboard countdown", DateTime.Now.AddMinutes(w));
+        }
+
+        /// <summary>Multi-server dashboard: all servers in one grid with per-row actions,
+        /// plus a quick-action strip for the selected server.</summary>
+        void BuildDashboard(Control p)
+        {
+            var outer = new TableLayoutPanel { Dock = DSK.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(8) };
+            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            outer.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
+            p.Controls.Add(outer);
+
+            var top = new Panel { Dock = DSK.Fill };
+            dashStatus = new Label { Dock = DSK.Fill, ForeColor = Color.Khaki, Text = "Live ArkASM servers are read-only. Start/Stop/Kill/Update act only on BradaBex-managed servers." };
+            top.Controls.Add(dashStatus);
+            var refresh = new Button { Text = "Refresh", Width = 90, Dock = DSK.Right, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
+            top.Controls.Add(refresh);
+            outer.Controls.Add(top, 0, 0);
+
+            dash = new DataGridView { Dock = DSK.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, ScrollBars = ScrollBars.Both };
+            // Each tuple is column name, header, whether the column fills spare space, and base
+            // width. Only Server and Online stretch, with FillWeight 120; the others stay fixed at
+            // their width.
+            foreach (var (nm, hdr, fill, w) in new[] { ("id", "Id", false, 70), ("name", "Server", true, 140), ("m", "Managed", false, 70), ("st", "State", false, 80), ("pl", "Players", false, 55), ("map", "Map", false, 90), ("up", "Uptime", false, 70), ("cpu", "CPU%", false, 55), ("ram", "RAM MB", false, 70), ("pid", "PID", false, 60), ("who", "Online", true, 120) })
+                dash.Columns.Add(new DataGridViewTextBoxColumn { Name = nm, HeaderText = hdr, FillWeight = fill ? 120 : 40, Width = w, AutoSizeMode = fill ? DGVALT.Fill : DGVALT.None });
+            // UseColumnTextForButtonValue is false, so the button caption comes from the cell
+            // value set per row rather than from Text.
+            foreach (var (nm, hdr) in new[] { ("bStart", "Start"), ("bStop", "Stop"), ("bKill", "Kill"), ("bUpd", "Update") })
+                dash.Columns.Add(new DataGridViewButtonColumn { Name = nm, HeaderText = hdr, Text = hdr, UseColumnTextForButtonValue = false, FlatStyle = FlatStyle.Flat, AutoSizeMode = DGVALT.None, Width = 70, FillWeight = 1 });
+            outer.Controls.Add(dash, 0, 1);
+
+            refresh.Click += async (_, __) => await DashTickSafe();
+            // per-server actions shared by the grid buttons and the quick-action strip
+            DoStart = async s => { var log = new List<string>(); var r = await s.Start(log); L(p, string.Join("\n", log)); };
+            // Stop goes through Scheduler with the same max-warning length as DashRestart, falling
+            // back to 1 minute. It is not an immediate stop, and cancelling the prompt does
+            // nothing.
+            DoStop = async s => { var w = Scheduler.ParseWarn(s.P.WarnMinutes).DefaultIfEmpty(1).Max(); if (!Confirm($"Warn players and stop {s.P.Name} in {w} minutes?")) return; await new Scheduler(s).Stop(w, true); L(p, $"Stopping {s.P.Id} in {w} minutes (warnings)."); };
+            DoKill = async s => { if (Confirm($"Force kill {s.P.Name}? Save first if possible.")) { var log = new List<string>(); var r = await s.Kill(log); L(p, string.Join("\n", log)); } };
+            // The update only runs when UpdatePrepare returns Success. Any other result just shows
+            // the prepare log and leaves the server as it was.
+            DoUpdate = async s => { var log = new List<string>(); var r = await s.UpdatePrepare(log); if (r == Supervisor.OpResult.Success) { log.Add("Stopped; running update…"); await new Updater(s, s.P, cfg.SteamCmdPath).Run(true, log); } L(p, string.Join("\n", log)); };
+            dash.CellContentClick += async (_, e) =>
+            {
+                // Header clicks (RowIndex -1) and rows whose Tag is not a string id are ignored.
+                // The row Tag, not the displayed Id cell, decides which server is acted on.
+                if (e.RowIndex < 0 || dash.Rows[e.RowIndex].Tag is not string id) return;
+                switch (dash.Columns[e.ColumnIndex].Name)
+                {
+                    case "bStart": await DashStart(id); break;
+                    case "bStop": await DashStop(id); break;
+                    case "bKill": await DashKill(id); break;
+                    case "bUpd": await DashUpdate(id); break;
+                }
+            };
+
+            // Quick actions for the selected server
+            var bar = new FlowLayoutPanel { Dock = DSK.Fill, WrapContents = false };
+            void DashBtn(string text, Func<Task> act)
+            {
+                var b = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
+                b.Click += async (_, __) => await act();
+                bar.Controls.Add(b);
+            }
+            // The quick strip always targets P.Id, the current profile, not the row selected in
+            // the grid.
+            DashBtn("Start", () => DashStart(P.Id)); DashBtn("Stop (warn)", () => DashStop(P.Id)); DashBtn("Kill", () => DashKill(P.Id)); DashBtn("Update (stopped)", () => DashUpdate(P.Id));
+            DashBtn("Restart (warnings)", () => DashRestart(P.Id)); DashBtn("Restart now", async () => { var s = SupFor(P.Id); if (s != null) { var l = new List<string>(); var r = await s.Restart(l); L(p, string.Join("\n", l)); } });
+            outer.Controls.Add(bar, 0, 2);
+
+            // The dashboard refreshes every 15 s and once when the form is first shown.
+            // DashTickSafe is assumed to tolerate overlapping calls from Refresh, the timer and
+            // Shown.
+            var dashTimer = new Timer { Interval = 15000 }; dashTimer.Tick += async (_, __) => await DashTickSafe(); dashTimer.Start();
+            Shown += async (_, __) => await DashTickSafe();
+        }
+
+        void BuildAutomation(Control p)
+        {
+            var st = new TextBox { Left = 12, Top = 12, Width = 1100, Height = 78, Multiline = true, ReadOnly = true, BackColor = Color.Black, ForeColor = Color.Khaki, Font = new Font("Consolas", 9), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+            p.Controls.Add(st);
+            L(p, "DynamicConfig port:", 12, 100);
+            // The stored port is clamped to 1–65535 because NumericUpDown throws if Value is
+            // outside Minimum/Maximum.
+            var port = new NumericUpDown { Left = 140, Top = 98, Width = 80, Minimum = 1, Maximum = 65535, Value = Math.Clamp(cfg.DynamicConfig.Port, 1, 65535) };
+            p.Controls.Add(port);
+            // Only the config is saved here. The listener keeps its old port until the app
+            // restarts.
+            B(p, "Save port (restart app to apply)", 230, 94, 240, () => { cfg.DynamicConfig.Port = (int)port.Value; cfg.Save(); L(p, "Port saved - restart UI to rebind."); return Task.CompletedTask; });
+            B(p, "Run mod check now", 480, 94, 170, () => { RunModCheck(true); return Task.CompletedTask; });
+            B(p, "Messages tick now", 660, 94, 150, async () => { await host.Tick(); L(p, host.Summary()); st.Text = host.Summary(); });
+            // World backups: restore selected
+            var g = new DataGridView { Left = 12, Top = 134, Width = 1100, Height = 300, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            g.Columns.Add("s", "Server"); g.Columns.Add("t", "Time"); g.Columns.Add("g", "Tag"); g.Columns.Add("f", "File"); g.Columns.Add("z", "Size MB");
+            p.Controls.Add(g);
+            B(p, "Refresh", 12, 442, 100, async () => await ReloadBackups(g)).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            B(p, "Restore selected zip…", 120, 442, 190, async () =>
+            {
+                if (g.CurrentRow?.Tag is not string zip) return;
+                var sid = g.CurrentRow.Cells[0].Value?.ToString() ?? "";
+                // The Supervisor is only passed when the backup's server is the current profile.
+                // Other servers are restored with null, so no process control happens for them.
+                var sup2 = sid == P.Id ? sup : null;
+                var log = new List<string>();
+                var r = await WorldBackup.Restore(zip, cfg, sup2, msg => log.Add(msg));
+                L(p, string.Join("\n", log)); if (r == Supervisor.OpResult.Success) await Tick();
+            }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            // The Supervisor is passed to TryPrune only when the profile is Enabled.
+            B(p, "Prune now", 318, 442, 110, async () => { var sup2 = P.Enabled ? sup : null; var log = new List<string>(); WorldBackup.TryPrune(P, msg => log.Add(msg), sup2); L(p, string.Join("\n", log)); await ReloadBackups(g); }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            var t = new Timer { Interval = 15000 }; t.Tick += async (_, __) => await ReloadBackups(g); t.Start();
+            st.Text = host.Summary();
+            // This first load is not awaited. The catch only sees exceptions thrown synchronously
+            // before ReloadBackups' first await.
+            try { ReloadBackups(g); } catch (Exception ex) { SafeLog.Write("world list: " + SafeLog.Redact(ex.Message)); }
+        }
+
+        void UpdateTitle()
+        {
+            // A missing strip, no selection or the "all" entry all fall back to showing the
+            // current profile's Id.
+            var id = strip?.SelectedId; var shown = id is null or "all" ? P.Id : id;
+            Text = $"BradaBex v{typeof(MainForm).Assembly.GetName().Version?.ToString(3)} - {shown} | {P.Id} watchdog {(watching ? "ACTIVE" : "standby")}";
+            if (tray != null) tray.Text = watching ? "BradaBex - watchdog active" : "BradaBex - standby";
+        }
+
+        /// <summary>Restores the window from the tray.</summary>
+        void ShowFromTray()
+        {
+            // Show alone leaves a minimised window minimised, so WindowState is reset before
+            // Activate brings it to the front.
+            Show(); WindowState = FormWindowState.Normal; Activate();
+        }
+
+        /// <summary>Per-server Mods editor: lists the ActiveMods entries and lets the active event mod be chosen.</summary>
+        void BuildMods(Control p)
+        {
+            p.Controls.Add(new LBL { Left = 12, Top = 14, Width = 90, Text = "Server:" });
+            var cbS = new CB { Left = 100, Top = 10, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+            foreach (var sp in cfg.Servers) cbS.Items.Add(sp.Id);
+            cbS.SelectedItem = P.Id;
+            p.Controls.Add(cbS);
+            p.Controls.Add(new LBL { Left = 340, Top = 14, Width = 100, Text = "Active event:" });
+            var cbE = new CB { Left = 440, Top = 10, Width = 280, DropDownStyle = ComboBoxStyle.DropDownList };
+            foreach (var ev in AsaEvents.All) cbE.Items.Add(ev.Name);
+            p.Controls.Add(cbE);
+            var info = new LBL { Left = 12, Top = 44, Width = 1100, Height = 60, ForeColor = Color.Khaki };
+            p.Controls.Add(info);
+            var g = new DataGridView { Left = 12, Top = 140, Width = 1100, Height = 420, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            g.Columns.Add("id", "Mod ID"); g.Columns.Add("n", "Name"); g.Columns.Add("e", "Event mod");
+            p.Controls.Add(g);
+            // Setting SelectedItem inside Reload raises the combo events. This flag stops them
+            // from switching profile or rewriting ActiveMods while the tab is only being
+            // refreshed.
+            bool loading = false;
+            Task Reload()
+            {
+                loading = true;
+                var shipping = Supervisor.ShippingExe(P.ExePath);
+                // The AsaApi folder is taken to sit beside the shipping exe. With no exe found,
+                // the JSON config is skipped and the effective event comes from ActiveMods alone.
+                var asa = shipping == null ? null : Path.Combine(Path.GetDirectoryName(shipping)!, "AsaApi");
+                var fromJson = asa == null ? null : AsaModes.ReadJsonConfig(Path.Combine(asa, "config.json"));
+                var eff = AsaEvents.Effective(P.ActiveMods, fromJson);
+                cbE.SelectedItem = AsaEvents.Name(eff);
+                g.Rows.Clear();
+                foreach (var m in P.Mods())
+                {
+                    var (id, nm) = XiEventPlugin.SplitModEntry(m);
+                    // Entries whose split id is not positive are left out of the grid.
+                    if (id > 0) g.Rows.Add(id, nm, AsaEvents.Name(id));
+                }
+                var evs2 = AsaEvents.Mods(P.ActiveMods);
+                if (evs2.Count > 1) info.Text = $"WARNING: multiple event IDs in ActiveMods: {string.Join(", ", evs2)} — only one event can be active at a time. Remove entries until one remains.";
+                else info.Text = "Only ASA mod ids go in ActiveMods. Changing the event here requires a Restart.";
+                loading = false;
+                return Task.CompletedTask;
+            }
+            // cfg.Active switches the profile before Reload. Reload reads P, so it shows the newly
+            // selected server.
+            cbS.SelectedIndexChanged += (_, __) => { if (!loading) { cfg.Active(cbS.SelectedItem?.ToString()); Reload(); } };
+            cbE.SelectionChangeCommitted += (_, __) =>
+            {
+                if (loading) return;
+                var name = cbE.SelectedItem?.ToString();
+                var ev = AsaEvents.All.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (ev == null) return;
+                // The whole ActiveMods value is replaced by the single event mod id, which drops
+                // any other entries. The change only takes effect after a server restart.
+                P.ActiveMods = ev.ModId.ToString();
+                cfg.Save();
+                L(p, $"Active event set to {ev.Name} ({ev.ModId}) in ActiveMods; run Restart to apply.");
+            };
+            B(p, "Refresh", 12, 106, 100, Reload);
+            Reload();
+        }
+
+        void BuildConsole(Control p)
+        {
+            conOut = new TextBox { Left = 12, Top = 12, Width = 1100, Height = 380, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.Black, ForeColor = Color.White, Font = new Font("Consolas", 9.5f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            p.Controls.Add(conOut);
+            conIn = T(p, 12, 402, 880, "");
+            conIn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            B(p, "Send", 900, 400, 90, async () => await Send()).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            // SuppressKeyPress stops the Enter key from beeping or reaching the TextBox after the
+            // command is sent.
+            conIn.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await Send(); } };
+            int bx = 12;
+            foreach (var cmd in new[] { "ListPlayers", "SaveWorld", "GetChat", "DestroyWildDinos" })
+            {
+                // The loop variable is copied into c so each button's lambda captures its own
+                // command.
+                var c = cmd; B(p, c, bx, 440, 140, async () => L(p, SafeLog.Redact(await sup.Rcon(c, 0)))).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+                bx += 148;
+            }
+            // A null result from Prompt, meaning the dialog was cancelled, sends nothing.
+            B(p, "Broadcast…", bx, 440, 140, () => { var m = Prompt("Server message (no <B>; trimmed to 1000 bytes):", "Broadcast"); if (m != null) SendRcon("ServerChat " + m); return Task.CompletedTask; }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            // Live actions, gated per target by LiveActions: target server + player
+            var gb = new GB { Text = "Quick actions (live servers only if enabled in LiveActions)", Left = 12, Top = 478, Width = 1100, Height = 110, ForeColor = Fg, Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
+            p.Controls.Add(gb);
+            // The target list starts with "all", then the ids from QuickActions.Targets. It
+            // preselects the current profile. If P.Id is not among the targets, nothing is
+            // selected and the lambdas receive null.
+            var tgt = new ComboBox { Left = 10, Top = 24, Width = 160, DropDownStyle = ComboBoxStyle.DropDownList }; tgt.Items.Add("all"); foreach (var x in QuickActions.Targets(cfg)) tgt.Items.Add(x.Id); tgt.SelectedItem = P.Id;
+            gb.Controls.Add(tgt); var who = T(gb, 180, 24, 200, ""); who.PlaceholderText = "player (name / EOS / player id)";
+            var who2 = T(gb, 390, 24, 170, ""); who2.PlaceholderText = "teleport to player"; var bp = T(gb, 570, 24, 340, ""); bp.PlaceholderText = "Blueprint'/Game/...' for give";
+            var qty = T(gb, 920, 24, 50, "1"); var qual = T(gb, 980, 24, 50, "0");
+            var msg = T(gb, 10, 64, 550, ""); msg.PlaceholderText = "broadcast message";
+            B(gb, "Broadcast", 570, 60, 100, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Broadcast(t, msg.Text))); B(gb, "Kick", 676, 60, 70, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Kick(t, who.Text.Trim())));
+            B(gb, "Ban", 752, 60, 70, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Ban(t, who.Text.Trim()))); B(gb, "Give item", 828, 60, 90, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.GiveItem(t, who.Text.Trim(), bp.Text.Trim(), qty.Text.Trim(), qual.Text.Trim())));
+            B(gb, "Teleport", 924, 60, 90, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Teleport(t, who.Text.Trim(), who2.Text.Trim())));
+        }
+
+        void BuildPlayers(Control p)
+        {
+            players = new DataGridView { Left = 12, Top = 50, Width = 1100, Height = 400, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, BackgroundColor = Panel2, ForeColor = Color.Black };
+            players.Columns.Add("i", "#"); players.Columns.Add("n", "Name"); players.Columns.Add("id", "Platform ID");
+            p.Controls.Add(players);
+            B(p, "Refresh", 12, 10, 100, RefreshPlayers);
+            // Kick and Ban both wait up to 8000 for the RCON reply, then refresh the list so a
+            // removed player drops out.
+            B(p, "Kick selected", 120, 10, 130, async () => { var pid = SelectedPlayerId(); if (pid != null && Confirm("Kick " + pid + "?")) { SafeLog.Write(await sup.Rcon("KickPlayer " + pid, 8000)); await RefreshPlayers(); } });
+            B(p, "Ban selected", 258, 10, 130, async () => { var pid = SelectedPlayerId(); if (pid != null && Confirm("BAN " + pid + "?")) { SafeLog.Write(await sup.Rcon("BanPlayer " + pid, 8000)); await RefreshPlayers(); } });
+        }
+
+        void BuildLogs(Control p)
+        {
+            cLogFile = new ComboBox { Left = 12, Top = 12, Width = 760, DropDownStyle = ComboBoxStyle.DropDownList };
+            p.Controls.Add(cLogFile);
+            logView = new TextBox { Left = 12, Top = 48, Width = 1100, Height = 420, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, BackColor = Color.Black, ForeColor = Color.Gainsboro, Font = new Font("Consolas", 9), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            p.Controls.Add(logView);
+            var filter = T(p, 900, 12, 120, ""); filter.PlaceholderText = "filter (e.g. error)";
+            cLogFile.SelectedIndexChanged += async (_, __) => await ShowLog(filter.Text);
+            B(p, "Rescan", 780, 10, 110, async () => { await ReloadLogs(); }); B(p, "Reload", 1028, 10, 84, async () => await ShowLog(filter.Text));
+            // The first log scan runs as fire-and-forget, so building the tab does not wait on
+            // file enumeration.
+            _ = ReloadLogs();
+        }
+    }
+}
