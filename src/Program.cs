@@ -21,7 +21,7 @@ internal static class Program
         {
             // Attach to the console of the process that launched us; -1 means the parent. In a
             // GUI-subsystem build this is the only way a script sees stdout.
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
 
             // --watch / --web stream output as they happen instead of buffering to the end.
             if (args[0].Equals("--watch", StringComparison.OrdinalIgnoreCase)
@@ -74,6 +74,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

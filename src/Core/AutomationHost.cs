@@ -185,7 +185,7 @@ public sealed class AutomationHost : IDisposable
     {
         try
         {
-            var res = await Mods.Check(commit: true);
+            var res = await Mods.Check(allowRestart: true);
             LastModResult = res;
             LastModAt = Clock();
             SafeLog.Write("[mods] " + sup.P.Id + ": " + res);

@@ -62,8 +62,8 @@ public static class Cli
             }
             if (verb == "players-poll")
             {
-                var (left, joined) = await pdir.Poll();
-                o.WriteLine(JsonSerializer.Serialize(new { ok = true, left, joined }));
+                var (answered, online) = await pdir.Poll();
+                o.WriteLine(JsonSerializer.Serialize(new { ok = true, answered, online }));
                 return 0;
             }
             var query = a.Length > 1 ? string.Join(" ", a.Skip(1)) : "";
@@ -132,7 +132,7 @@ public static class Cli
                 if (verb == "broadcast")
                 {
                     kindB = ActionKind.Broadcast;
-                    customB = QuickActions.Build(lac3, kindB, custom: string.Join(" ", a.Skip(2)));
+                    customB = QuickActions.Build(lac3, kindB, msg: string.Join(" ", a.Skip(2)));
                 }
             }
             catch (ArgumentException e) { Out(o, false, e.Message); return 1; }
@@ -143,7 +143,7 @@ public static class Cli
             {
                 ok = resultsB.All(r => r.Ok),
                 command = customB,
-                servers = resultsB.Select(r => new { server = r.Server, ok = r.Ok, message = SafeLog.Redact(r.Message) })
+                servers = resultsB.Select(r => new { server = r.Id, ok = r.Ok, message = SafeLog.Redact(r.Msg) })
             }));
             return resultsB.All(r => r.Ok) ? 0 : 1;
         }
@@ -230,7 +230,7 @@ public static class Cli
                 // A null result means no zip was made for that server. It is left out of backups
                 // without being counted as an error, and one server failing does not stop the
                 // rest.
-                try { var z = wsW.Backup(sid); if (z != null) made.Add(z); }
+                try { var z = wsW.Backup(sid, "manual"); if (z != null) made.Add(z); }
                 catch (Exception e) { errs.Add(sid + ": " + SafeLog.Redact(e.Message)); }
             }
             o.WriteLine(JsonSerializer.Serialize(new { ok = errs.Count == 0, backups = made, errors = errs }));
@@ -284,7 +284,7 @@ public static class Cli
             {
                 case "status":
                 {
-                    var st = await sup.Status(useRcon: true);
+                    var st = await sup.Status(queryPlayers: true);
                     o.WriteLine(JsonSerializer.Serialize(new
                     {
                         ok = true, id = st.Id, state = st.State.ToString(), pid = st.Pid,
@@ -311,7 +311,7 @@ public static class Cli
                         // Announce the stop in-game first, then save and stop.
                         // Unless --force is given, refuse while the server
                         // reports a busy reason.
-                        if (!a.Contains("--force") && (await sup.Status(useRcon: false)).RconListening)
+                        if (!a.Contains("--force") && (await sup.Status(queryPlayers: false)).RconListening)
                         {
                             var busyStop = await new ModUpdateWatcher(sup, cfg).BusyReasonNow();
                             if (busyStop != null && busyStop != "server not running")
@@ -373,7 +373,7 @@ public static class Cli
                     // given. With "off" the live process keeps whatever priority it has.
                     if (livePid is { } lp)
                         appliedP = napp is { } ap
-                            ? $"PID {lp}: {ProcPriority.Apply(p, lp, "cli --set-priority", log: false)} (now {ProcPriority.GetPriority(lp)?.ToString() ?? "?"})"
+                            ? $"PID {lp}: {ProcPriority.Apply(p, lp, "cli --set-priority", fresh: false)} (now {ProcPriority.GetPriority(lp)?.ToString() ?? "?"})"
                             : $"PID {lp} left at {ProcPriority.GetPriority(lp)?.ToString() ?? "?"} (off = not managed)";
                     Out(o, true, $"{p.Id}: ProcessPriority={napp?.ToString() ?? "off"} (was {prevP}). {appliedP}. Running watchers pick it up within ~10 s; every launch applies it.");
                     return 0;
@@ -422,7 +422,7 @@ public static class Cli
                     {
                         // Unless --force is given, refuse while the server
                         // reports a busy reason.
-                        if (!a.Contains("--force") && (await sup.Status(useRcon: false)).RconListening)
+                        if (!a.Contains("--force") && (await sup.Status(queryPlayers: false)).RconListening)
                         {
                             var busyRestart = await new ModUpdateWatcher(sup, cfg).BusyReasonNow();
                             if (busyRestart != null && busyRestart != "server not running")
@@ -745,7 +745,7 @@ public static class Cli
         var sup = new Supervisor(p);
         // A live PID counts as running whatever the status says, so the PID check comes first.
         if (sup.FindPid() is { } pid) return $"process PID {pid} is running";
-        var st = await sup.Status(useRcon: false);
+        var st = await sup.Status(queryPlayers: false);
         if (st.State == SrvState.Stopped) return null;
         // A crash state alone does not count as stopped. There must also be no RCON listener and
         // no PID.
@@ -832,5 +832,5 @@ public static class Cli
     public static Func<DateTime> WaitClock = () => DateTime.Now;
 
     /// <summary>Status probe the --start/--restart wait uses each cycle.</summary>
-    public static Func<Supervisor, Task<StatusInfo>> WaitStatus = s => s.Status(useRcon: true);
+    public static Func<Supervisor, Task<StatusInfo>> WaitStatus = s => s.Status(queryPlayers: true);
 }

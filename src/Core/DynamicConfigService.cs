@@ -217,7 +217,7 @@ public class DynamicConfigService : IDisposable
             TcpClient c;
             // Stop cancels the token and closes the listener. Either ends the accept with an
             // exception, which ends the loop.
-            try { var t = await listener!.AcceptTcpClientAsync(ct); c = t; } catch { break; }
+            try { var t = await listener!.AcceptTcpClientAsync(); c = t; } catch { break; }
             // Each connection is handled on its own task and always disposed. Handler errors are
             // swallowed so one bad client cannot stop the listener.
             _ = Task.Run(async () => { using (c) try { await Handle(c); } catch { } });
@@ -233,6 +233,7 @@ public class DynamicConfigService : IDisposable
         var buf = new byte[4096];
         var n = 0;
         using var to = new CancellationTokenSource(5000);
+        using var _ = to.Token.Register(() => c.Close());
         // Read until the end of the headers (or the buffer / a silent client stops us).
         while (n < buf.Length)
         {

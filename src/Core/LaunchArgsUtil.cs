@@ -103,7 +103,7 @@ public static class LaunchArgsUtil
         var ark = Regex.Match(n, @"ARK-X\s+([A-Za-z][A-Za-z0-9]+)", RegexOptions.IgnoreCase);
         if (ark.Success) return ark.Groups[1].Value;
         // Short operator title, not the huge PlayerSession join string
-        if (n.Length <= 18) return n.Replace(" (ArkASM)", "", StringComparison.OrdinalIgnoreCase).Trim();
+        if (n.Length <= 18) return Regex.Replace(n, Regex.Escape(" (ArkASM)"), "", RegexOptions.IgnoreCase).Trim();
         var cut = n.IndexOf(" - ", StringComparison.Ordinal);
         if (cut is > 0 and <= 18) return n[..cut];
         cut = n.IndexOf(" (", StringComparison.Ordinal);

@@ -106,7 +106,7 @@ public static class PlayerIdLookup
 
         // Fall back to the captured player directory - cached identity, may belong to another server.
         r.tried.Add("directory");
-        PlayerDirectory dirFile;
+        PlayerDirectoryData dirFile;
         try
         {
             dirFile = new PlayerDirectory(cfg.PlayerBackups).Load();

@@ -77,8 +77,8 @@ public static class PortProbe
         // The first call passes no buffer only to learn the required size in bytes. Its return
         // code is ignored, and a size of zero means nothing can be read.
         int size = 0;
-        _ = tcp ? GetExtendedTcpTable(nint.Zero, ref size, false, af, cls, 0)
-                : GetExtendedUdpTable(nint.Zero, ref size, false, af, cls, 0);
+        _ = tcp ? GetExtendedTcpTable(IntPtr.Zero, ref size, false, af, cls, 0)
+                : GetExtendedUdpTable(IntPtr.Zero, ref size, false, af, cls, 0);
         if (size <= 0) return null;
         // The extra 1024 bytes are allocated here and added to size on the next line. The two must
         // stay equal, or the second call could be told the buffer is larger than it is.

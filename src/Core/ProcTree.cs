@@ -96,7 +96,7 @@ public static class ProcTree
         nint h = CreateToolhelp32Snapshot(SnapProcess, 0);
         // CreateToolhelp32Snapshot returns INVALID_HANDLE_VALUE (-1) on failure, so both -1 and
         // zero are treated as no snapshot.
-        if (h == nint.Zero || h == new nint(-1)) return l;
+        if (h == IntPtr.Zero || h == (nint)(-1)) return l;
         try
         {
             // dwSize has to hold the struct's own size before the first call, or the enumeration

@@ -13,8 +13,8 @@ namespace BradaBex.Core;
 /// </summary>
 public static partial class QuickActions
 {
-    [GeneratedRegex("^[0-9a-fA-F]{32}$")] private static partial Regex Eos();
-    [GeneratedRegex(@"^\d{1,20}$")] private static partial Regex Num();
+    private static readonly Regex EosRx = new("^[0-9a-fA-F]{32}$"); private static Regex Eos() => EosRx;
+    private static readonly Regex NumRx = new(@"^\d{1,20}$"); private static Regex Num() => NumRx;
     /// <summary>
     /// Matches either a quoted or bare Blueprint'...' path (no quotes or line breaks inside) or a
     /// bare /Game/... path with no whitespace.

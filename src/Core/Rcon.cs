@@ -11,6 +11,7 @@ public static class Rcon
         using var cts = new CancellationTokenSource(timeoutMs);
         var ct = cts.Token;
         using var tcp = new TcpClient();
+        using var _ = ct.Register(() => tcp.Close());
         await tcp.ConnectAsync(host, port, ct);
         using var s = tcp.GetStream();
         // Request id 1, type 3 (auth). The server signals failure by replying with id -1.

@@ -1,7 +1,7 @@
 namespace BradaBex.Core;
 
 /// <summary>Coarse lifecycle state of an ARK dedicated server.</summary>
-public enum SrvState { Stopped, Starting, Loading, Running, Stopping, Crashed, Unknown }
+public enum SrvState { Stopped, Starting, Loading, Running, Stopping, Crashed, Unknown, External }
 
 /// <summary>Display value type of an editable setting, used by the settings UI.</summary>
 public enum SettingType { Bool, Float, Int, String }

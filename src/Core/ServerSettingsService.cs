@@ -34,7 +34,7 @@ namespace BradaBex.Core
                 // Keys that count as secret never reach the editor, so Save has no edited value to
                 // write for them.
                 if (Ini.IsSecretKey(def.Key)) continue; // secrets are not edited here
-                string text = def.File == SettingsFile.GameUserSettings ? gus : gameIni;
+                string text = def.File == IniFileKind.GameUserSettings ? gus : gameIni;
                 // Current and Edited start equal, so a freshly loaded value is never dirty until
                 // the user changes it.
                 string cur = Ini.Get(text, def.IniSection, def.Key) ?? def.DefaultValue;
@@ -78,7 +78,7 @@ namespace BradaBex.Core
                 string val = v.Edited ?? "";
                 if (v.Def.Type == SettingType.Bool)
                     val = (val.Equals("true", StringComparison.OrdinalIgnoreCase) || val == "1" || val.Equals("True")) ? "True" : "False";
-                if (v.Def.File == SettingsFile.GameUserSettings)
+                if (v.Def.File == IniFileKind.GameUserSettings)
                     gus = Ini.Set(gus, v.Def.IniSection, v.Def.Key, val);
                 else
                     game = Ini.Set(game, v.Def.IniSection, v.Def.Key, val);

@@ -25,7 +25,7 @@ namespace BradaBex.Core
                 if (fs.Length > maxBytes) fs.Seek(-maxBytes, SeekOrigin.End);
                 using var reader = new StreamReader(fs);
                 // Lines are scanned newest first, so the last matching line in the tail wins.
-                string? line = reader.ReadToEnd().Split('\n').Reverse().Select(x => x.Trim())
+                string? line = Enumerable.Reverse(reader.ReadToEnd().Split('\n')).Select(x => x.Trim())
                     .FirstOrDefault(x => x.Length > 0 && Hint.IsMatch(x));
                 if (line == null) return null;
                 line = SafeLog.Redact(line);

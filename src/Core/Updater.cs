@@ -97,7 +97,7 @@ public class Updater
         await File.WriteAllBytesAsync(zipPath, zip);
         // The extraction overwrites files left from an earlier partial install; the zip is deleted
         // only after extraction succeeds, so a failure leaves it behind.
-        ZipFile.ExtractToDirectory(zipPath, dir, overwriteFiles: true);
+        await ZipFile.ExtractToDirectoryAsync(zipPath, dir, overwriteFiles: true);
         File.Delete(zipPath);
         var exe = Path.Combine(dir, "steamcmd.exe");
         if (!File.Exists(exe)) throw new Exception("steamcmd download did not produce steamcmd.exe");
@@ -119,7 +119,7 @@ public class Updater
         var zip = await http.GetByteArrayAsync(SteamCmdZipUrl);
         var zp = Path.Combine(dir, "steamcmd.zip");
         await File.WriteAllBytesAsync(zp, zip);
-        ZipFile.ExtractToDirectory(zp, dir, overwriteFiles: true);
+        await ZipFile.ExtractToDirectoryAsync(zp, dir, overwriteFiles: true);
         File.Delete(zp);
         if (!File.Exists(exe0)) throw new Exception("steamcmd download did not produce steamcmd.exe");
         return exe0;
@@ -295,10 +295,10 @@ public class Updater
             // The countdown deadline is the largest warning minute parsed from UpdateWarnMinutes,
             // or now when none parse.
             if (warn) await Scheduler.Countdown(sup, P.UpdateWarnMinutes, DateTime.Now.AddMinutes(Scheduler.ParseWarn(P.UpdateWarnMinutes).DefaultIfEmpty(0).Max()), "update", null);
-            var stop = await sup.Stop("update", save: true);
+            var stop = await sup.Stop("update");
             // Aborting here leaves the install untouched, because no backup or steamcmd step has
             // run yet.
-            if (!stop.Ok) return (false, "Stop failed - update aborted: " + stop.Message);
+            if (!stop.ok) return (false, "Stop failed - update aborted: " + stop.msg);
         }
         else if (Supervisor.AfterSave != null)
         {
@@ -337,7 +337,7 @@ public class Updater
         var res = okBuild ? $"Updated to build {Installed()}." : $"steamcmd did not confirm success (exit {code}); see logs\\steamcmd-*.log.";
         // The server is restarted only if it was running before, even when steamcmd did not
         // confirm success.
-        if (wasRunning) { var st = await sup.Start("after update"); res += " " + st.Message; }
+        if (wasRunning) { var st = await sup.Start("after update"); res += " " + st.msg; }
         await sup.NoteAsync((okBuild ? "✅ " : "⚠️ ") + P.Name + ": " + res);
         return (okBuild, res);
     }
