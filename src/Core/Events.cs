@@ -89,3 +89,106 @@ public class EventState
         File.WriteAllText(P, JsonSerializer.Serialize(this));
     }
 }
+
+/// <summary>
+/// Runs the event rotation: when a run falls due (Cron, else IntervalMinutes after LastRun; never
+/// before RetryAt) it announces the next enabled event at AnnounceMinutes, then sends its allowed
+/// commands to the target servers that have enough players and are not busy. State-driven: each
+/// Tick does what is due now and returns.
+/// </summary>
+public class EventScheduler
+{
+    private readonly ManagerConfig cfg;
+    private readonly Func<List<RconTarget>> targets;
+    private readonly Func<string, Task>? notify;
+    private EventConfig C => cfg.Events;
+    /// <summary>Announcements already sent for the run due at a given time.</summary>
+    private readonly HashSet<int> announced = new();
+    private DateTime? announcedFor;
+
+    /// <summary>Called after a run with the event and the servers it ran on.</summary>
+    public Func<EventDef, List<string>, Task>? AfterRun { get; set; }
+
+    public EventScheduler(ManagerConfig cfg, Func<List<RconTarget>>? targets, Func<string, Task>? notify)
+    {
+        this.cfg = cfg;
+        this.targets = targets ?? (() => QuickActions.Targets(cfg));
+        this.notify = notify;
+    }
+
+    static void Log(string m) => SafeLog.Write("[events] " + m);
+
+    /// <summary>When the next run is due; null = not scheduled (no cron time, no interval).</summary>
+    DateTime? DueAt(EventState st, DateTime now)
+    {
+        var last = st.LastRun ?? now;
+        DateTime? at = !string.IsNullOrWhiteSpace(C.Cron)
+            ? (Cron.TryParse(C.Cron, out var c, out _) ? c.Next(last) : null)
+            : C.IntervalMinutes > 0 ? last.AddMinutes(C.IntervalMinutes) : null;
+        if (at != null && st.RetryAt is { } r && r > at) at = r;
+        return at;
+    }
+
+    public async Task Tick(bool force)
+    {
+        if (!C.Enabled) return;
+        var events = C.Events.Where(e => e.Enabled).ToList();
+        if (events.Count == 0) return;
+        var st = EventState.Load();
+        var now = DateTime.Now;
+        // The first look starts the clock: nothing runs the moment events are switched on.
+        if (st.LastRun == null && !force) { st.LastRun = now; st.Save(); return; }
+        var ev = events[st.NextIndex % events.Count];
+        var sel = targets().Where(t => C.ServerIds.Contains(t.Id, StringComparer.OrdinalIgnoreCase)).ToList();
+        if (!force)
+        {
+            if (DueAt(st, now) is not { } at) return;
+            if (announcedFor != at) { announced.Clear(); announcedFor = at; }
+            foreach (var m in Scheduler.ParseWarn(C.AnnounceMinutes))
+            {
+                if (now < at.AddMinutes(-m) || now >= at || !announced.Add(m)) continue;
+                var text = (ev.Announce.Length > 0 ? ev.Announce : "Event {name} starts in {min} min")
+                    .Replace("{name}", ev.Name).Replace("{min}", m.ToString());
+                foreach (var t in sel)
+                    try { await t.Exec(C.AnnounceCommand + " " + QuickActions.CleanMsg(text), 10000); }
+                    catch (Exception e) { Log($"announce on {t.Id}: " + SafeLog.Redact(e.Message)); }
+            }
+            if (now < at) return;
+        }
+        var min = ev.MinPlayers >= 0 ? ev.MinPlayers : C.MinPlayers;
+        var servers = new List<RconTarget>();
+        foreach (var t in sel)
+        {
+            try
+            {
+                if (min > 0 && Rcon.ParsePlayers(await t.Exec("ListPlayers", 5000)).Count < min) continue;
+                if (C.SkipIfBusy && !string.IsNullOrWhiteSpace(C.BusyCommand)
+                    && ModUpdateWatcher.ClassifyBusyReply(await t.Exec(C.BusyCommand, 5000), C.IdleMarker) == BusyProbe.Busy)
+                { Log($"{ev.Name}: {t.Id} busy - skipped"); continue; }
+                servers.Add(t);
+            }
+            catch (Exception e) { Log($"{ev.Name} on {t.Id}: " + SafeLog.Redact(e.Message)); }
+        }
+        if (servers.Count == 0)
+        {
+            st.RetryAt = now.AddMinutes(Math.Max(1, C.RetryMinutes)); st.Save();
+            Log($"{ev.Name}: fewer than {min} player(s) online - retry at {st.RetryAt:HH:mm}");
+            return;
+        }
+        foreach (var t in servers)
+            foreach (var cmd in ev.Commands.Where(c => C.AllowedPrefixes.Any(pf => c.StartsWith(pf, StringComparison.OrdinalIgnoreCase))))
+                try { await t.Exec(cmd, 10000); }
+                catch (Exception e) { Log($"{ev.Name} on {t.Id}: {cmd} -> " + SafeLog.Redact(e.Message)); }
+        var ids = servers.Select(t => t.Id).ToList();
+        if (AfterRun != null)
+            try { await AfterRun(ev, ids); }
+            catch (Exception e) { Log($"{ev.Name} after-run: " + SafeLog.Redact(e.Message)); }
+        st = EventState.Load();
+        st.NextIndex = (st.NextIndex + 1) % events.Count; st.LastRun = now; st.RetryAt = null;
+        st.History.Add($"{now:yyyy-MM-dd HH:mm} {ev.Name} on {string.Join(",", ids)}");
+        st.Save();
+        announced.Clear();
+        Log($"{ev.Name} ran on {string.Join(",", ids)}");
+        if (notify != null) try { await notify($"🎉 Event {ev.Name} ran on {string.Join(", ", ids)}."); } catch { }
+    }
+}

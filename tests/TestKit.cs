@@ -1,0 +1,94 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BradaBex.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BradaBex.Tests;
+
+/// <summary>A fresh data folder for one test: ManagerConfig.BaseDir points at it until disposed.</summary>
+public sealed class TempData : IDisposable
+{
+    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "diyasa-test-" + Guid.NewGuid().ToString("N"));
+    public TempData() { Directory.CreateDirectory(Dir); ManagerConfig.BaseDir = Dir; }
+    public string File(string rel, string text)
+    {
+        var p = Path.Combine(Dir, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(p)!);
+        System.IO.File.WriteAllText(p, text);
+        return p;
+    }
+    public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+}
+
+/// <summary>Minimal Valve RCON peer on 127.0.0.1: password check, then one reply per command.</summary>
+public sealed class FakeRcon : IDisposable
+{
+    readonly TcpListener l = new(IPAddress.Loopback, 0);
+    public int Port => ((IPEndPoint)l.LocalEndpoint).Port;
+    public List<string> Commands { get; } = new();
+    public Func<string, string> Reply = _ => "";
+    public FakeRcon(string password)
+    {
+        l.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = await l.AcceptTcpClientAsync(); } catch { return; }
+                _ = Task.Run(async () =>
+                {
+                    using (c)
+                    try
+                    {
+                        var s = c.GetStream();
+                        while (true)
+                        {
+                            var (id, type, body) = await Rcon.Recv(s, CancellationToken.None);
+                            if (type == 3) { var ok = body == password; await s.WriteAsync(Rcon.Packet(ok ? id : -1, 2, "")); continue; }
+                            lock (Commands) Commands.Add(body);
+                            var r = Rcon.Packet(id, 0, Reply(body));
+                            await s.WriteAsync(r, 0, r.Length);
+                        }
+                    }
+                    catch { }
+                });
+            }
+        });
+    }
+    public void Dispose() => l.Stop();
+}
+
+/// <summary>Serves fixed bodies by path on 127.0.0.1.</summary>
+public sealed class FakeHttp : IDisposable
+{
+    readonly HttpListener h = new();
+    public string Base { get; }
+    public Dictionary<string, byte[]> Routes { get; } = new();
+    public FakeHttp()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        Base = $"http://127.0.0.1:{port}";
+        h.Prefixes.Add(Base + "/");
+        h.Start();
+        _ = Task.Run(async () =>
+        {
+            while (h.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await h.GetContextAsync(); } catch { return; }
+                var found = Routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out var body);
+                ctx.Response.StatusCode = found ? 200 : 404;
+                body ??= Encoding.UTF8.GetBytes("not found");
+                ctx.Response.ContentLength64 = body.Length;
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }
+        });
+    }
+    public void Dispose() { try { h.Stop(); } catch { } }
+}
