@@ -75,32 +75,32 @@ namespace BradaBex.UI
             p.Controls.Add(lStatus);
             lSched = new Label { Left = 12, Top = 40, Width = 470, Height = 22, ForeColor = Color.Khaki };
             p.Controls.Add(lSched);
-            B(p, "▶ Start", 12, 68, 110, async () => { var log = new List<string>(); var r = await sup.Start(log); L(p, string.Join("\n", log)); });
-            B(p, "■ Stop (SaveWorld → DoExit)", 130, 68, 220, async () => { var log = new List<string>(); var r = await sup.Stop(log); L(p, string.Join("\n", log)); });
-            B(p, "⟳ Restart", 358, 68, 110, async () => { var log = new List<string>(); var r = await sup.Restart(log); L(p, string.Join("\n", log)); });
-            // The warned restart is scheduled for DateTime.Now, so the countdown starts at once.
-            // DashRestart differs by pushing the target out by the largest warning interval.
-            B(p, "Restart with warnings", 476, 68, 180, async () => await new Scheduler(sup).Run("Admin menu restart", DateTime.Now));
+            B(p, "▶ Start", 12, 68, 110, async () => { var r = await sup.Start("manual"); L(p, r.msg); });
+            B(p, "■ Stop (SaveWorld → DoExit)", 130, 68, 220, async () => { var r = await sup.Stop("manual", allowKill: true); L(p, r.msg); });
+            B(p, "⟳ Restart", 358, 68, 110, async () => { var r = await sup.Restart("manual"); L(p, r.msg); });
+            // The warned restart is scheduled the largest warning interval out, so every warning
+            // gets sent; the shared scheduler shows it in the countdown label.
+            B(p, "Restart with warnings", 476, 68, 180, async () => await sch.Run("Admin menu restart", DateTime.Now.AddMinutes(Scheduler.ParseWarn(P.WarnMinutes).DefaultIfEmpty(1).Max())));
             // BackupAndSaveProfile runs before Tick so the status line reflects the saved profile,
             // including auto-restart ON/OFF.
             B(p, "Save settings", 664, 68, 120, async () => { BackupAndSaveProfile(P); L(p, "Profile saved to " + ManagerConfig.CfgPath); await Tick(); });
-            B(p, "Test Discord", 792, 68, 120, async () => L(p, await new Notifier(P.Discord).Test("BradaBex UI test")));
-            // The false argument makes Updater.Run a dry run. The button below passes true to run
-            // the full warn → stop → steamcmd → start sequence.
-            B(p, "Check for update (dry run)", 12, 104, 210, async () => { var log = new List<string>(); await new Updater(sup, P, cfg.SteamCmdPath).Run(false, log); L(p, string.Join("\n", log)); });
-            B(p, "Update now (warn → stop → steamcmd → start)", 230, 104, 330, async () => { var log = new List<string>(); await new Updater(sup, P, cfg.SteamCmdPath).Run(true, log); L(p, string.Join("\n", log)); });
-            // A null zip path adds no ZIP line, but the messages already logged are still shown.
-            B(p, "World backup now", 568, 104, 160, async () => { var log = new List<string>(); var z = await WorldBackup.Run(P, sup, msg => log.Add(msg)); if (z != null) log.Add("ZIP: " + z); L(p, string.Join("\n", log)); });
+            B(p, "Test Discord", 792, 68, 120, async () => L(p, "Discord test: " + (await Discord.Post(P, "✅ BradaBex UI test from " + P.Name) ? "sent" : "not sent (disabled/failed)")));
+            // Check is a dry run. The button below runs the full warn → stop → steamcmd → start
+            // sequence.
+            B(p, "Check for update (dry run)", 12, 104, 210, async () => { var c = await new Updater(sup, cfg).Check(); L(p, $"[update-check] installed {c.Installed ?? "?"}, latest {c.Latest ?? "?"} ({c.LatestSource}), update {(c.UpdateAvailable ? "AVAILABLE" : "no")}, steamcmd {c.SteamCmd ?? "not found"}{(c.Problems.Count > 0 ? "; " + string.Join("; ", c.Problems) : "")}"); });
+            B(p, "Update now (warn → stop → steamcmd → start)", 230, 104, 330, async () => { var r = await new Updater(sup, cfg).Apply("manual", false, true); L(p, r.Message); });
+            // A null zip path means world backups are off for this server.
+            B(p, "World backup now", 568, 104, 160, async () => { var z = await Task.Run(() => wbs.Backup(P.Id, "manual")); L(p, z != null ? "ZIP: " + z : "World backup skipped (disabled)"); });
             // Errors from creating the folder or launching explorer are swallowed, so the button
             // does nothing visible when either fails.
-            B(p, "Open world backups", 736, 104, 160, () => { try { Directory.CreateDirectory(P.WorldBackupDir); Process.Start(new ProcessStartInfo("explorer.exe", P.WorldBackupDir)); } catch { } return Task.CompletedTask; });
+            B(p, "Open world backups", 736, 104, 160, () => { try { Directory.CreateDirectory(cfg.WorldBackups.StoreDir); Process.Start(new ProcessStartInfo("explorer.exe", cfg.WorldBackups.StoreDir)); } catch { } return Task.CompletedTask; });
             var lAsa = new Label { Left = 12, Top = 144, Width = 560, Height = 22, ForeColor = Color.Khaki };
             p.Controls.Add(lAsa);
             // The AsaApi label is read once, when the tab is built. It does not change after an
             // install or update until the form is rebuilt, and a failure leaves the label empty.
-            try { var inst = Directory.Exists(P.AsaApiRoot) && File.Exists(Path.Combine(P.AsaApiRoot, "AsaApiLoader.exe")); lAsa.Text = "AsaApi: " + (inst ? "installed" : "not installed") + "   |   AutoCheck: " + (P.AutoCheckAsaApi ? "ON" : "OFF"); } catch { }
-            B(p, "Check AsaApi", 580, 140, 120, async () => { var log = new List<string>(); await new AsaApiUpdater(sup, P, SafeLog.DataDir).Run(false, false, log); L(p, string.Join("\n", log)); });
-            B(p, "Update AsaApi now (warn → stop → install → start)", 708, 140, 360, async () => { var log = new List<string>(); await new AsaApiUpdater(sup, P, SafeLog.DataDir).Run(true, false, log); L(p, string.Join("\n", log)); });
+            try { var inst = new AsaApiUpdater(sup).Installed(); lAsa.Text = "AsaApi: " + (inst.version != null ? "installed " + inst.version : "not installed") + "   |   AutoCheck: " + ((P.AsaApi?.Enabled ?? false) ? "ON" : "OFF"); } catch { }
+            B(p, "Check AsaApi", 580, 140, 120, async () => { var r = await new AsaApiUpdater(sup).Check(true); L(p, $"[asaapi-check] installed {r.installed ?? "?"} ({r.detail}), latest {r.rel?.Tag ?? "?"}, downloaded, hash verified: {(r.hashOk ? "yes" : "no")}{(r.problem != null ? "; " + r.problem : "")}"); });
+            B(p, "Update AsaApi now (warn → stop → install → start)", 708, 140, 360, async () => { var r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false); L(p, r.msg); });
             L(p, "Settings (ExePath / LaunchArgs: copy from ArkASM). Secrets are masked; RCON password is read from GameUserSettings.ini. RestartCron e.g. \"0 5 * * *\".", 12, 176);
             // The PropertyGrid edits P in place. Changes reach the live profile object right away
             // but are only written to disk by "Save settings".
@@ -196,17 +196,18 @@ namespace BradaBex.UI
                 dash.Columns.Add(new DataGridViewButtonColumn { Name = nm, HeaderText = hdr, Text = hdr, UseColumnTextForButtonValue = false, FlatStyle = FlatStyle.Flat, AutoSizeMode = DGVALT.None, Width = 70, FillWeight = 1 });
             outer.Controls.Add(dash, 0, 1);
 
-            refresh.Click += async (_, __) => await DashTickSafe();
+            refresh.Click += async (_, __) => await DashTickAsync();
             // per-server actions shared by the grid buttons and the quick-action strip
-            DoStart = async s => { var log = new List<string>(); var r = await s.Start(log); L(p, string.Join("\n", log)); };
-            // Stop goes through Scheduler with the same max-warning length as DashRestart, falling
-            // back to 1 minute. It is not an immediate stop, and cancelling the prompt does
-            // nothing.
-            DoStop = async s => { var w = Scheduler.ParseWarn(s.P.WarnMinutes).DefaultIfEmpty(1).Max(); if (!Confirm($"Warn players and stop {s.P.Name} in {w} minutes?")) return; await new Scheduler(s).Stop(w, true); L(p, $"Stopping {s.P.Id} in {w} minutes (warnings)."); };
-            DoKill = async s => { if (Confirm($"Force kill {s.P.Name}? Save first if possible.")) { var log = new List<string>(); var r = await s.Kill(log); L(p, string.Join("\n", log)); } };
-            // The update only runs when UpdatePrepare returns Success. Any other result just shows
-            // the prepare log and leaves the server as it was.
-            DoUpdate = async s => { var log = new List<string>(); var r = await s.UpdatePrepare(log); if (r == Supervisor.OpResult.Success) { log.Add("Stopped; running update…"); await new Updater(s, s.P, cfg.SteamCmdPath).Run(true, log); } L(p, string.Join("\n", log)); };
+            DoStart = async s => { var r = await s.Start("dashboard"); L(p, r.msg); };
+            // Stop counts down over StopWarnMinutes in the background, then stops; the row's Stop
+            // button turns into Cancel meanwhile. Cancelling the prompt does nothing.
+            DoStop = async s => { var w = Scheduler.ParseWarn(s.P.StopWarnMinutes).DefaultIfEmpty(1).Max(); if (!Confirm($"Warn players and stop {s.P.Name} in {w} minutes?")) return; _ = Task.Run(async () => L(p, (await Scheduler.StopWithWarnings(s, "dashboard")).msg)); L(p, $"Stopping {s.P.Id} in {w} minutes (warnings)."); await Task.CompletedTask; };
+            DoKill = async s => { if (Confirm($"Force kill {s.P.Name}? Save first if possible.")) { var r = await s.Kill("dashboard"); L(p, r.msg); } };
+            // "Update (stopped)": the update only runs while the server is stopped; otherwise the
+            // reason is shown and the server is left as it was.
+            DoUpdate = async s => { var r = await ServerOps.UpdateIfStopped(s, cfg, "dashboard", false); L(p, r.msg); };
+            dash.CellContentClick += Dash_CellClick;
+            dashTab.Enter += Dash_TabEnter;
             dash.CellContentClick += async (_, e) =>
             {
                 // Header clicks (RowIndex -1) and rows whose Tag is not a string id are ignored.
@@ -222,7 +223,7 @@ namespace BradaBex.UI
             };
 
             // Quick actions for the selected server
-            var bar = new FlowLayoutPanel { Dock = DSK.Fill, WrapContents = false };
+            bar = new FlowLayoutPanel { Dock = DSK.Fill, WrapContents = false };
             void DashBtn(string text, Func<Task> act)
             {
                 var b = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
@@ -232,14 +233,14 @@ namespace BradaBex.UI
             // The quick strip always targets P.Id, the current profile, not the row selected in
             // the grid.
             DashBtn("Start", () => DashStart(P.Id)); DashBtn("Stop (warn)", () => DashStop(P.Id)); DashBtn("Kill", () => DashKill(P.Id)); DashBtn("Update (stopped)", () => DashUpdate(P.Id));
-            DashBtn("Restart (warnings)", () => DashRestart(P.Id)); DashBtn("Restart now", async () => { var s = SupFor(P.Id); if (s != null) { var l = new List<string>(); var r = await s.Restart(l); L(p, string.Join("\n", l)); } });
+            DashBtn("Restart (warnings)", () => DashRestart(P.Id)); DashBtn("Restart now", async () => { var s = SupFor(P.Id); if (s != null) { var r = await s.Restart("dashboard"); L(p, r.msg); } });
             outer.Controls.Add(bar, 0, 2);
 
             // The dashboard refreshes every 15 s and once when the form is first shown.
             // DashTickSafe is assumed to tolerate overlapping calls from Refresh, the timer and
             // Shown.
-            var dashTimer = new Timer { Interval = 15000 }; dashTimer.Tick += async (_, __) => await DashTickSafe(); dashTimer.Start();
-            Shown += async (_, __) => await DashTickSafe();
+            var dashTimer = new Timer { Interval = 15000 }; dashTimer.Tick += async (_, __) => await DashTickAsync(); dashTimer.Start();
+            Shown += async (_, __) => await DashTickAsync();
         }
 
         void BuildAutomation(Control p)
@@ -254,7 +255,7 @@ namespace BradaBex.UI
             // Only the config is saved here. The listener keeps its old port until the app
             // restarts.
             B(p, "Save port (restart app to apply)", 230, 94, 240, () => { cfg.DynamicConfig.Port = (int)port.Value; cfg.Save(); L(p, "Port saved - restart UI to rebind."); return Task.CompletedTask; });
-            B(p, "Run mod check now", 480, 94, 170, () => { RunModCheck(true); return Task.CompletedTask; });
+            B(p, "Run mod check now", 480, 94, 170, async () => { L(p, "[mods] " + await host.RunModCheck()); st.Text = host.Summary(); });
             B(p, "Messages tick now", 660, 94, 150, async () => { await host.Tick(); L(p, host.Summary()); st.Text = host.Summary(); });
             // World backups: restore selected
             var g = new DataGridView { Left = 12, Top = 134, Width = 1100, Height = 300, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
@@ -265,20 +266,26 @@ namespace BradaBex.UI
             {
                 if (g.CurrentRow?.Tag is not string zip) return;
                 var sid = g.CurrentRow.Cells[0].Value?.ToString() ?? "";
-                // The Supervisor is only passed when the backup's server is the current profile.
-                // Other servers are restored with null, so no process control happens for them.
-                var sup2 = sid == P.Id ? sup : null;
-                var log = new List<string>();
-                var r = await WorldBackup.Restore(zip, cfg, sup2, msg => log.Add(msg));
-                L(p, string.Join("\n", log)); if (r == Supervisor.OpResult.Success) await Tick();
+                // A configured server is restored as managed: StoppedCheck must find it stopped.
+                var (ok, rmsg) = await wbs.Restore(sid, zip, isManaged: cfg.Get(sid) != null);
+                L(p, rmsg); if (ok) await Tick();
             }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            // The Supervisor is passed to TryPrune only when the profile is Enabled.
-            B(p, "Prune now", 318, 442, 110, async () => { var sup2 = P.Enabled ? sup : null; var log = new List<string>(); WorldBackup.TryPrune(P, msg => log.Add(msg), sup2); L(p, string.Join("\n", log)); await ReloadBackups(g); }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            // Prunes every server of the world-backup selection by its retention rules.
+            B(p, "Prune now", 318, 442, 110, async () => { var n = cfg.WorldBackups.ServerIds.Sum(id => wbs.Prune(id, DateTime.Now)); L(p, $"pruned {n} zip(s)"); await ReloadBackups(g); }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             var t = new Timer { Interval = 15000 }; t.Tick += async (_, __) => await ReloadBackups(g); t.Start();
             st.Text = host.Summary();
             // This first load is not awaited. The catch only sees exceptions thrown synchronously
             // before ReloadBackups' first await.
             try { ReloadBackups(g); } catch (Exception ex) { SafeLog.Write("world list: " + SafeLog.Redact(ex.Message)); }
+        }
+
+        /// <summary>World zips, newest first: Server/Time/Tag/File/Size MB; the row Tag is the zip path.</summary>
+        Task ReloadBackups(DataGridView g)
+        {
+            g.Rows.Clear();
+            foreach (var z in wbs.List())
+                g.Rows[g.Rows.Add(z.Server, z.Time.ToString("yyyy-MM-dd HH:mm"), z.Tag, Path.GetFileName(z.Path), (z.Size / 1048576.0).ToString("0.0"))].Tag = z.Path;
+            return Task.CompletedTask;
         }
 
         void UpdateTitle()
@@ -322,40 +329,36 @@ namespace BradaBex.UI
             Task Reload()
             {
                 loading = true;
-                var shipping = Supervisor.ShippingExe(P.ExePath);
-                // The AsaApi folder is taken to sit beside the shipping exe. With no exe found,
-                // the JSON config is skipped and the effective event comes from ActiveMods alone.
-                var asa = shipping == null ? null : Path.Combine(Path.GetDirectoryName(shipping)!, "AsaApi");
-                var fromJson = asa == null ? null : AsaModes.ReadJsonConfig(Path.Combine(asa, "config.json"));
-                var eff = AsaEvents.Effective(P.ActiveMods, fromJson);
-                cbE.SelectedItem = AsaEvents.Name(eff);
+                // The tab works on the server chosen here, not on the form's own profile.
+                var tp = cfg.Get(cbS.SelectedItem?.ToString() ?? P.Id) ?? P;
+                // The configured event is the first event mod of -mods=, else -ActiveEvent=.
+                var mods = AsaEvents.Mods(tp.LaunchArgs);
+                var eff = mods.Select(AsaEvents.Find).FirstOrDefault(e => e?.ModId != null) ?? AsaEvents.Find(AsaEvents.ActiveEventArg(tp.LaunchArgs));
+                cbE.SelectedItem = eff?.Name;
                 g.Rows.Clear();
-                foreach (var m in P.Mods())
-                {
-                    var (id, nm) = XiEventPlugin.SplitModEntry(m);
-                    // Entries whose split id is not positive are left out of the grid.
-                    if (id > 0) g.Rows.Add(id, nm, AsaEvents.Name(id));
-                }
-                var evs2 = AsaEvents.Mods(P.ActiveMods);
+                var names = GetModNames(tp);
+                foreach (var id in mods)
+                    g.Rows.Add(id, names.TryGetValue(id, out var nm) ? nm : "", AsaEvents.Find(id)?.Name ?? "");
+                var evs2 = AsaEvents.Detect(tp.LaunchArgs);
                 if (evs2.Count > 1) info.Text = $"WARNING: multiple event IDs in ActiveMods: {string.Join(", ", evs2)} — only one event can be active at a time. Remove entries until one remains.";
                 else info.Text = "Only ASA mod ids go in ActiveMods. Changing the event here requires a Restart.";
+                info.Text += "\nRunning now: " + AsaEvents.RunningSummary(SupFor(tp.Id)?.FindPid());
                 loading = false;
                 return Task.CompletedTask;
             }
-            // cfg.Active switches the profile before Reload. Reload reads P, so it shows the newly
-            // selected server.
-            cbS.SelectedIndexChanged += (_, __) => { if (!loading) { cfg.Active(cbS.SelectedItem?.ToString()); Reload(); } };
+            // Reload reads the server chosen here, so it shows the newly selected server.
+            cbS.SelectedIndexChanged += (_, __) => { if (!loading) Reload(); };
             cbE.SelectionChangeCommitted += (_, __) =>
             {
                 if (loading) return;
                 var name = cbE.SelectedItem?.ToString();
                 var ev = AsaEvents.All.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (ev == null) return;
-                // The whole ActiveMods value is replaced by the single event mod id, which drops
-                // any other entries. The change only takes effect after a server restart.
-                P.ActiveMods = ev.ModId.ToString();
-                cfg.Save();
-                L(p, $"Active event set to {ev.Name} ({ev.ModId}) in ActiveMods; run Restart to apply.");
+                // Set swaps the event mod (other mods kept), backs the config up and saves; the
+                // change only takes effect after a server restart.
+                var sid = cbS.SelectedItem?.ToString() ?? P.Id;
+                L(p, AsaEvents.Set(cfg, sid, ev.Key).message);
+                Reload();
             };
             B(p, "Refresh", 12, 106, 100, Reload);
             Reload();
@@ -376,37 +379,42 @@ namespace BradaBex.UI
             {
                 // The loop variable is copied into c so each button's lambda captures its own
                 // command.
-                var c = cmd; B(p, c, bx, 440, 140, async () => L(p, SafeLog.Redact(await sup.Rcon(c, 0)))).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+                var c = cmd; B(p, c, bx, 440, 140, async () => await OnQuickCommand(c)).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                 bx += 148;
             }
             // A null result from Prompt, meaning the dialog was cancelled, sends nothing.
-            B(p, "Broadcast…", bx, 440, 140, () => { var m = Prompt("Server message (no <B>; trimmed to 1000 bytes):", "Broadcast"); if (m != null) SendRcon("ServerChat " + m); return Task.CompletedTask; }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            B(p, "Broadcast…", bx, 440, 140, () => { var m = Prompt("Server message (no <B>; trimmed to 1000 bytes):", "Broadcast"); return m != null ? SendRcon("ServerChat " + m) : Task.CompletedTask; }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             // Live actions, gated per target by LiveActions: target server + player
             var gb = new GB { Text = "Quick actions (live servers only if enabled in LiveActions)", Left = 12, Top = 478, Width = 1100, Height = 110, ForeColor = Fg, Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
             p.Controls.Add(gb);
             // The target list starts with "all", then the ids from QuickActions.Targets. It
             // preselects the current profile. If P.Id is not among the targets, nothing is
             // selected and the lambdas receive null.
-            var tgt = new ComboBox { Left = 10, Top = 24, Width = 160, DropDownStyle = ComboBoxStyle.DropDownList }; tgt.Items.Add("all"); foreach (var x in QuickActions.Targets(cfg)) tgt.Items.Add(x.Id); tgt.SelectedItem = P.Id;
-            gb.Controls.Add(tgt); var who = T(gb, 180, 24, 200, ""); who.PlaceholderText = "player (name / EOS / player id)";
-            var who2 = T(gb, 390, 24, 170, ""); who2.PlaceholderText = "teleport to player"; var bp = T(gb, 570, 24, 340, ""); bp.PlaceholderText = "Blueprint'/Game/...' for give";
-            var qty = T(gb, 920, 24, 50, "1"); var qual = T(gb, 980, 24, 50, "0");
-            var msg = T(gb, 10, 64, 550, ""); msg.PlaceholderText = "broadcast message";
-            B(gb, "Broadcast", 570, 60, 100, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Broadcast(t, msg.Text))); B(gb, "Kick", 676, 60, 70, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Kick(t, who.Text.Trim())));
-            B(gb, "Ban", 752, 60, 70, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Ban(t, who.Text.Trim()))); B(gb, "Give item", 828, 60, 90, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.GiveItem(t, who.Text.Trim(), bp.Text.Trim(), qty.Text.Trim(), qual.Text.Trim())));
-            B(gb, "Teleport", 924, 60, 90, () => Quick(tgt.SelectedItem?.ToString(), t => QuickActions.Teleport(t, who.Text.Trim(), who2.Text.Trim())));
+            tgt = new ComboBox { Left = 10, Top = 24, Width = 160, DropDownStyle = ComboBoxStyle.DropDownList }; tgt.Items.Add("all"); foreach (var x in QuickActions.Targets(cfg)) tgt.Items.Add(x.Id); tgt.SelectedItem = P.Id;
+            gb.Controls.Add(tgt); who = T(gb, 180, 24, 200, ""); Hint(who, "player (name / EOS / player id)");
+            who2 = T(gb, 390, 24, 170, ""); Hint(who2, "teleport to player"); bp = T(gb, 570, 24, 340, ""); Hint(bp, "Blueprint'/Game/...' for give");
+            qty = T(gb, 920, 24, 50, "1"); qual = T(gb, 980, 24, 50, "0");
+            msg = T(gb, 10, 64, 550, ""); Hint(msg, "broadcast message");
+            B(gb, "Broadcast", 570, 60, 100, OnBroadcast); B(gb, "Kick", 676, 60, 70, OnKick);
+            B(gb, "Ban", 752, 60, 70, OnBan); B(gb, "Give item", 828, 60, 90, OnGive);
+            B(gb, "Teleport", 924, 60, 90, OnTeleport);
         }
+
+        /// <summary>Sends the console box's command to the chosen target, then clears the box.</summary>
+        Task Send() { var c = conIn.Text.Trim(); if (c.Length == 0) return Task.CompletedTask; conIn.Clear(); return RunRaw(c); }
+        Task SendRcon(string cmd) => RunRaw(cmd);
+        static void Hint(Control c, string text) => new ToolTip().SetToolTip(c, text);
 
         void BuildPlayers(Control p)
         {
             players = new DataGridView { Left = 12, Top = 50, Width = 1100, Height = 400, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, BackgroundColor = Panel2, ForeColor = Color.Black };
             players.Columns.Add("i", "#"); players.Columns.Add("n", "Name"); players.Columns.Add("id", "Platform ID");
             p.Controls.Add(players);
-            B(p, "Refresh", 12, 10, 100, RefreshPlayers);
+            B(p, "Refresh", 12, 10, 100, LoadPlayersGrid);
             // Kick and Ban both wait up to 8000 for the RCON reply, then refresh the list so a
             // removed player drops out.
-            B(p, "Kick selected", 120, 10, 130, async () => { var pid = SelectedPlayerId(); if (pid != null && Confirm("Kick " + pid + "?")) { SafeLog.Write(await sup.Rcon("KickPlayer " + pid, 8000)); await RefreshPlayers(); } });
-            B(p, "Ban selected", 258, 10, 130, async () => { var pid = SelectedPlayerId(); if (pid != null && Confirm("BAN " + pid + "?")) { SafeLog.Write(await sup.Rcon("BanPlayer " + pid, 8000)); await RefreshPlayers(); } });
+            B(p, "Kick selected", 120, 10, 130, async () => { var pid = SelPlayerEos(); if (pid != null && Confirm("Kick " + pid + "?")) { SafeLog.Write(await sup.Rcon("KickPlayer " + pid, 8000)); await LoadPlayersGrid(); } });
+            B(p, "Ban selected", 258, 10, 130, async () => { var pid = SelPlayerEos(); if (pid != null && Confirm("BAN " + pid + "?")) { SafeLog.Write(await sup.Rcon("BanPlayer " + pid, 8000)); await LoadPlayersGrid(); } });
         }
 
         void BuildLogs(Control p)
@@ -415,12 +423,12 @@ namespace BradaBex.UI
             p.Controls.Add(cLogFile);
             logView = new TextBox { Left = 12, Top = 48, Width = 1100, Height = 420, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, BackColor = Color.Black, ForeColor = Color.Gainsboro, Font = new Font("Consolas", 9), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             p.Controls.Add(logView);
-            var filter = T(p, 900, 12, 120, ""); filter.PlaceholderText = "filter (e.g. error)";
-            cLogFile.SelectedIndexChanged += async (_, __) => await ShowLog(filter.Text);
-            B(p, "Rescan", 780, 10, 110, async () => { await ReloadLogs(); }); B(p, "Reload", 1028, 10, 84, async () => await ShowLog(filter.Text));
+            filter = T(p, 900, 12, 120, ""); Hint(filter, "filter (e.g. error)");
+            WireFiles();
+            B(p, "Rescan", 780, 10, 110, OnRefreshLogs); B(p, "Reload", 1028, 10, 84, OnShowLog);
             // The first log scan runs as fire-and-forget, so building the tab does not wait on
             // file enumeration.
-            _ = ReloadLogs();
+            _ = OnRefreshLogs();
         }
     }
 }

@@ -147,11 +147,11 @@ public partial class MainForm : Form
             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
         // Newest LastSeen first, and never-seen players sort last. At most 3000 rows are shown.
         foreach (var r in PlayerDirectory.Search(pdData, dirSearch.Text).OrderByDescending(x => x.LastSeen ?? DateTime.MinValue).Take(3000))
-            dirGrid.Rows.Add(r.PlatformName, string.Join(", ", r.CharacterNames), r.Level?.ToString() ?? "",
+            dirGrid.Rows[dirGrid.Rows.Add(r.PlatformName, string.Join(", ", r.CharacterNames), r.Level?.ToString() ?? "",
                 r.TribeName.Length > 0 ? r.TribeName : r.TribeId, string.Join(", ", r.Servers),
                 r.FirstSeen?.ToString("yyyy-MM-dd HH:mm") ?? "", r.LastSeen?.ToString("yyyy-MM-dd HH:mm") ?? "",
                 r.LastServer, r.EosId, string.Join(", ", r.PlayerDataIds),
-                byEos.TryGetValue(r.EosId, out var n) ? n : 0).Tag = r;
+                byEos.TryGetValue(r.EosId, out var n) ? n : 0)].Tag = r;
         dirStatus.Text = $"{pdData.Players.Count} players  |  last log scan {pdData.LastLogScan:yyyy-MM-dd HH:mm}  " +
             $"|  last RCON poll {pdData.LastPoll:yyyy-MM-dd HH:mm}  |  {pdir.PathJson}";
     }
@@ -178,9 +178,8 @@ public partial class MainForm : Form
             finally { dirBusy = false; }
         });
         B(p, "Show backups", 964, 10, 120, () => {
-            // Setting pbSearch.Text fires PbReload, which filters backups to this EOS ID. The
-            // backups tab is taken to be the second-to-last tab page.
-            if (dirGrid.SelectedRows.Count > 0 && dirGrid.SelectedRows[0].Tag is PlayerRecord r) { pbSearch.Text = r.EosId; pbTabs.SelectedIndex = pbTabs.TabPages.Count - 2; }
+            // Setting pbSearch.Text fires PbReload, which filters backups to this EOS ID.
+            if (dirGrid.SelectedRows.Count > 0 && dirGrid.SelectedRows[0].Tag is PlayerRecord r) { pbSearch.Text = r.EosId; SelectToolsTab("Player Backups"); }
             return Task.CompletedTask;
         });
         dirStatus = new Label { Left = 12, Top = 44, Width = 1100, Height = 20, ForeColor = Color.Khaki };
@@ -190,15 +189,15 @@ public partial class MainForm : Form
         dirGrid.CellDoubleClick += (_, ev) => {
             // A negative RowIndex means the header was double-clicked.
             if (ev.RowIndex < 0) return;
-            if (dirGrid.Rows[ev.RowIndex].Tag is PlayerRecord r) { pbSearch.Text = r.EosId; pbTabs.SelectedIndex = pbTabs.TabPages.Count - 2; }
+            if (dirGrid.Rows[ev.RowIndex].Tag is PlayerRecord r) { pbSearch.Text = r.EosId; SelectToolsTab("Player Backups"); }
         };
         p.Controls.Add(dirGrid);
         DirReload();
     }
 
-    static string? Prompt(string q)
+    static string? Prompt(string q, string title = "")
     {
-        using var f = new Form { Width = 520, Height = 150, Text = q, StartPosition = FormStartPosition.CenterParent };
+        using var f = new Form { Width = 520, Height = 150, Text = title.Length > 0 ? title + ": " + q : q, StartPosition = FormStartPosition.CenterParent };
         var t = new TextBox { Left = 10, Top = 10, Width = 480 };
         var ok = new Button { Text = "OK", Left = 410, Top = 45, DialogResult = DialogResult.OK };
         f.Controls.Add(t); f.Controls.Add(ok); f.AcceptButton = ok;
@@ -210,38 +209,38 @@ public partial class MainForm : Form
     void BuildPlugins(Control p)
     {
         L(p, "Package (.zip or .dll):", 12, 14); tPkg = T(p, 170, 12, 700, "");
-        B(p, "Browse…", 880, 10, 90, async () => { var d = new OpenFileDialog { Filter = "Plugin package|*.zip;*.dll|All|*.*" }; if (d.ShowDialog() == DialogResult.OK) tPkg.Text = d.FileName; });
+        B(p, "Browse…", 880, 10, 90, OnBrowsePkg);
         L(p, "Plugin folder name:", 12, 50); tPlug = T(p, 170, 48, 240, "PluginName");
-        L(p, "Expected SHA256:", 12, 86); tSha = T(p, 170, 84, 700, ""); tSha.PlaceholderText = "paste hash (or put <file>.sha256 beside the package)";
+        L(p, "Expected SHA256:", 12, 86); tSha = T(p, 170, 84, 700, ""); Hint(tSha, "paste hash (or put <file>.sha256 beside the package)");
         L(p, "Server must be stopped. Existing plugin folder is backed up to backups\\plugins; locked DLLs are retried; failure auto-rolls back.", 12, 122);
-        B(p, "Install", 12, 150, 120, async () => await Install());
-        B(p, "Stop → Install → Start", 140, 150, 200, async () => await StopInstallStart());
-        B(p, "Show SHA256 of package", 556, 150, 200, async () => { var h = PlayerBackupService.FileSha256(tPkg.Text.Trim()); SafeLog.Write(h); MessageBox.Show(h); });
-        B(p, "Open Plugins folder", 764, 150, 180, async () => { Directory.CreateDirectory(P.PluginsDir); Process.Start("explorer.exe", P.PluginsDir); });
-        var pl = new DataGridView { Left = 12, Top = 196, Width = 540, Height = 260, ReadOnly = true, AllowUserToAddRows = false,
+        B(p, "Install", 12, 150, 120, OnInstall);
+        B(p, "Stop → Install → Start", 140, 150, 200, OnInstallReload);
+        B(p, "Show SHA256 of package", 556, 150, 200, async () => { var h = PluginInstaller.Sha256File(tPkg.Text.Trim()); SafeLog.Write(h); MessageBox.Show(h); });
+        B(p, "Open Plugins folder", 764, 150, 180, OnOpenPlugins);
+        pl = new DataGridView { Left = 12, Top = 196, Width = 540, Height = 260, ReadOnly = true, AllowUserToAddRows = false,
             RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false,
             BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left };
         pl.Columns.Add("n", "Installed plugin"); pl.Columns.Add("f", "Files"); pl.Columns.Add("m", "Modified"); pl.Columns.Add("h", "DLL SHA256");
         p.Controls.Add(pl);
-        var bk = new DataGridView { Left = 560, Top = 196, Width = 552, Height = 260, ReadOnly = true, AllowUserToAddRows = false,
+        bk = new DataGridView { Left = 560, Top = 196, Width = 552, Height = 260, ReadOnly = true, AllowUserToAddRows = false,
             RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
         bk.Columns.Add("t", "Backup time"); bk.Columns.Add("p", "Path");
         p.Controls.Add(bk);
         // Rollback(null) rolls back the newest backup, as the prompt says.
-        B(p, "Rollback to last backup", 348, 150, 200, async () => { if (Confirm("Roll back the newest plugin backup?")) await Rollback(null); LoadPlugins(); });
+        B(p, "Rollback to last backup", 348, 150, 200, async () => { if (Confirm("Roll back the newest plugin backup?")) await PluginInstaller.Rollback(sup, tPlug.Text.Trim(), x => SafeLog.Write("[plugin] " + x), null); RefreshPlugins(); });
         // The chosen plugin's name goes into the folder box, which install and the plugin config
-        // path both use.
-        pl.SelectionChanged += (_, _) => { if (pl.SelectedRows.Count <= 0) return; tPlug.Text = pl.SelectedRows[0].Cells[0].Value?.ToString(); };
-        B(p, "Refresh list", 12, 464, 120, () => { LoadPlugins(); return Task.CompletedTask; }).Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+        // path both use, and its backups are listed.
+        WirePlugins();
+        B(p, "Refresh list", 12, 464, 120, OnRefreshPlugins).Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
         B(p, "Roll back to selected backup", 560, 464, 230, async () =>
         {
             if (bk.SelectedRows.Count <= 0) return;
             var dir = bk.SelectedRows[0].Cells[1].Value?.ToString();
-            if (dir != null && Confirm("Roll back to " + dir + "?")) await Rollback(dir);
-            LoadPlugins();
+            if (dir != null && Confirm("Roll back to " + dir + "?")) await PluginInstaller.Rollback(sup, tPlug.Text.Trim(), x => SafeLog.Write("[plugin] " + x), dir);
+            RefreshPlugins();
         }).Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
-        LoadPlugins();
+        RefreshPlugins();
 
         void LoadPlugins()
         {
@@ -254,12 +253,11 @@ public partial class MainForm : Form
                     // The file count is recursive, but only the first top-level DLL is hashed. "-"
                     // means no DLL is in the top folder.
                     pl.Rows.Add(new object[] { n, di.GetFiles("*", SearchOption.AllDirectories).Length, di.LastWriteTime.ToString("yyyy-MM-dd HH:mm"),
-                        dll.Count == 0 ? "-" : (File.Exists(dll[0]) ? PlayerBackupService.FileSha256(dll[0]) : "") });
+                        dll.Count == 0 ? "-" : (File.Exists(dll[0]) ? PluginInstaller.Sha256File(dll[0]) : "") });
                 }
             bk.Rows.Clear();
-            if (Directory.Exists(P.PluginBackupsDir))
-                foreach (var d in new DirectoryInfo(P.PluginBackupsDir).GetDirectories().OrderByDescending(x => x.LastWriteTime))
-                    bk.Rows.Add(d.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"), d.FullName);
+            foreach (var b in PluginInstaller.Backups(P, tPlug.Text.Trim()))
+                bk.Rows.Add(b.Time.ToString("yyyy-MM-dd HH:mm:ss"), b.Path);
         }
     }
 

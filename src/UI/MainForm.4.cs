@@ -220,7 +220,7 @@ public partial class MainForm : Form
                      ("Check for AsaApi update now", async () =>
                      {
                          ValueTuple<AsaApiRelease?, string?, string, bool, string?> r = await new AsaApiUpdater(sup).Check(true);
-                         SafeLog.Write($"[asaapi-check] installed {r.Item2 ?? "?"} ({r.Item3}), latest {r.Item1?.Tag ?? "?"}, update {(r.Item4 ? "AVAILABLE" : "no")}{(r.Item5 != null ? "; " + r.Item5 : "")}");
+                         SafeLog.Write($"[asaapi-check] installed {r.Item2 ?? "?"} ({r.Item3}), latest {r.Item1?.Tag ?? "?"}, downloaded, hash verified: {(r.Item4 ? "yes" : "no")}{(r.Item5 != null ? "; " + r.Item5 : "")}");
                          RefreshAsa();
                      }),
                      ("Update AsaApi now", async () =>
@@ -242,7 +242,7 @@ public partial class MainForm : Form
                          guiUpdBusy = true;
                          try
                          {
-                             (bool, string) r = await new AsaApiUpdater(sup).UpdateNow(true, false);
+                             (bool, string) r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false);
                              SafeLog.Write("[asaapi] " + r.Item2);
                          }
                          catch (Exception x)

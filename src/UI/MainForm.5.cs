@@ -64,6 +64,8 @@ public partial class MainForm : Form
     }
 
     private async void Dash_Tick(object? s, EventArgs e) => await DashTickAsync();
+    /// <summary>A row button's caption; ArkASM rows are read-only and get none.</summary>
+    private static string Btn(string caption, DashRow r) => r.Managed ? caption : "";
 
     private async Task DashLifecycleAsync(Supervisor? s2, string what, Func<Task> f)
     {
@@ -95,7 +97,7 @@ public partial class MainForm : Form
         }
     }
     private Task DashStartAsync(Supervisor? s2) => DashLifecycleAsync(s2, "start", async () =>
-        { var r = await s2!.Start("dashboard"); SafeLog.Write($"[{s2.P.Id}] dashboard start: {r.Detail}"); });
+        { var r = await s2!.Start("dashboard"); SafeLog.Write($"[{s2.P.Id}] dashboard start: {r.msg}"); });
     private async Task DashStopAsync(Supervisor? s2)
     {
         if (s2 == null) return;
@@ -108,7 +110,7 @@ public partial class MainForm : Form
             return;
         }
         await DashLifecycleAsync(s2, "stop", async () =>
-        { var r = await s2.Manual("dashboard", true); SafeLog.Write($"[{s2.P.Id}] dashboard stop: {r.Detail}"); });
+        { var r = await s2.Stop("dashboard", allowKill: true); SafeLog.Write($"[{s2.P.Id}] dashboard stop: {r.msg}"); });
     }
     private Task DashKillAsync(Supervisor? s2) => DashLifecycleAsync(s2, "kill", async () =>
     {
@@ -118,16 +120,16 @@ public partial class MainForm : Form
         // The port-holding PID comes first; remembered PIDs are added only if not already listed,
         // so the confirmation never names one PID twice.
         if (s2!.FindPid() is int mp) pids.Add(mp);
-        pids.AddRange(s2.TrackedPids(onlyIfLooksLikeArk: true).Where(x => !pids.Contains(x)));
+        pids.AddRange(s2.TrackedPids().Where(x => !pids.Contains(x)));
         if (pids.Count == 0)
         { MessageBox.Show(s2.P.Name + ": no process found on its ports or from its own launches - nothing to kill."); return; }
         if (MessageBox.Show($"KILL {s2.P.Name} now?\n\nPID {string.Join(", ", pids)} will be terminated immediately.\nNO SaveWorld - anything since the last save is lost.\nPlayers are NOT warned. Auto-restart is turned off for this server.\n\nUse Stop for a normal shutdown. Kill only for a hung/stuck server.",
             "BradaBex - confirm KILL", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         var r = await s2.Kill("dashboard");
-        SafeLog.Write($"[{s2.P.Id}] {r.Detail}");
+        SafeLog.Write($"[{s2.P.Id}] {r.msg}");
     });
     private Task DashUpdate(Supervisor? s2) => DashLifecycleAsync(s2, "update", async () =>
-    { var r = await s2!.Update("dashboard"); SafeLog.Write($"[{s2.P.Id}] update: {r.Detail}"); });
+    { var r = await new Updater(s2!, cfg).Apply("dashboard", false, true); SafeLog.Write($"[{s2.P.Id}] update: {r.Message}"); });
 
     private async void Dash_CellClick(object? s, DataGridViewCellEventArgs e)
     {
@@ -187,7 +189,7 @@ public partial class MainForm : Form
         // Restarts without the lifecycle guard, so it can overlap another dashboard action on the
         // same server.
         if (s != null && Confirm($"Restart {s.P.Name} now without warning?"))
-        { var r = await s.Restart("dashboard"); SafeLog.Write(r.Detail); }
+        { var r = await s.Restart("dashboard"); SafeLog.Write(r.msg); }
         await DashTickAsync();
     }
 }

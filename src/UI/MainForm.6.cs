@@ -21,13 +21,14 @@ public partial class MainForm : Form
     }
 
     // ───── Console tab wiring
-    async Task OnBroadcast() => await RunAsync(ActionKind.Broadcast, () => QuickActions.Build(cfg.LiveActions, ActionKind.Broadcast, message: msg.Text));
-    async Task OnKick() => await RunAsync(ActionKind.Kick, () => QuickActions.Build(cfg.LiveActions, ActionKind.Kick, playerId: QuickActions.Resolve(pdir.Load(), who.Text).pid));
-    async Task OnBan() => await RunAsync(ActionKind.Ban, () => QuickActions.Build(cfg.LiveActions, ActionKind.Ban, playerId: QuickActions.Resolve(pdir.Load(), who.Text).pid));
-    async Task OnGive() => await RunAsync(ActionKind.GiveItem, () => QuickActions.Build(cfg.LiveActions, ActionKind.GiveItem, targetId: QuickActions.Resolve(pdir.Load(), who.Text).target,
-        blueprint: bp.Text, quantity: int.TryParse(qty.Text, out var q) ? q : 1, quality: int.TryParse(qual.Text, out var ql) ? ql : 0));
+    async Task OnBroadcast() => await RunAsync(ActionKind.Broadcast, () => QuickActions.Build(cfg.LiveActions, ActionKind.Broadcast, msg: msg.Text));
+    async Task OnKick() => await RunAsync(ActionKind.Kick, () => QuickActions.Build(cfg.LiveActions, ActionKind.Kick, eos: QuickActions.Resolve(pdir.Load(), who.Text).EosId));
+    async Task OnBan() => await RunAsync(ActionKind.Ban, () => QuickActions.Build(cfg.LiveActions, ActionKind.Ban, eos: QuickActions.Resolve(pdir.Load(), who.Text).EosId));
+    async Task OnGive() => await RunAsync(ActionKind.GiveItem, () => QuickActions.Build(cfg.LiveActions, ActionKind.GiveItem, pid: QuickActions.Resolve(pdir.Load(), who.Text).PlayerDataId,
+        bp: bp.Text, qty: int.TryParse(qty.Text, out var q) ? q : 1, quality: int.TryParse(qual.Text, out var ql) ? ql : 0));
     async Task OnTeleport() => await RunAsync(ActionKind.Teleport, () => QuickActions.Build(cfg.LiveActions, ActionKind.Teleport,
-        targetId: QuickActions.Resolve(pdir.Load(), who.Text).target, dest: QuickActions.Resolve(pdir.Load(), who2.Text).target));
+        pid: QuickActions.Resolve(pdir.Load(), who.Text).PlayerDataId, pid2: QuickActions.Resolve(pdir.Load(), who2.Text).PlayerDataId));
+    Task RunRaw(string cmd) => RunAsync(ActionKind.Raw, () => cmd);
     async Task OnQuickCommand(string cmd)
     {
         // Only DestroyWildDinos asks for confirmation; any other quick command runs straight away.
@@ -133,7 +134,7 @@ public partial class MainForm : Form
         await PluginInstaller.Rollback(sup, tPlug.Text.Trim(), x => SafeLog.Write("[plugin] " + x), dir);
         RefreshPlugins();
     }
-    async Task OnOpenPlugins() { Process.Start("explorer.exe", new[] { P.PluginsDir }); await Task.CompletedTask; }
+    async Task OnOpenPlugins() { Process.Start("explorer.exe", P.PluginsDir); await Task.CompletedTask; }
     async Task OnBrowsePkg()
     {
         using var d = new OpenFileDialog { Filter = "Plugin|*.zip;*.dll|All|*.*" };

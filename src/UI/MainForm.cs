@@ -39,6 +39,9 @@ namespace BradaBex.UI
         private EventScheduler evs=null!;
         private readonly Dictionary<string,Supervisor> dashSups=new(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> dashOps=new(StringComparer.OrdinalIgnoreCase);
+        private TabPage dashTab=null!;private FlowLayoutPanel bar=null!;private System.Windows.Forms.Timer uiTimer=null!;
+        private ComboBox tgt=null!;private TextBox who=null!,who2=null!,bp=null!,qty=null!,qual=null!,msg=null!,filter=null!;
+        private DataGridView pl=null!,bk=null!;
         private Func<Supervisor,Task> DoStart=_=>Task.CompletedTask,DoStop=_=>Task.CompletedTask,DoKill=_=>Task.CompletedTask,DoUpdate=_=>Task.CompletedTask;
 
         public MainForm()
@@ -60,6 +63,10 @@ namespace BradaBex.UI
             sup=new Supervisor(P,m=>{Ui(()=>Notify(m));return Discord.Post(P,m);});
             sch=new Scheduler(sup);
             host=new AutomationHost(cfg,sup,null);
+            evs=new EventScheduler(cfg,null,Cli.NotifierFor(P));
+            host.Attach(evs);
+            // Restores check that the target server is stopped, as --restore does.
+            WorldBackupService.StoppedCheck??=sid=>Cli.StoppedReason(Cli.ManagedFor(cfg,wbs,sid).profile);
             // Both callbacks read the live values at call time, so a scheduled restart countdown
             // or a GUI-started update blocks automation and mod-update restarts for as long as it
             // runs.
@@ -112,9 +119,12 @@ namespace BradaBex.UI
             shell.Resize+=(s,e)=>FitRows();
             FitRows();
             Controls.Add(shell);
+            uiTimer=new System.Windows.Forms.Timer{Interval=10000};
+            WireShell(shell);
+            uiTimer.Start();
 
             var f=new TabControl{Dock=DockStyle.Fill};
-            BuildDashboard(Page(f,"Overview"));
+            BuildDashboard(dashTab=Page(f,"Overview"));
             BuildServer(Page(f,"Server"));BuildConsole(Page(f,"RCON Console"));
             BuildPlayers(Page(f,"Players"));BuildLogs(Page(f,"Logs"));
             BuildPlugins(Page(f,"Plugins"));BuildMods(Page(f,"Mods"));
@@ -169,25 +179,25 @@ namespace BradaBex.UI
             // Set after the form is built, so stop/save hooks that run from the watchdog take
             // backups through the same services the UI shows.
             Supervisor.BeforeStop=pbs.SnapshotBeforeStop;Supervisor.AfterSave=wbs.AfterSave;
-            var updTimer=new System.Windows.Forms.Timer{Interval=60000};
+            var updTimer=new System.Windows.Forms.Timer{Interval=10000};
             DateTime lastUpd=DateTime.MinValue;bool updBusy=false;DateTime lastAsa=DateTime.MinValue;bool asaBusy=false;
             updTimer.Tick+=async(s,e)=>{
-                // Runs at most once per UpdateIntervalHours, clamped to a minimum of 1 hour, and
-                // only while this instance owns the watchdog and is primary. asaBusy is set before
-                // the first await, so a tick that arrives during a slow install is skipped rather
-                // than starting a second install. Errors are swallowed so the timer keeps running.
-                if(watching&&host.IsPrimary&&S.Current.AutoUpdate&&(DateTime.Now-lastAsa)>=TimeSpan.FromHours(Math.Max(1,S.Current.UpdateIntervalHours))&&!asaBusy){asaBusy=true;lastAsa=DateTime.Now;try{ServerProfile? due=null;try{due=cfg.Servers.FirstOrDefault(pp=>serverPanels.TryGetValue(pp.Id,out var pp2)&&pp2.UpdDue(DateTime.Now));}catch{}await AsaApiUpdater.CheckAndInstall(SupFor(due?.Id));}catch{}finally{asaBusy=false;}}
-                // Separate throttle and busy flag from the AsaApi check, so a long AsaApi install
-                // does not hold back the mod check. The interval is clamped to at least 1 hour,
-                // the same as above.
-                if(watching&&host.IsPrimary&&(DateTime.Now-lastUpd)>=TimeSpan.FromHours(Math.Max(1,S.Current.ModCheckIntervalHours))&&!updBusy){updBusy=true;lastUpd=DateTime.Now;try{await ModUpdateWatcher.Check();}catch{}finally{updBusy=false;}}
+                // AsaApi checks for every server with the updater on, each at most every
+                // max(15, CheckMinutes) min by its own last check; installs happen at restarts.
+                // asaBusy is set before the first await, so a tick that arrives during a slow
+                // download is skipped. Errors are swallowed so the timer keeps running.
+                if(watching&&host.IsPrimary&&(DateTime.Now-lastAsa)>=TimeSpan.FromMinutes(1)&&!asaBusy){asaBusy=true;lastAsa=DateTime.Now;try{foreach(var due in cfg.Servers.Where(pp=>(pp.AsaApi?.Enabled??false)&&(DateTime.Now-(AsaApiState.Load(pp.Id).LastCheck??DateTime.MinValue)).TotalMinutes>=Math.Max(15,pp.AsaApi.CheckMinutes)))await new AsaApiUpdater(SupFor(due.Id)).Check(true);}catch{}finally{asaBusy=false;}}
+                // Separate busy flag from the AsaApi check, so a long AsaApi download does not hold
+                // back the automation tick (messages, DynamicConfig, mod checks, VPN watch), the
+                // event rotation and scheduled world backups, run as --watch runs them.
+                if(watching&&!updBusy){updBusy=true;lastUpd=DateTime.Now;try{await host.Tick();if(host.IsPrimary&&!sch.InProgress&&!guiUpdBusy)await evs.Tick(false);if(host.IsPrimary&&wbs.Due(DateTime.Now))await Task.Run(wbs.RunScheduled);}catch(Exception ex){SafeLog.Write("automation error: "+SafeLog.Redact(ex.Message));}finally{updBusy=false;}}
             };updTimer.Start();
             var snapTimer=new System.Windows.Forms.Timer{Interval=60000};   // interval snapshots (all servers)
             snapTimer.Tick+=async(s,e)=>{if(watching&&host.IsPrimary&&pbs.Due(DateTime.Now)&&!pbBusy)await RunSnapshot("interval");};snapTimer.Start();
             var dirTimer=new System.Windows.Forms.Timer{Interval=15000};    // RCON directory poll (watchdog owner only)
             dirTimer.Tick+=async(s,e)=>{
                 // dirBusy keeps a slow poll (longer than 15 s) from overlapping the next one.
-                if(watching&&host.IsPrimary&&!dirBusy&&pdir.PollDue(DateTime.Now)){dirBusy=true;try{var (ok,total)=await pdir.Poll(null);dirStatus.Text=$"Last RCON poll {DateTime.Now:HH:mm:ss}: {ok} server(s) answered, {total} online.";DirReload();}
+                if(watching&&host.IsPrimary&&!dirBusy&&pdir.PollDue(DateTime.Now)){dirBusy=true;try{var (ok,total)=await pdir.Poll();dirStatus.Text=$"Last RCON poll {DateTime.Now:HH:mm:ss}: {ok} server(s) answered, {total} online.";DirReload();}
                 catch(Exception ex){dirStatus.Text="Poll failed: "+SafeLog.Redact(ex.Message);}finally{dirBusy=false;}}};
             dirTimer.Start();
             var timer=new System.Windows.Forms.Timer{Interval=5000};
@@ -233,6 +243,15 @@ namespace BradaBex.UI
                 {
                     var sp=new ServerPanel(this,p.Id,p,null){Dock=DockStyle.Fill,Visible=false};
                     serverPanels[p.Id]=sp;contentById[p.Id]=sp;contentHost.Controls.Add(sp);
+                }
+            }
+            foreach(var s in Dashboard.VisibleArkAsm(cfg))
+            {
+                items.Add((s.Id,LaunchArgsUtil.StripLabel(s.Name,s.Id),SrvDot.Gray));
+                if(!serverPanels.ContainsKey(s.Id))
+                {
+                    var sp=new ServerPanel(this,s.Id,null,s){Dock=DockStyle.Fill,Visible=false};
+                    serverPanels[s.Id]=sp;contentById[s.Id]=sp;contentHost.Controls.Add(sp);
                 }
             }
             // ToList copies the keys, because entries are removed from the dictionary inside the
@@ -310,7 +329,7 @@ namespace BradaBex.UI
         /// BeginInvoke and do not wait.
         /// </summary>
         private void Ui(Action a){if(IsDisposed)return;if(InvokeRequired)BeginInvoke(a);else a();}
-        private void Notify(string m){}
+        private void Notify(string m){if(tray!=null&&!IsDisposed)tray.ShowBalloonTip(3000,"DIY ASA Server Manager",m,ToolTipIcon.Info);}
         private static TabPage Page(TabControl t,string n){var p=new TabPage(n){BackColor=Bg,ForeColor=Fg};t.TabPages.Add(p);return p;}
         private Button B(Control p,string t,int x,int y,int w,Func<Task> h)
         {
@@ -322,6 +341,8 @@ namespace BradaBex.UI
         }
         private TextBox T(Control p,int x,int y,int w,string v="")
         {var t=new TextBox{Left=x,Top=y,Width=w,Text=v,BackColor=Panel2,ForeColor=Fg};p.Controls.Add(t);return t;}
+        /// <summary>Shows an operation's output: written to the log pane.</summary>
+        private void L(Control p,string text)=>SafeLog.Write(text);
         private Label L(Control p,string t,int x,int y)
         {var l=new Label{Text=t,Left=x,Top=y+3,AutoSize=true};p.Controls.Add(l);return l;}
         private bool Confirm(string q)=>MessageBox.Show(q,"BradaBex",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;
