@@ -138,7 +138,9 @@ public static class Cli
             catch (ArgumentException e) { Out(o, false, e.Message); return 1; }
             // a[1] may be one server id or "all". The exit code is 0 only if every target reports
             // success.
-            var resultsB = await QuickActions.Run(cfgB, a[1], kindB, customB);
+            List<(string Id, bool Ok, string Msg)> resultsB;
+            try { resultsB = await QuickActions.Run(cfgB, a[1], kindB, customB); }
+            catch (ArgumentException e) { Out(o, false, e.Message); return 1; }
             o.WriteLine(JsonSerializer.Serialize(new
             {
                 ok = resultsB.All(r => r.Ok),

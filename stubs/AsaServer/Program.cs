@@ -77,6 +77,7 @@ static class Program
         int game = Port("Port", "Port", 7777), query = Port("QueryPort", null, 27015), rcon = Port("RCONPort", "RCONPort", 27020);
         Password = Opt(a0, "ServerAdminPassword");
         if (Password.Length == 0) Password = IniValue(gusText, "ServerSettings", "ServerAdminPassword") ?? "";
+        Directory.CreateDirectory(Path.Combine(Root, "ShooterGame", "Saved", "SavedArks", Map));
         LogPath = Path.Combine(Root, "ShooterGame", "Saved", "Logs", "ShooterGame.log");
         Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
         File.WriteAllText(LogPath, "");

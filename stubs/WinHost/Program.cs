@@ -7,6 +7,8 @@
 using System.Reflection;
 using BradaBex.Core;
 
+namespace WinHost;
+
 public static class Program
 {
     [STAThread]
