@@ -80,7 +80,11 @@ public sealed class StandIn : IDisposable
 
     public void Dispose()
     {
-        try { ManagerConfig.BaseDir = Data.Dir; new Supervisor(Profile).Kill("test cleanup").Wait(); } catch { }
+        ManagerConfig.BaseDir = Data.Dir;
+        // A server launched a moment ago may not listen yet: its recorded pid goes too.
+        var launched = ServerState.Load(Id).Launches.Select(l => l.Pid).ToList();
+        try { new Supervisor(Profile).Kill("test cleanup").Wait(); } catch { }
+        foreach (var pid in launched) try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch { }
         Supervisor.BeforeStop = null; Supervisor.AfterSave = null; WorldBackupService.StoppedCheck = null;
         Data.Dispose();
     }
