@@ -196,14 +196,22 @@ public class CliJobTests
         using var s = new StandIn(@",""AutoRestart"":true,""StartupGraceSec"":1,""RestartBackoffSec"":""1""");
         await s.StartAndWait();
         var pid = (await s.Cli("--status", "isle")).json.GetProperty("pid").GetInt32();
-        var output = new StringWriter();
-        // --watch runs until the process ends; it is left running in the background here.
-        _ = Task.Run(() => Cli.Run(Product.ApplyDataDir(new[] { "--data-dir", s.Data.Dir, "--watch", "isle" }), TextWriter.Synchronized(output)));
-        await Task.Delay(1500);
-        System.Diagnostics.Process.GetProcessById(pid).Kill();
-        await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"
-            && (await s.Cli("--status", "isle")).json.GetProperty("pid").GetInt32() != pid, 45);
-        Assert.Contains("restart attempt 1/3 in 1s", output.ToString());
+        // --watch runs until it is ended: as a user runs it, in its own process through WinHost.
+        var psi = new System.Diagnostics.ProcessStartInfo("mono", $"\"{Path.Combine(s.Bin, "WinHost.exe")}\" --data-dir \"{s.Data.Dir}\" --watch isle")
+            { UseShellExecute = false, RedirectStandardOutput = true };
+        using var watch = System.Diagnostics.Process.Start(psi)!;
+        var output = new System.Text.StringBuilder();
+        watch.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        watch.BeginOutputReadLine();
+        try
+        {
+            await StandIn.Until(() => { lock (output) return Task.FromResult(output.ToString().Contains("Headless watchdog started")); });
+            System.Diagnostics.Process.GetProcessById(pid).Kill();
+            await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"
+                && (await s.Cli("--status", "isle")).json.GetProperty("pid").GetInt32() != pid, 45);
+            lock (output) Assert.Contains("restart attempt 1/3 in 1s", output.ToString());
+        }
+        finally { watch.Kill(); }
         Assert.Equal(0, (await s.Cli("--stop", "isle")).code);
     }
 }
