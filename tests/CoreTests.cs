@@ -261,6 +261,35 @@ public class AutomationTests
     }
 }
 
+public class DynamicConfigJobTests
+{
+    [Fact]
+    public async Task An_event_switches_the_profile_the_HTTP_server_serves()
+    {
+        using var t = new TempData();
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start(); var free = ((System.Net.IPEndPoint)port.LocalEndpoint).Port; port.Stop();
+        var cfg = new ManagerConfig { Servers = { new ServerProfile { Id = "isle", ServerRoot = t.Dir } } };
+        cfg.DynamicConfig.Enabled = true; cfg.DynamicConfig.Port = free; cfg.DynamicConfig.ServerIds = new() { "isle" };
+        cfg.DynamicConfig.SendForceUpdate = false;
+        cfg.Events.Enabled = true; cfg.Events.ServerIds = new() { "isle" }; cfg.Events.MinPlayers = 0;
+        cfg.Events.Events = new() { new EventDef { Name = "rates", Commands = { "ServerChat double rates!" }, DynamicProfile = "weekend", DynamicProfileMinutes = 30 } };
+        var sent = new List<string>();
+        Func<List<RconTarget>> targets = () => new() { new RconTarget { Id = "isle", Exec = (c, _) => { sent.Add(c); return Task.FromResult(""); } } };
+        using var host = new AutomationHost(cfg, new Supervisor(cfg.Servers[0]), targets);
+        var evs = new EventScheduler(cfg, targets, null);
+        host.Attach(evs);
+        host.Start();
+        using var http = new System.Net.Http.HttpClient();
+        var url = $"http://127.0.0.1:{free}/isle/dynamicconfig.ini";
+        Assert.Contains("XPMultiplier=1.0", await http.GetStringAsync(url));
+        await evs.Tick(true);
+        Assert.Contains("ServerChat double rates!", sent);
+        Assert.Contains("XPMultiplier=2.0", await http.GetStringAsync(url));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{free}/other/dynamicconfig.ini")).StatusCode);
+    }
+}
+
 public class AsaApiTests
 {
     static byte[] Zip(params (string name, string text)[] files)

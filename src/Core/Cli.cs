@@ -546,8 +546,8 @@ public static class Cli
 
                 case "update":
                 {
-                    // --force allows a downgrade; --now allows stopping a
-                    // running server for the update.
+                    // --force applies even an unchanged build; --now skips the
+                    // in-game warnings before a running server is stopped.
                     var (okU, msgU) = await new Updater(sup, cfg).Apply("cli",
                         a.Contains("--force"),
                         !a.Contains("--now"));
@@ -668,8 +668,8 @@ public static class Cli
                 {
                     try
                     {
-                        // This is the same as the CLI "update" without --force or --now: no
-                        // downgrade, and only while the server is stopped.
+                        // This is the same as the CLI "update" without --force or --now: only a
+                        // changed build, with warnings before a running server is stopped.
                         var (ok, msg) = await upd.Apply("auto", false, true);
                         SafeLog.Write($"[{sup.P.Id}] auto-update: " + msg);
                     }
@@ -704,9 +704,9 @@ public static class Cli
             }
             try
             {
-                // The scheduler runs before WatchTick, so a restart it performs finishes before
-                // the crash handler looks at the process.
-                sch.Tick();                 // may run a blocking graceful restart
+                // The scheduler only starts a due countdown and restart in the background;
+                // WatchTick skips its cycle while that restart keeps the supervisor busy.
+                sch.Tick();
                 await sup.WatchTick();      // auto-relaunch / crash handling
             }
             catch (Exception e) { SafeLog.Write("watch error: " + SafeLog.Redact(e.Message)); }
