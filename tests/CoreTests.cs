@@ -276,10 +276,13 @@ public class DynamicConfigJobTests
         cfg.Events.Events = new() { new EventDef { Name = "rates", Commands = { "ServerChat double rates!" }, DynamicProfile = "weekend", DynamicProfileMinutes = 30 } };
         var sent = new List<string>();
         Func<List<RconTarget>> targets = () => new() { new RconTarget { Id = "isle", Exec = (c, _) => { sent.Add(c); return Task.FromResult(""); } } };
+        var oldLock = AutomationHost.LockFactory;
+        AutomationHost.LockFactory = () => new GlobalAutomationLock("test-" + Guid.NewGuid().ToString("N"));
         using var host = new AutomationHost(cfg, new Supervisor(cfg.Servers[0]), targets);
         var evs = new EventScheduler(cfg, targets, null);
         host.Attach(evs);
         host.Start();
+        AutomationHost.LockFactory = oldLock;
         using var http = new System.Net.Http.HttpClient();
         var url = $"http://127.0.0.1:{free}/isle/dynamicconfig.ini";
         Assert.Contains("XPMultiplier=1.0", await http.GetStringAsync(url));

@@ -26,12 +26,21 @@ public class UiJobTests
         b.PerformClick();
     }
 
-    static async Task<MainForm> Window(StandIn s, bool start)
+    static async Task<Shown> Window(StandIn s, bool start)
     {
         if (start) await s.StartAndWait();
         var f = new MainForm();
         f.Show();
-        return f;
+        return new Shown(f);
+    }
+
+    /// <summary>Quits the window as the tray's Exit does, so its watchdog and automation locks go.</summary>
+    public sealed class Shown : IDisposable
+    {
+        public MainForm F { get; }
+        public Shown(MainForm f) { F = f; }
+        public static implicit operator MainForm(Shown s) => s.F;
+        public void Dispose() { typeof(MainForm).GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(F, true); F.Close(); F.Dispose(); }
     }
 
     [Fact]
@@ -41,10 +50,10 @@ public class UiJobTests
         var gus = s.Profile.GusIni;
         File.WriteAllText(gus, "[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=10\r\n");
         using var f = await Window(s, start: false);
-        var box = (TextBox)Get(f, "iniText")!;
+        var box = (TextBox)Get(f.F, "iniText")!;
         Assert.DoesNotContain("secret1", box.Text);
         box.Text = box.Text.Replace("MaxPlayers=10", "MaxPlayers=20");
-        Click(Tab(f, "Config (ini)"), "Save (with backup)");
+        Click(Tab(f.F, "Config (ini)"), "Save (with backup)");
         await StandIn.Until(() => Task.FromResult(File.ReadAllText(gus).Contains("MaxPlayers=20")));
         Assert.Equal("[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=20\r\n", File.ReadAllText(gus));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(gus)!, "GameUserSettings.ini.bak-*"));
@@ -59,15 +68,15 @@ public class UiJobTests
         await s.Cli("--rcon", "isle", "SaveWorld");
         await s.Cli("--pb-snapshot");
         using var f = await Window(s, start: false);
-        Call(f, "DirReload");
-        var grid = (DataGridView)Get(f, "dirGrid")!;
+        Call(f.F, "DirReload");
+        var grid = (DataGridView)Get(f.F, "dirGrid")!;
         Assert.Equal(("Alice", StandIn.Eos), (grid.Rows[0].Cells[0].Value, grid.Rows[0].Cells[8].Value));
         Assert.IsType<PlayerRecord>(grid.Rows[0].Tag);
         grid.Rows[0].Selected = true;
-        Click(Tab(f, "Player Directory"), "Show backups");
-        Assert.Equal("Player Backups", ((TabControl)Get(f, "pbTabs")!).SelectedTab.Text);
-        Assert.Equal(StandIn.Eos, ((TextBox)Get(f, "pbSearch")!).Text);
-        Assert.Equal(1, ((DataGridView)Get(f, "pbGrid")!).Rows.Count);
+        Click(Tab(f.F, "Player Directory"), "Show backups");
+        Assert.Equal("Player Backups", ((TabControl)Get(f.F, "pbTabs")!).SelectedTab.Text);
+        Assert.Equal(StandIn.Eos, ((TextBox)Get(f.F, "pbSearch")!).Text);
+        Assert.Equal(1, ((DataGridView)Get(f.F, "pbGrid")!).Rows.Count);
     }
 
     [Fact]
@@ -75,12 +84,12 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        Call(f, "RefreshLogList");
-        var files = (ComboBox)Get(f, "cLogFile")!;
+        Call(f.F, "RefreshLogList");
+        var files = (ComboBox)Get(f.F, "cLogFile")!;
         files.SelectedItem = files.Items.Cast<string>().First(x => x.EndsWith("ShooterGame.log"));
-        ((TextBox)Get(f, "filter")!).Text = "advertising";
-        Call(f, "ShowLog");
-        var view = ((TextBox)Get(f, "logView")!).Text;
+        ((TextBox)Get(f.F, "filter")!).Text = "advertising";
+        Call(f.F, "ShowLog");
+        var view = ((TextBox)Get(f.F, "logView")!).Text;
         Assert.Contains("advertising for join", view);
         Assert.DoesNotContain("Commandline", view);
     }
@@ -90,19 +99,23 @@ public class UiJobTests
     {
         using var s = new StandIn();
         await s.StartAndWait();
+        await s.Cli("--rcon", "isle", "SaveWorld");
         await s.Cli("--world-backup");
         await s.Cli("--stop", "isle");
         var ark = Path.Combine(s.Root, "ShooterGame/Saved/SavedArks/TheIsland_WP/TheIsland_WP.ark");
-        var saved = File.ReadAllText(ark);
         File.WriteAllText(ark, "broken");
         using var f = await Window(s, start: false);
-        var tab = Tab(f, "Restore & Automation");
+        var tab = Tab(f.F, "Restore & Automation");
         var grid = All(tab).OfType<DataGridView>().Single();
-        await (Task)Call(f, "ReloadBackups", grid)!;
-        Assert.Equal("isle", grid.Rows[0].Cells[0].Value);
-        grid.CurrentCell = grid.Rows[0].Cells[0];
+        await (Task)Call(f.F, "ReloadBackups", grid)!;
+        ((TabControl)Get(f.F, "pbTabs")!).SelectedTab = tab;
+        var row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[2].Value == "manual");
+        Assert.Equal("isle", row.Cells[0].Value);
+        grid.CurrentCell = row.Cells[0];
         Click(tab, "Restore selected zip…");
-        await StandIn.Until(() => Task.FromResult(File.ReadAllText(ark) == saved));
+        using var zip = System.IO.Compression.ZipFile.OpenRead((string)row.Tag);
+        var inZip = new StreamReader(zip.Entries.First(e => e.Name == "TheIsland_WP.ark").Open()).ReadToEnd();
+        await StandIn.Until(() => Task.FromResult(File.ReadAllText(ark) == inZip));
     }
 
     [Fact]
@@ -110,15 +123,15 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        await (Task)Call(f, "RefreshStripStatus")!;
-        var strip = (StatusTabStrip)Get(f, "strip")!;
-        var panel = ((Dictionary<string, ServerPanel>)Get(f, "serverPanels")!)["isle"];
+        await (Task)Call(f.F, "RefreshStripStatus")!;
+        var strip = (StatusTabStrip)Get(f.F, "strip")!;
+        var panel = ((Dictionary<string, ServerPanel>)Get(f.F, "serverPanels")!)["isle"];
         Assert.Equal(SrvDot.Green, panel.DotFrom((await Dashboard.Snapshot(ManagerConfig.Load())).Single()));
-        await (Task)Call(f, "DashTickAsync")!;
-        var dash = (DataGridView)Get(f, "dash")!;
+        await (Task)Call(f.F, "DashTickAsync")!;
+        var dash = (DataGridView)Get(f.F, "dash")!;
         var stopCol = dash.Columns["bStop"]!.Index;
         typeof(MainForm).GetMethod("Dash_CellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(f, new object?[] { dash, new DataGridViewCellEventArgs(stopCol, 0) });
+            .Invoke(f.F, new object?[] { dash, new DataGridViewCellEventArgs(stopCol, 0) });
         await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Stopped");
         Assert.Equal(SrvDot.Red, panel.DotFrom((await Dashboard.Snapshot(ManagerConfig.Load())).Single()));
     }
@@ -128,7 +141,7 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        var panel = ((Dictionary<string, ServerPanel>)Get(f, "serverPanels")!)["isle"];
+        var panel = ((Dictionary<string, ServerPanel>)Get(f.F, "serverPanels")!)["isle"];
         var box = All(panel).OfType<TextBox>().First(t => !t.Multiline);
         box.Text = "SaveWorld";
         await (Task)typeof(ServerPanel).GetMethod("SendRcon", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;

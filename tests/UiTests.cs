@@ -70,6 +70,7 @@ public class UiTests
         tabs.SelectedTab = serverTab;
         All(serverTab).OfType<Button>().First(b => b.Text == "▶ Start").PerformClick();
         await StandIn.Until(async () => { Application.DoEvents(); return (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"; });
+        form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
         form.Close();
     }
 
@@ -93,6 +94,8 @@ public class UiTests
         using var form = new MainForm();
         Assert.Contains("server1", form.Text);
         Assert.Same(Get(form, "sup"), form.SupFor("server1"));
-        form.Dispose();
+        form.Show();
+        form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
+        form.Close();
     }
 }
