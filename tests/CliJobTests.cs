@@ -126,21 +126,12 @@ public class CliJobTests
         finally { File.Delete(build); }
     }
 
-    static byte[] Zip(params (string name, string text)[] files)
-    {
-        var ms = new MemoryStream();
-        using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            foreach (var (n, txt) in files)
-                using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(txt);
-        return ms.ToArray();
-    }
-
     [Fact]
     public async Task Plugins_install_list_and_roll_back()
     {
         using var s = new StandIn();
-        var v1 = s.Data.File("Shop1.zip", ""); File.WriteAllBytes(v1, Zip(("Shop/Shop.dll", "v1"), ("Shop/config.json", "{}")));
-        var v2 = s.Data.File("Shop2.zip", ""); File.WriteAllBytes(v2, Zip(("Shop/Shop.dll", "v2")));
+        var v1 = s.Data.File("Shop1.zip", ""); File.WriteAllBytes(v1, Kit.Zip(("Shop/Shop.dll", "v1"), ("Shop/config.json", "{}")));
+        var v2 = s.Data.File("Shop2.zip", ""); File.WriteAllBytes(v2, Kit.Zip(("Shop/Shop.dll", "v2")));
         var sha1 = PluginInstaller.Sha256File(v1);
         Assert.Equal(1, (await s.Cli("--plugin-install", "isle", v1, "Shop", new string('0', 64))).code); // hash mismatch
         Assert.Equal(0, (await s.Cli("--plugin-install", "isle", v1, "Shop", sha1)).code);
@@ -163,7 +154,7 @@ public class CliJobTests
     {
         using var s = new StandIn(@",""AsaApi"":{""Enabled"":true,""Repo"":""ArkServerApi/AsaApi""}");
         using var h = new FakeHttp();
-        var z = Zip(("AsaApiLoader.exe", "loader 1.19"), ("ArkApi/Core.dll", "core"));
+        var z = Kit.Zip(("AsaApiLoader.exe", "loader 1.19"), ("ArkApi/Core.dll", "core"));
         var zp = s.Data.File("z.zip", "");
         File.WriteAllBytes(zp, z);
         var sha = PluginInstaller.Sha256File(zp);

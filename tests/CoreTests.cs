@@ -295,15 +295,6 @@ public class DynamicConfigJobTests
 
 public class AsaApiTests
 {
-    static byte[] Zip(params (string name, string text)[] files)
-    {
-        var ms = new MemoryStream();
-        using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            foreach (var (n, txt) in files)
-                using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(txt);
-        return ms.ToArray();
-    }
-
     static string Releases(FakeHttp h, params (string tag, bool pre, string published, byte[] zip, string? digest)[] rels) =>
         JsonSerializer.Serialize(rels.Select(r => new
         {
@@ -319,7 +310,7 @@ public class AsaApiTests
     {
         using var t = new TempData();
         using var h = new FakeHttp();
-        var z1 = Zip(("AsaApiLoader.exe", "v1")); var z2 = Zip(("AsaApiLoader.exe", "v2-pre"));
+        var z1 = Kit.Zip(("AsaApiLoader.exe", "v1")); var z2 = Kit.Zip(("AsaApiLoader.exe", "v2-pre"));
         h.Routes["/repos/ArkServerApi/AsaApi/releases"] = Encoding.UTF8.GetBytes(Releases(h,
             ("1.19", false, "2026-11-01T00:00:00Z", z1, "sha256:" + Sha(z1)),
             ("1.20-beta", true, "2026-12-01T00:00:00Z", z2, "sha256:" + new string('0', 64))));
@@ -352,7 +343,7 @@ public class AsaApiTests
         t.File("ShooterGame/Binaries/Win64/AsaApiLoader.exe", "old loader");
         t.File("ShooterGame/Binaries/Win64/ArkApi/Plugins/Shop/Shop.dll", "my plugin");
         var zip = t.File("pending.zip", "");
-        File.WriteAllBytes(zip, Zip(("AsaApiLoader.exe", "new loader"), ("ArkApi/Plugins/Shop/Shop.dll", "bundled"), ("ArkApi/Core.dll", "core")));
+        File.WriteAllBytes(zip, Kit.Zip(("AsaApiLoader.exe", "new loader"), ("ArkApi/Plugins/Shop/Shop.dll", "bundled"), ("ArkApi/Core.dll", "core")));
         var p = new ServerProfile { Id = "s1", ServerRoot = t.Dir, AsaApi = { Enabled = true, AutoInstall = true } };
         new AsaApiState { PendingZip = zip, PendingVersion = "1.19" }.Save("s1");
         var sup = new Supervisor(p);

@@ -8,6 +8,27 @@ using Xunit;
 
 namespace BradaBex.Tests;
 
+/// <summary>Small helpers the tests share.</summary>
+public static class Kit
+{
+    public static byte[] Zip(params (string name, string text)[] files)
+    {
+        var ms = new MemoryStream();
+        using (var z = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var (n, txt) in files)
+                using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(txt);
+        return ms.ToArray();
+    }
+
+    // The window's private parts, as the program builds them.
+    const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+    public static object? Get(object o, string name) => o.GetType().GetField(name, Private)!.GetValue(o);
+    public static object? Call(object o, string name, params object[] args) =>
+        o.GetType().GetMethod(name, Private, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(o, args);
+    public static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) =>
+        c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+}
+
 /// <summary>A fresh data folder for one test: ManagerConfig.BaseDir points at it until disposed.</summary>
 public sealed class TempData : IDisposable
 {

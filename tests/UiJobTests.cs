@@ -11,16 +11,11 @@ public class UiJobTests
 {
     static UiJobTests() { WindowsFormsSynchronizationContext.AutoInstall = false; }
 
-    static object? Get(object o, string name) =>
-        typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o);
-    static object? Call(object o, string name, params object[] args) =>
-        o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(o, args);
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-    static TabPage Tab(MainForm f, string name) => ((TabControl)Get(f, "pbTabs")!).TabPages.Cast<TabPage>().First(t => t.Text == name);
+    static TabPage Tab(MainForm f, string name) => ((TabControl)Kit.Get(f, "pbTabs")!).TabPages.Cast<TabPage>().First(t => t.Text == name);
     /// <summary>Brings the button's tab to the front (a hidden button takes no click), then clicks it.</summary>
     static void Click(Control root, string text)
     {
-        var b = All(root).OfType<Button>().First(x => x.Text == text);
+        var b = Kit.All(root).OfType<Button>().First(x => x.Text == text);
         for (Control? c = b; c != null; c = c.Parent)
             if (c is TabPage tp && tp.Parent is TabControl tc) tc.SelectedTab = tp;
         b.PerformClick();
@@ -50,7 +45,7 @@ public class UiJobTests
         var gus = s.Profile.GusIni;
         File.WriteAllText(gus, "[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=10\r\n");
         using var f = await Window(s, start: false);
-        var box = (TextBox)Get(f.F, "iniText")!;
+        var box = (TextBox)Kit.Get(f.F, "iniText")!;
         Assert.DoesNotContain("secret1", box.Text);
         box.Text = box.Text.Replace("MaxPlayers=10", "MaxPlayers=20");
         Click(Tab(f.F, "Config (ini)"), "Save (with backup)");
@@ -68,15 +63,15 @@ public class UiJobTests
         await s.Cli("--rcon", "isle", "SaveWorld");
         await s.Cli("--pb-snapshot");
         using var f = await Window(s, start: false);
-        Call(f.F, "DirReload");
-        var grid = (DataGridView)Get(f.F, "dirGrid")!;
+        Kit.Call(f.F, "DirReload");
+        var grid = (DataGridView)Kit.Get(f.F, "dirGrid")!;
         Assert.Equal(("Alice", StandIn.Eos), (grid.Rows[0].Cells[0].Value, grid.Rows[0].Cells[8].Value));
         Assert.IsType<PlayerRecord>(grid.Rows[0].Tag);
         grid.Rows[0].Selected = true;
         Click(Tab(f.F, "Player Directory"), "Show backups");
-        Assert.Equal("Player Backups", ((TabControl)Get(f.F, "pbTabs")!).SelectedTab.Text);
-        Assert.Equal(StandIn.Eos, ((TextBox)Get(f.F, "pbSearch")!).Text);
-        Assert.Equal(1, ((DataGridView)Get(f.F, "pbGrid")!).Rows.Count);
+        Assert.Equal("Player Backups", ((TabControl)Kit.Get(f.F, "pbTabs")!).SelectedTab.Text);
+        Assert.Equal(StandIn.Eos, ((TextBox)Kit.Get(f.F, "pbSearch")!).Text);
+        Assert.Equal(1, ((DataGridView)Kit.Get(f.F, "pbGrid")!).Rows.Count);
     }
 
     [Fact]
@@ -84,12 +79,12 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        Call(f.F, "RefreshLogList");
-        var files = (ComboBox)Get(f.F, "cLogFile")!;
+        Kit.Call(f.F, "RefreshLogList");
+        var files = (ComboBox)Kit.Get(f.F, "cLogFile")!;
         files.SelectedItem = files.Items.Cast<string>().First(x => x.EndsWith("ShooterGame.log"));
-        ((TextBox)Get(f.F, "filter")!).Text = "advertising";
-        Call(f.F, "ShowLog");
-        var view = ((TextBox)Get(f.F, "logView")!).Text;
+        ((TextBox)Kit.Get(f.F, "filter")!).Text = "advertising";
+        Kit.Call(f.F, "ShowLog");
+        var view = ((TextBox)Kit.Get(f.F, "logView")!).Text;
         Assert.Contains("advertising for join", view);
         Assert.DoesNotContain("Commandline", view);
     }
@@ -106,9 +101,9 @@ public class UiJobTests
         File.WriteAllText(ark, "broken");
         using var f = await Window(s, start: false);
         var tab = Tab(f.F, "Restore & Automation");
-        var grid = All(tab).OfType<DataGridView>().Single();
-        await (Task)Call(f.F, "ReloadBackups", grid)!;
-        ((TabControl)Get(f.F, "pbTabs")!).SelectedTab = tab;
+        var grid = Kit.All(tab).OfType<DataGridView>().Single();
+        await (Task)Kit.Call(f.F, "ReloadBackups", grid)!;
+        ((TabControl)Kit.Get(f.F, "pbTabs")!).SelectedTab = tab;
         var row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[2].Value == "manual");
         Assert.Equal("isle", row.Cells[0].Value);
         grid.CurrentCell = row.Cells[0];
@@ -123,12 +118,12 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        await (Task)Call(f.F, "RefreshStripStatus")!;
-        var strip = (StatusTabStrip)Get(f.F, "strip")!;
-        var panel = ((Dictionary<string, ServerPanel>)Get(f.F, "serverPanels")!)["isle"];
+        await (Task)Kit.Call(f.F, "RefreshStripStatus")!;
+        var strip = (StatusTabStrip)Kit.Get(f.F, "strip")!;
+        var panel = ((Dictionary<string, ServerPanel>)Kit.Get(f.F, "serverPanels")!)["isle"];
         Assert.Equal(SrvDot.Green, panel.DotFrom((await Dashboard.Snapshot(ManagerConfig.Load())).Single()));
-        await (Task)Call(f.F, "DashTickAsync")!;
-        var dash = (DataGridView)Get(f.F, "dash")!;
+        await (Task)Kit.Call(f.F, "DashTickAsync")!;
+        var dash = (DataGridView)Kit.Get(f.F, "dash")!;
         var stopCol = dash.Columns["bStop"]!.Index;
         typeof(MainForm).GetMethod("Dash_CellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(f.F, new object?[] { dash, new DataGridViewCellEventArgs(stopCol, 0) });
@@ -141,11 +136,11 @@ public class UiJobTests
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
-        var panel = ((Dictionary<string, ServerPanel>)Get(f.F, "serverPanels")!)["isle"];
-        var box = All(panel).OfType<TextBox>().First(t => !t.Multiline);
+        var panel = ((Dictionary<string, ServerPanel>)Kit.Get(f.F, "serverPanels")!)["isle"];
+        var box = Kit.All(panel).OfType<TextBox>().First(t => !t.Multiline);
         box.Text = "SaveWorld";
         await (Task)typeof(ServerPanel).GetMethod("SendRcon", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;
-        var output = All(panel).OfType<TextBox>().First(t => t.Multiline && t.ReadOnly);
+        var output = Kit.All(panel).OfType<TextBox>().First(t => t.Multiline && t.ReadOnly);
         Assert.Contains("> SaveWorld\r\nWorld Saved", output.Text);
         box.Text = "DoExit";
         await (Task)typeof(ServerPanel).GetMethod("SendRcon", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;

@@ -11,11 +11,6 @@ public class UiTests
 {
     static UiTests() { WindowsFormsSynchronizationContext.AutoInstall = false; }
 
-    static object? Get(object o, string name) =>
-        o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o);
-    static object? Call(object o, string name, params object[] args) =>
-        o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
     [Fact]
     public void Strip_keeps_its_selection_across_SetItems_and_raises_Selected_on_Select()
@@ -44,11 +39,11 @@ public class UiTests
         var panel = new ServerSettingsPanel(s.Profile, null!);
         f.Controls.Add(panel);
         f.Show();
-        var label = All(panel).OfType<Label>().First(l => l.Text == "Max Players");
+        var label = Kit.All(panel).OfType<Label>().First(l => l.Text == "Max Players");
         var box = (TextBox)label.Parent!.Controls[label.Parent.Controls.GetChildIndex(label) + 1];
         Assert.Equal("42", box.Text);
         box.Text = "50";
-        All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        Kit.All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
         Assert.Equal("[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=50\r\n; keep me\r\n", File.ReadAllText(gus));
         f.Close();
     }
@@ -59,16 +54,16 @@ public class UiTests
         using var s = new StandIn();
         using var form = new MainForm();
         form.Show();
-        await (Task)Call(form, "DashTickAsync")!;
-        var dash = (DataGridView)Get(form, "dash")!;
+        await (Task)Kit.Call(form, "DashTickAsync")!;
+        var dash = (DataGridView)Kit.Get(form, "dash")!;
         Assert.Equal(("isle", "Stopped"), (dash.Rows[0].Cells[0].Value, dash.Rows[0].Cells[3].Value));
         Assert.Equal("Σ", dash.Rows[1].Cells[0].Value);
-        var tabs = (TabControl)Get(form, "pbTabs")!;
+        var tabs = (TabControl)Kit.Get(form, "pbTabs")!;
         Assert.Equal(new[] { "Overview", "Server", "RCON Console", "Players", "Logs", "Plugins", "Mods", "Config (ini)", "Player Backups", "Player Directory", "Restore & Automation" },
             tabs.TabPages.Cast<TabPage>().Select(t => t.Text));
         var serverTab = tabs.TabPages.Cast<TabPage>().First(t => t.Text == "Server");
         tabs.SelectedTab = serverTab;
-        All(serverTab).OfType<Button>().First(b => b.Text == "▶ Start").PerformClick();
+        Kit.All(serverTab).OfType<Button>().First(b => b.Text == "▶ Start").PerformClick();
         await StandIn.Until(async () => { Application.DoEvents(); return (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"; });
         form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
         form.Close();
@@ -81,10 +76,10 @@ public class UiTests
         File.Delete(ManagerConfig.CfgPath);
         using (var w = new FirstRunWizard())
         {
-            ((TextBox)Get(w, "tFolder")!).Text = s.Root;
-            ((TextBox)Get(w, "tName")!).Text = "My Isle";
+            ((TextBox)Kit.Get(w, "tFolder")!).Text = s.Root;
+            ((TextBox)Kit.Get(w, "tName")!).Text = "My Isle";
             w.Show();
-            ((Task)Call(w, "Finish")!).Wait();
+            ((Task)Kit.Call(w, "Finish")!).Wait();
             Assert.Equal(DialogResult.OK, w.DialogResult);
         }
         var cfg = ManagerConfig.Load();
@@ -93,7 +88,7 @@ public class UiTests
         Assert.Equal(s.Root, p.Root);
         using var form = new MainForm();
         Assert.Contains("server1", form.Text);
-        Assert.Same(Get(form, "sup"), form.SupFor("server1"));
+        Assert.Same(Kit.Get(form, "sup"), form.SupFor("server1"));
         form.Show();
         form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
         form.Close();
