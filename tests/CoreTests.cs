@@ -126,6 +126,55 @@ public class SchedulerTests
     }
 
     [Fact]
+    public async Task A_stop_countdown_can_be_cancelled_before_the_stop()
+    {
+        using var t = new TempData();
+        var (sup, rcon) = Server(t, "0. Alice, 0002abcdef0123456789abcdef012345");
+        using var _ = rcon;
+        sup.P.StopWarnMinutes = "1";
+        var stop = Scheduler.StopWithWarnings(sup, "test");
+        await Task.Delay(500);
+        Assert.True(Scheduler.StopCountdownRunning("s1"));
+        Assert.False((await Scheduler.StopWithWarnings(sup, "again")).ok);
+        Scheduler.AbortStopCountdown("s1");
+        var (ok, msg) = await stop;
+        Assert.False(ok);
+        Assert.StartsWith("Stop cancelled", msg);
+        Assert.False(Scheduler.StopCountdownRunning("s1"));
+        Assert.DoesNotContain("DoExit", rcon.Commands);
+        Assert.Contains("ServerChat Isle: stop cancelled", rcon.Commands);
+    }
+
+    [Fact]
+    public async Task Tick_starts_a_due_scheduled_restart_in_the_background_only_within_the_warning_lead()
+    {
+        using var t = new TempData();
+        var (sup, rcon) = Server(t, "0. Alice, 0002abcdef0123456789abcdef012345");
+        using var _ = rcon;
+        sup.P.ScheduleEnabled = true; sup.P.WarnMinutes = "5"; sup.P.RestartCron = "";
+        Supervisor.RestartGapMs = 200;
+        var now = DateTime.Today.AddHours(4).AddMinutes(50);
+        var old = Scheduler.Clock;
+        Scheduler.Clock = () => now;
+        try
+        {
+            var sch = new Scheduler(sup);
+            sup.P.DailyRestartTimes = "05:00";
+            now = DateTime.Today.AddHours(4).AddMinutes(54);
+            sch.Tick();
+            Assert.False(sch.InProgress); // 6 min ahead, warnings start at 5
+            now = now.AddMinutes(1).AddSeconds(10);
+            sch.Tick();
+            Assert.True(sch.InProgress);
+            Assert.Equal(DateTime.Today.AddHours(5), sch.Next);
+            await StandIn.Until(() => Task.FromResult(rcon.Commands.Contains("ServerChat Isle: restart in 5 min")));
+            now = DateTime.Today.AddHours(5).AddSeconds(1);
+            await StandIn.Until(() => Task.FromResult(!sch.InProgress));
+        }
+        finally { Scheduler.Clock = old; }
+    }
+
+    [Fact]
     public async Task Countdown_is_skipped_on_an_empty_server()
     {
         using var t = new TempData();
