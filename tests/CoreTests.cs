@@ -156,6 +156,9 @@ public class SchedulerTests
         var now = DateTime.Today.AddHours(4).AddMinutes(50);
         var old = Scheduler.Clock;
         Scheduler.Clock = () => now;
+        // No process of its own owns the fake's port: the restart finds the server already stopped.
+        var (tcp, udp) = (PortProbe.TcpListenOverride, PortProbe.UdpOverride);
+        PortProbe.TcpListenOverride = PortProbe.UdpOverride = _ => null;
         try
         {
             var sch = new Scheduler(sup);
@@ -171,7 +174,7 @@ public class SchedulerTests
             now = DateTime.Today.AddHours(5).AddSeconds(1);
             await StandIn.Until(() => Task.FromResult(!sch.InProgress));
         }
-        finally { Scheduler.Clock = old; }
+        finally { Scheduler.Clock = old; (PortProbe.TcpListenOverride, PortProbe.UdpOverride) = (tcp, udp); }
     }
 
     [Fact]
