@@ -31,7 +31,8 @@ public sealed class StandIn : IDisposable
         BradaBex.Core.Cli.WaitPollMs = 200;
         Supervisor.RestartGapMs = 200;
         Root = Path.Combine(Data.Dir, "srv");
-        var (code, o) = Updater.RunProc(Path.Combine(Bin, "steamcmd.exe"), $"+force_install_dir \"{Root}\" +login anonymous +app_update 2430930 validate +quit", 1).Result;
+        // Off the caller's thread: a window test's thread must not block on its own continuations.
+        var (code, o) = Task.Run(() => Updater.RunProc(Path.Combine(Bin, "steamcmd.exe"), $"+force_install_dir \"{Root}\" +login anonymous +app_update 2430930 validate +quit", 1)).Result;
         if (!o.Contains("Success!")) throw new Exception("steamcmd stand-in: " + o);
         var gus = Path.Combine(Root, "ShooterGame/Saved/Config/WindowsServer/GameUserSettings.ini");
         File.WriteAllText(gus, File.ReadAllText(gus).Replace("ServerAdminPassword=", "ServerAdminPassword=secret1"));
@@ -83,7 +84,7 @@ public sealed class StandIn : IDisposable
         ManagerConfig.BaseDir = Data.Dir;
         // A server launched a moment ago may not listen yet: its recorded pid goes too.
         var launched = ServerState.Load(Id).Launches.Select(l => l.Pid).ToList();
-        try { new Supervisor(Profile).Kill("test cleanup").Wait(); } catch { }
+        try { Task.Run(() => new Supervisor(Profile).Kill("test cleanup")).Wait(); } catch { }
         foreach (var pid in launched) try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch { }
         Supervisor.BeforeStop = null; Supervisor.AfterSave = null; WorldBackupService.StoppedCheck = null;
         Data.Dispose();

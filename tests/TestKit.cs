@@ -20,6 +20,43 @@ public static class Kit
         return ms.ToArray();
     }
 
+    /// <summary>Runs a window test on the tests' one STA thread with a WinForms message loop, as the program
+    /// runs its window: awaits come back to that thread and its timers and events are pumped. (Mono's
+    /// WinForms serves one UI thread per process, so all window tests share it.)</summary>
+    public static void OnUi(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiContext().Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
+        try { if (!done.Task.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("window test did not finish"); }
+        catch (AggregateException a) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(a.InnerException!).Throw(); }
+    }
+
+    static SynchronizationContext? uiContext;
+    static SynchronizationContext UiContext()
+    {
+        lock (typeof(Kit))
+        {
+            if (uiContext != null) return uiContext;
+            var ready = new ManualResetEventSlim();
+            var th = new Thread(() =>
+            {
+                System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+                uiContext = new System.Windows.Forms.WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(uiContext);
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            }) { IsBackground = true };
+            th.SetApartmentState(ApartmentState.STA);
+            th.Start();
+            ready.Wait();
+            return uiContext!;
+        }
+    }
+
     // The window's private parts, as the program builds them.
     const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
     public static object? Get(object o, string name) => o.GetType().GetField(name, Private)!.GetValue(o);
@@ -27,6 +64,19 @@ public static class Kit
         o.GetType().GetMethod(name, Private, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(o, args);
     public static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) =>
         c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+}
+
+/// <summary>A shown main window that quits as the tray's Exit does (no close prompt, even after a failed
+/// assertion), so its watchdog and automation locks go with it.</summary>
+public sealed class Shown : IDisposable
+{
+    public BradaBex.UI.MainForm F { get; }
+    public Shown(BradaBex.UI.MainForm f) { F = f; f.Show(); }
+    public void Dispose()
+    {
+        typeof(BradaBex.UI.MainForm).GetField("exitRequested", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(F, true);
+        F.Close(); F.Dispose();
+    }
 }
 
 /// <summary>A fresh data folder for one test: ManagerConfig.BaseDir points at it until disposed.</summary>

@@ -9,7 +9,6 @@ namespace BradaBex.Tests;
 /// <summary>Window jobs that run through Core, on a MainForm built as the program builds it.</summary>
 public class UiJobTests
 {
-    static UiJobTests() { WindowsFormsSynchronizationContext.AutoInstall = false; }
 
     static TabPage Tab(MainForm f, string name) => ((TabControl)Kit.Get(f, "pbTabs")!).TabPages.Cast<TabPage>().First(t => t.Text == name);
     /// <summary>Brings the button's tab to the front (a hidden button takes no click), then clicks it.</summary>
@@ -24,22 +23,12 @@ public class UiJobTests
     static async Task<Shown> Window(StandIn s, bool start)
     {
         if (start) await s.StartAndWait();
-        var f = new MainForm();
-        f.Show();
-        return new Shown(f);
+        return new Shown(new MainForm());
     }
 
-    /// <summary>Quits the window as the tray's Exit does, so its watchdog and automation locks go.</summary>
-    public sealed class Shown : IDisposable
-    {
-        public MainForm F { get; }
-        public Shown(MainForm f) { F = f; }
-        public static implicit operator MainForm(Shown s) => s.F;
-        public void Dispose() { typeof(MainForm).GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(F, true); F.Close(); F.Dispose(); }
-    }
 
     [Fact]
-    public async Task Config_ini_tab_masks_secrets_and_saves_unmasked_with_a_backup()
+    public void Config_ini_tab_masks_secrets_and_saves_unmasked_with_a_backup() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         var gus = s.Profile.GusIni;
@@ -52,10 +41,10 @@ public class UiJobTests
         await StandIn.Until(() => Task.FromResult(File.ReadAllText(gus).Contains("MaxPlayers=20")));
         Assert.Equal("[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=20\r\n", File.ReadAllText(gus));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(gus)!, "GameUserSettings.ini.bak-*"));
-    }
+    });
 
     [Fact]
-    public async Task Directory_lists_players_and_Show_backups_opens_the_backups_tab_filtered()
+    public void Directory_lists_players_and_Show_backups_opens_the_backups_tab_filtered() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         await s.StartAndWait();
@@ -72,10 +61,10 @@ public class UiJobTests
         Assert.Equal("Player Backups", ((TabControl)Kit.Get(f.F, "pbTabs")!).SelectedTab.Text);
         Assert.Equal(StandIn.Eos, ((TextBox)Kit.Get(f.F, "pbSearch")!).Text);
         Assert.Equal(1, ((DataGridView)Kit.Get(f.F, "pbGrid")!).Rows.Count);
-    }
+    });
 
     [Fact]
-    public async Task Logs_tab_shows_the_tail_filtered()
+    public void Logs_tab_shows_the_tail_filtered() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
@@ -87,10 +76,10 @@ public class UiJobTests
         var view = ((TextBox)Kit.Get(f.F, "logView")!).Text;
         Assert.Contains("advertising for join", view);
         Assert.DoesNotContain("Commandline", view);
-    }
+    });
 
     [Fact]
-    public async Task Automation_tab_lists_world_zips_and_restores_the_selected_one_on_a_stopped_server()
+    public void Automation_tab_lists_world_zips_and_restores_the_selected_one_on_a_stopped_server() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         await s.StartAndWait();
@@ -111,10 +100,10 @@ public class UiJobTests
         using var zip = System.IO.Compression.ZipFile.OpenRead((string)row.Tag);
         var inZip = new StreamReader(zip.Entries.First(e => e.Name == "TheIsland_WP.ark").Open()).ReadToEnd();
         await StandIn.Until(() => Task.FromResult(File.ReadAllText(ark) == inZip));
-    }
+    });
 
     [Fact]
-    public async Task Dashboard_row_Stop_stops_the_server_and_the_strip_turns_green_then_red()
+    public void Dashboard_row_Stop_stops_the_server_and_the_strip_turns_green_then_red() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
@@ -129,10 +118,10 @@ public class UiJobTests
             .Invoke(f.F, new object?[] { dash, new DataGridViewCellEventArgs(stopCol, 0) });
         await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Stopped");
         Assert.Equal(SrvDot.Red, panel.DotFrom((await Dashboard.Snapshot(ManagerConfig.Load())).Single()));
-    }
+    });
 
     [Fact]
-    public async Task Server_panel_sends_RCON_and_shows_the_reply()
+    public void Server_panel_sends_RCON_and_shows_the_reply() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         using var f = await Window(s, start: true);
@@ -145,5 +134,5 @@ public class UiJobTests
         box.Text = "DoExit";
         await (Task)typeof(ServerPanel).GetMethod("SendRcon", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;
         Assert.Contains("Use Stop (graceful)", output.Text);
-    }
+    });
 }

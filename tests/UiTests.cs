@@ -9,11 +9,10 @@ namespace BradaBex.Tests;
 /// <summary>The window's parts as the program creates them (under Xvfb).</summary>
 public class UiTests
 {
-    static UiTests() { WindowsFormsSynchronizationContext.AutoInstall = false; }
 
 
     [Fact]
-    public void Strip_keeps_its_selection_across_SetItems_and_raises_Selected_on_Select()
+    public void Strip_keeps_its_selection_across_SetItems_and_raises_Selected_on_Select() => Kit.OnUi(async () =>
     {
         using var strip = new StatusTabStrip { Width = 300 };
         var picked = new List<string>();
@@ -27,10 +26,10 @@ public class UiTests
         var one = strip.HeightForWidth(2000);
         strip.SetItems(Enumerable.Range(0, 12).Select(i => ($"s{i}", $"Server number {i}", SrvDot.Gray)).ToList());
         Assert.True(strip.HeightForWidth(300) > one);
-    }
+    });
 
     [Fact]
-    public void Settings_panel_shows_the_files_value_and_saves_an_edit_keeping_the_rest()
+    public void Settings_panel_shows_the_files_value_and_saves_an_edit_keeping_the_rest() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         var gus = s.Profile.GusIni;
@@ -46,14 +45,14 @@ public class UiTests
         Kit.All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
         Assert.Equal("[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=50\r\n; keep me\r\n", File.ReadAllText(gus));
         f.Close();
-    }
+    });
 
     [Fact]
-    public async Task Window_dashboard_lists_the_server_and_the_Server_tab_starts_it()
+    public void Window_dashboard_lists_the_server_and_the_Server_tab_starts_it() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
-        using var form = new MainForm();
-        form.Show();
+        using var shown = new Shown(new MainForm());
+        var form = shown.F;
         await (Task)Kit.Call(form, "DashTickAsync")!;
         var dash = (DataGridView)Kit.Get(form, "dash")!;
         Assert.Equal(("isle", "Stopped"), (dash.Rows[0].Cells[0].Value, dash.Rows[0].Cells[3].Value));
@@ -65,12 +64,10 @@ public class UiTests
         tabs.SelectedTab = serverTab;
         Kit.All(serverTab).OfType<Button>().First(b => b.Text == "▶ Start").PerformClick();
         await StandIn.Until(async () => { Application.DoEvents(); return (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"; });
-        form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
-        form.Close();
-    }
+    });
 
     [Fact]
-    public void Wizard_save_writes_a_config_the_window_then_loads()
+    public void Wizard_save_writes_a_config_the_window_then_loads() => Kit.OnUi(async () =>
     {
         using var s = new StandIn();
         File.Delete(ManagerConfig.CfgPath);
@@ -79,18 +76,15 @@ public class UiTests
             ((TextBox)Kit.Get(w, "tFolder")!).Text = s.Root;
             ((TextBox)Kit.Get(w, "tName")!).Text = "My Isle";
             w.Show();
-            ((Task)Kit.Call(w, "Finish")!).Wait();
+            await (Task)Kit.Call(w, "Finish")!;
             Assert.Equal(DialogResult.OK, w.DialogResult);
         }
         var cfg = ManagerConfig.Load();
         var p = cfg.Servers.Single();
         Assert.Equal(("server1", "My Isle", Path.Combine(s.Root, "ShooterGame", "Binaries", "Win64", "ArkAscendedServer.exe")), (p.Id, p.Name, p.ExePath));
         Assert.Equal(s.Root, p.Root);
-        using var form = new MainForm();
-        Assert.Contains("server1", form.Text);
-        Assert.Same(Kit.Get(form, "sup"), form.SupFor("server1"));
-        form.Show();
-        form.GetType().GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, true);
-        form.Close();
-    }
+        using var shown = new Shown(new MainForm());
+        Assert.Contains("server1", shown.F.Text);
+        Assert.Same(Kit.Get(shown.F, "sup"), shown.F.SupFor("server1"));
+    });
 }
