@@ -76,6 +76,14 @@ public sealed class Shown : IDisposable
     {
         typeof(BradaBex.UI.MainForm).GetField("exitRequested", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(F, true);
         F.Close(); F.Dispose();
+        // The program ends with its window; a test process goes on, so the window's timers (its
+        // watchdog among them) are stopped here, or they would keep acting on later tests' servers.
+        const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+        var x11 = typeof(System.Windows.Forms.Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+        var queues = (System.Collections.Hashtable?)x11?.GetField("MessageQueues", any | System.Reflection.BindingFlags.Static)?.GetValue(null);
+        foreach (var q in queues?.Values.Cast<object>().ToList() ?? new())
+            if (q.GetType().GetField("timer_list", any | System.Reflection.BindingFlags.Instance)?.GetValue(q) is System.Collections.ArrayList timers)
+                foreach (var t in timers.Cast<System.Windows.Forms.Timer>().ToList()) t.Enabled = false;
     }
 }
 
