@@ -23,7 +23,9 @@ public static class Joinable
     /// Never touches the file.</summary>
     public static void Reset(string logPath) => lastHit.TryRemove(logPath, out _);
 
-    public static bool HasAdvertisingSince(ServerProfile p, DateTime? since, int maxBytes = 2 * 1024 * 1024)
+    const int TailBytes = 2 * 1024 * 1024;
+
+    public static bool HasAdvertisingSince(ServerProfile p, DateTime? since)
     {
         try
         {
@@ -34,7 +36,7 @@ public static class Joinable
             // A log last written before the launch cannot hold this boot's line.
             if (sinceUtc != null && File.GetLastWriteTimeUtc(path) < sinceUtc.Value.AddSeconds(-1)) return false;
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            if (fs.Length > maxBytes) fs.Seek(-maxBytes, SeekOrigin.End);
+            if (fs.Length > TailBytes) fs.Seek(-TailBytes, SeekOrigin.End);
             using var reader = new StreamReader(fs);
             // Newest first: the last ready line in the tail decides.
             foreach (var line in Enumerable.Reverse(reader.ReadToEnd().Split('\n')))

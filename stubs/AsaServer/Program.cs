@@ -23,7 +23,6 @@ static class Program
     {
         // Started with the caller's console: let go of it so nobody waits on our output.
         try { int n = open("/dev/null", 2); if (n >= 0) { dup2(n, 0); dup2(n, 1); dup2(n, 2); } } catch { }
-        var self = Process.GetCurrentProcess().MainModule?.FileName ?? "";
         var dir = AppDomain.CurrentDomain.BaseDirectory;
         var me = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
         if (me.Equals("AsaApiLoader", StringComparison.OrdinalIgnoreCase)) return Loader(dir, args);
