@@ -135,4 +135,43 @@ public class UiJobTests
         await (Task)typeof(ServerPanel).GetMethod("SendRcon", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;
         Assert.Contains("Use Stop (graceful)", output.Text);
     });
+
+    [Fact]
+    public void Tabs_keep_their_bottom_rows_inside_the_page_and_the_console_Send_answers() => Kit.OnUi(async () =>
+    {
+        using var s = new StandIn();
+        using var f = await Window(s, start: true);
+        var tabs = (TabControl)Kit.Get(f.F, "pbTabs")!;
+        foreach (var name in new[] { "RCON Console", "Plugins", "Player Backups", "Restore & Automation", "Players", "Mods" })
+        {
+            tabs.SelectedTab = Tab(f.F, name);
+            Application.DoEvents();
+            // what is anchored to the page's bottom (grids, button rows, the quick-actions group), and what that
+            // group holds: each inside its parent, none covering another
+            var placed = Kit.All(tabs.SelectedTab).Where(c => c.Parent is GroupBox || (c.Parent is TabPage && c.Anchor.HasFlag(AnchorStyles.Bottom))).ToList();
+            foreach (var c in placed)
+            {
+                Assert.True(c.Parent!.ClientRectangle.Contains(c.Bounds), $"{name}: {c.GetType().Name} '{c.Text}' {c.Bounds} outside {c.Parent.ClientRectangle}");
+                Assert.DoesNotContain(placed, o => o != c && o.Parent == c.Parent && o.Bounds.IntersectsWith(c.Bounds));
+            }
+        }
+        // Send asks before it runs (answered Yes here), then shows the server's reply
+        using var yes = new System.Windows.Forms.Timer { Interval = 100 };
+        yes.Tick += (_, _) => { foreach (var m in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) m.DialogResult = DialogResult.Yes; };
+        yes.Start();
+        ((TextBox)Kit.Get(f.F, "conIn")!).Text = "SaveWorld";
+        Click(Tab(f.F, "RCON Console"), "Send");
+        var output = (TextBox)Kit.Get(f.F, "conOut")!;
+        await StandIn.Until(() => Task.FromResult(output.Text.Contains("[isle] ok: World Saved")));
+    });
+
+    [Fact]
+    public void Mods_tab_tells_the_event_the_running_server_was_started_with() => Kit.OnUi(async () =>
+    {
+        using var s = new StandIn();
+        Assert.True(AsaEvents.Set(ManagerConfig.Load(), "isle", "SummerBash").ok);
+        using var f = await Window(s, start: true);
+        var info = Kit.All(Tab(f.F, "Mods")).OfType<Label>().Single(l => l.Text.Contains("Running now"));
+        Assert.EndsWith("Running now: Summer Bash (Summer) [mod 927091]", info.Text);
+    });
 }

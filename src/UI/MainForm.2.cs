@@ -368,6 +368,9 @@ namespace BradaBex.UI
         {
             conOut = new TextBox { Left = 12, Top = 12, Width = 1100, Height = 380, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.Black, ForeColor = Color.White, Font = new Font("Consolas", 9.5f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             p.Controls.Add(conOut);
+            // Mono's multiline TextBox takes back its first height when its handle is created (the tab's
+            // first showing), undoing the anchoring; its anchored height is given back as its own.
+            conOut.HandleCreated += (_, _) => conOut.Height = conOut.Height;
             conIn = T(p, 12, 402, 880, "");
             conIn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             B(p, "Send", 900, 400, 90, async () => await Send()).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;

@@ -330,7 +330,12 @@ namespace BradaBex.UI
         /// </summary>
         private void Ui(Action a){if(IsDisposed)return;if(InvokeRequired)BeginInvoke(a);else a();}
         private void Notify(string m){if(tray!=null&&!IsDisposed)tray.ShowBalloonTip(3000,"DIY ASA Server Manager",m,ToolTipIcon.Info);}
-        private static TabPage Page(TabControl t,string n){var p=new TabPage(n){BackColor=Bg,ForeColor=Fg};t.TabPages.Add(p);return p;}
+        /// <summary>
+        /// The page starts at the size its controls were placed for (a 12 px margin around 1100 x 576),
+        /// so their anchors then fit them to the page's real size. Without it a page is 100 x 100 until
+        /// the TabControl gets its handle, and every bottom- or right-anchored control ends up past it.
+        /// </summary>
+        private static TabPage Page(TabControl t,string n){var p=new TabPage(n){BackColor=Bg,ForeColor=Fg};t.TabPages.Add(p);p.Size=new Size(1124,600);return p;}
         private Button B(Control p,string t,int x,int y,int w,Func<Task> h)
         {
             var btn=new Button{Text=t,Left=x,Top=y,Width=w,Height=30,FlatStyle=FlatStyle.Flat,BackColor=Panel2,ForeColor=Fg};

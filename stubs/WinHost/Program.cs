@@ -1,6 +1,7 @@
 // STAND-IN for the Windows host the manager was written for. Linux has no iphlpapi port-owner
 // tables, so this answers PortProbe's "which pid owns this TCP listener / UDP port" from /proc/net
-// (tcp, tcp6 LISTEN rows; udp, udp6) through socket inodes to /proc/<pid>/fd. When STANDIN_WEB is
+// (tcp, tcp6 LISTEN rows; udp, udp6) through socket inodes to /proc/<pid>/fd, and Windows' process
+// command-line query (AsaEvents.CommandLineOf) from /proc/<pid>/cmdline. When STANDIN_WEB is
 // set (e.g. http://127.0.0.1:8790) it points the outside addresses (SteamCMD download and app info,
 // AsaApi releases) at the web stand-in. Then it runs the manager's own entry point with the same
 // arguments. Nothing else is set.
@@ -24,6 +25,11 @@ public static class Program
     {
         PortProbe.TcpListenOverride = port => Owner(port, new[] { "/proc/net/tcp", "/proc/net/tcp6" }, listenOnly: true);
         PortProbe.UdpOverride = port => Owner(port, new[] { "/proc/net/udp", "/proc/net/udp6" }, listenOnly: false);
+        AsaEvents.CommandLineOf = pid =>
+        {
+            try { return File.ReadAllText($"/proc/{pid}/cmdline").TrimEnd('\0').Replace('\0', ' '); }
+            catch { return null; }
+        };
         var web = Environment.GetEnvironmentVariable("STANDIN_WEB")?.TrimEnd('/');
         if (!string.IsNullOrEmpty(web))
         {
