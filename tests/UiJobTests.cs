@@ -90,6 +90,8 @@ public class UiJobTests
         File.WriteAllText(ark, "broken");
         using var f = await Window(s, start: false);
         var tab = Tab(f.F, "Restore & Automation");
+        var status = Kit.All(tab).OfType<TextBox>().First(t => t.Multiline && t.ReadOnly);
+        await StandIn.Until(() => Task.FromResult(status.Text.Contains("running in this process")), 5);
         var grid = Kit.All(tab).OfType<DataGridView>().Single();
         await (Task)Kit.Call(f.F, "ReloadBackups", grid)!;
         ((TabControl)Kit.Get(f.F, "pbTabs")!).SelectedTab = tab;

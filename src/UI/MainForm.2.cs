@@ -272,8 +272,10 @@ namespace BradaBex.UI
             }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             // Prunes every server of the world-backup selection by its retention rules.
             B(p, "Prune now", 318, 442, 110, async () => { var n = cfg.WorldBackups.ServerIds.Sum(id => wbs.Prune(id, DateTime.Now)); L(p, $"pruned {n} zip(s)"); await ReloadBackups(g); }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            var t = new Timer { Interval = 15000 }; t.Tick += async (_, __) => await ReloadBackups(g); t.Start();
+            var t = new Timer { Interval = 15000 }; t.Tick += async (_, __) => { st.Text = host.Summary(); await ReloadBackups(g); }; t.Start();
             st.Text = host.Summary();
+            // The constructor starts the host after the tabs are built: show its state once the window is up.
+            Shown += (_, __) => st.Text = host.Summary();
             // This first load is not awaited. The catch only sees exceptions thrown synchronously
             // before ReloadBackups' first await.
             try { ReloadBackups(g); } catch (Exception ex) { SafeLog.Write("world list: " + SafeLog.Redact(ex.Message)); }
