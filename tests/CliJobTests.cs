@@ -199,10 +199,12 @@ public class CliJobTests
             // after its first full cycle (the interval player snapshot is its last step before the watch tick)
             await StandIn.Until(() => { lock (output) return Task.FromResult(output.ToString().Contains("snapshot (interval)")); });
             System.Diagnostics.Process.GetProcessById(pid).Kill();
-            try {
-            await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"
-                && (await s.Cli("--status", "isle")).json.GetProperty("pid").GetInt32() != pid, 60);
-            } catch (TimeoutException) { lock (output) throw new Exception("watch output:\n" + output); }
+            try
+            {
+                await StandIn.Until(async () => (await s.Cli("--status", "isle")).json.GetProperty("state").GetString() == "Running"
+                    && (await s.Cli("--status", "isle")).json.GetProperty("pid").GetInt32() != pid, 60);
+            }
+            catch (TimeoutException) { lock (output) throw new Exception("watch output:\n" + output); }
             lock (output) Assert.Contains("restart attempt 1/3 in 1s", output.ToString());
         }
         finally { watch.Kill(); }

@@ -9,7 +9,6 @@ namespace BradaBex.Tests;
 /// <summary>Window jobs that run through Core, on a MainForm built as the program builds it.</summary>
 public class UiJobTests
 {
-
     static TabPage Tab(MainForm f, string name) => ((TabControl)Kit.Get(f, "pbTabs")!).TabPages.Cast<TabPage>().First(t => t.Text == name);
     /// <summary>Brings the button's tab to the front (a hidden button takes no click), then clicks it.</summary>
     static void Click(Control root, string text)
@@ -25,7 +24,6 @@ public class UiJobTests
         if (start) await s.StartAndWait();
         return new Shown(new MainForm());
     }
-
 
     [Fact]
     public void Config_ini_tab_masks_secrets_and_saves_unmasked_with_a_backup() => Kit.OnUi(async () =>
