@@ -41,6 +41,9 @@ public class CliJobTests
         Assert.Contains("must be stopped", r.json.GetProperty("message").GetString());
         await s.Cli("--kill", "isle", "--yes");
         WorldBackupService.StoppedCheck = null;
+        // keeping only the newest zip: the safety zip taken by the restore does not prune the one restored
+        await Task.Delay(1100); // zips are named by the second
+        File.WriteAllText(ManagerConfig.CfgPath, File.ReadAllText(ManagerConfig.CfgPath).Replace("\"RetentionKeepLast\": 0", "\"RetentionKeepLast\": 1"));
         r = await s.Cli("--restore", "isle", Path.GetFileName(zip), "--yes");
         Assert.Equal(0, r.code);
         Assert.Equal(saved, File.ReadAllText(ark));
@@ -58,6 +61,11 @@ public class CliJobTests
         Assert.Equal(StandIn.Eos, list.json[0].GetProperty("EosId").GetString());
         Assert.Equal("Alice", list.json[0].GetProperty("CharacterName").GetString());
         Assert.Equal(0, (await s.Cli("--pb-list", "nobody")).json.GetArrayLength());
+        // an index that cannot be read is left as it is, not replaced by an empty one
+        var index = Path.Combine(s.Data.Dir, "pb", "index.json");
+        File.WriteAllText(index, "[{");
+        Assert.Equal(1, (await s.Cli("--pb-snapshot")).code);
+        Assert.Equal("[{", File.ReadAllText(index));
     }
 
     [Fact]
@@ -147,6 +155,11 @@ public class CliJobTests
         await s.Cli("--stop", "isle");
         Assert.Equal(0, (await s.Cli("--plugin-rollback", "isle", "Shop")).code);
         Assert.Equal("v1", File.ReadAllText(dll));
+        // a copy that fails part-way rolls back to exactly the old files
+        var v3 = s.Data.File("Shop3.zip", ""); File.WriteAllBytes(v3, Kit.Zip(("Shop/Shop.dll", "v3"), ("Shop/New.dll", "new"), ("Shop/config.json/x", "clash")));
+        Assert.Equal(1, (await s.Cli("--plugin-install", "isle", v3, "Shop", PluginInstaller.Sha256File(v3))).code);
+        Assert.Equal("v1", File.ReadAllText(dll));
+        Assert.False(File.Exists(Path.Combine(s.Profile.PluginsDir, "Shop", "New.dll")));
     }
 
     [Fact]

@@ -17,6 +17,10 @@ public class ConfigTests
         var disk = JsonNode.Parse(File.ReadAllText(ManagerConfig.CfgPath))!.AsObject();
         Assert.True(disk.ContainsKey("ScheduledMessages") && disk.ContainsKey("LiveActions") && disk.ContainsKey("Events"));
         Assert.False(c.LiveActions.AllowRawConsole);
+        // a write-back that fails still returns what was loaded
+        File.WriteAllText(ManagerConfig.CfgPath, "{\"Servers\":[{\"Id\":\"s2\"}]}");
+        using (new FileStream(ManagerConfig.CfgPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.NotNull(ManagerConfig.Load().Get("s2"));
     }
 
     [Fact]

@@ -411,3 +411,21 @@ public class AsaApiTests
         Assert.Equal("my plugin", File.ReadAllText(Path.Combine(win64, "ArkApi/Plugins/Shop/Shop.dll")));
     }
 }
+
+public class WatchdogTests
+{
+    [Fact]
+    public async Task A_launch_alive_but_not_listening_past_StuckStartupMin_is_reported_stuck()
+    {
+        using var t = new TempData();
+        // a server whose image name is longer than the kernel keeps, that never opens its ports
+        var exe = Path.Combine(t.Dir, "ArkAscendedServer.exe");
+        File.Copy("/bin/sleep", exe);
+        using var pr = System.Diagnostics.Process.Start(exe, "30")!;
+        var p = new ServerProfile { Id = "s1", ExePath = exe, GamePort = 7, QueryPort = 9, RconPort = 13 };
+        new ServerState { WantRunning = true, Pid = pr.Id, StartedAt = pr.StartTime, Launches = { new LaunchRec { Pid = pr.Id, At = pr.StartTime } } }.Save("s1");
+        Supervisor.Now = () => DateTime.Now.AddMinutes(p.StuckStartupMin + 1);
+        try { Assert.Equal("stuck", await new Supervisor(p).WatchTick()); }
+        finally { Supervisor.Now = () => DateTime.Now; pr.Kill(); }
+    }
+}

@@ -37,6 +37,7 @@ public class LaunchArgsTests
         r = LaunchArgsUtil.SetOption(r, "RCONPort", "27021");
         Assert.Equal("TheIsland_WP?listen?Port=7781?RCONPort=27021?QueryPort=27015 -NoBattlEye", r);
         Assert.Equal("", LaunchArgsUtil.SetOption("", "Port", "1"));
+        Assert.Equal("TheIsland_WP?RCONPort=27021?listen -NoBattlEye", LaunchArgsUtil.SetOption("TheIsland_WP?listen -NoBattlEye", "RCONPort", "27021"));
     }
 }
 

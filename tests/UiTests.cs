@@ -44,6 +44,15 @@ public class UiTests
         box.Text = "50";
         Kit.All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
         Assert.Equal("[ServerSettings]\r\nServerAdminPassword=secret1\r\nMaxPlayers=50\r\n; keep me\r\n", File.ReadAllText(gus));
+        // an edit whose write fails stays unsaved, and the next Save writes it
+        label = Kit.All(panel).OfType<Label>().First(l => l.Text == "Max Players");
+        box = (TextBox)label.Parent!.Controls[label.Parent.Controls.GetChildIndex(label) + 1];
+        box.Text = "60";
+        Directory.CreateDirectory(gus + ".arkxtmp");
+        Kit.All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        Directory.Delete(gus + ".arkxtmp");
+        Kit.All(panel).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        Assert.Contains("MaxPlayers=60", File.ReadAllText(gus));
         f.Close();
     });
 

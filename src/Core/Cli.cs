@@ -85,7 +85,10 @@ public static class Cli
             var ppb = new PlayerBackupService(ManagerConfig.Load().PlayerBackups);
             if (verb == "pb-snapshot")
             {
-                var (wrote, skipped, errs) = ppb.Snapshot("manual", a.Length > 1 ? a.Skip(1) : null);
+                // A snapshot that cannot start (an unreadable index, a busy store) answers as JSON too.
+                (int wrote, int skipped, List<string> errs) r;
+                try { r = ppb.Snapshot("manual", a.Length > 1 ? a.Skip(1) : null); } catch (Exception e) { Out(o, false, e.Message); return 1; }
+                var (wrote, skipped, errs) = r;
                 // The exit code is 0 even when some servers failed; failures show only as ok=false
                 // and in the errors list.
                 o.WriteLine(JsonSerializer.Serialize(new { ok = errs.Count == 0, wrote, skipped, errors = errs.Select(SafeLog.Redact) }));

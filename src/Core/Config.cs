@@ -45,11 +45,13 @@ public class ManagerConfig
                 c.VpnWatch ??= new();
                 c.PerfLog ??= new();
                 // Saves only when a listed section name is absent from the raw text, so an
-                // up-to-date file is not rewritten on every start.
+                // up-to-date file is not rewritten on every start. A failed write-back still
+                // returns the config just loaded.
                 if (!json.Contains("\"ScheduledMessages\"") || !json.Contains("\"ModUpdates\"")
                     || !json.Contains("\"DynamicConfig\"") || !json.Contains("\"PlayerBackups\"")
                     || !json.Contains("\"WorldBackups\"") || !json.Contains("\"LiveActions\"")
-                    || !json.Contains("\"Events\"")) c.Save();
+                    || !json.Contains("\"Events\""))
+                    try { c.Save(); } catch (Exception ex) { SafeLog.Write("Config write-back failed: " + ex.Message); }
                 return c;
             }
         }

@@ -146,16 +146,16 @@ namespace BradaBex.Core
             return a || w; // both restricted → OR (Vixie cron semantics)
         }
 
-        // Next fire time strictly after `after` (searched up to 370 days ahead).
+        // Next fire time strictly after `after` (searched up to eight years ahead).
         public DateTime? Next(DateTime after)
         {
             // Seconds are dropped and one minute added, so a time exactly on a match is not
             // returned again.
             var t = new DateTime(after.Year, after.Month, after.Day, after.Hour, after.Minute, 0,
                 after.Kind).AddMinutes(1);
-            // 370 days covers a full year of dates; a pattern that can never match, such as 31
-            // February, returns null.
-            DateTime horizon = t.AddDays(370);
+            // Eight years cover every date, 29 February included (2100 is no leap year); a pattern
+            // that can never match, such as 31 February, returns null.
+            DateTime horizon = t.AddYears(8);
             while (t < horizon)
             {
                 if (!DayOk(t))

@@ -49,14 +49,13 @@ namespace BradaBex.Core
                 int n = asmNo.Value;
                 foreach (ServerProfile p in cfg.Servers)
                 {
-                    if (string.Equals(p.Id, "server" + n,
-                        System.StringComparison.OrdinalIgnoreCase))
+                    if (Regex.IsMatch(p.Id ?? "", $@"(?i)^server0*{n}$"))
                     {
                         return true;
                     }
                     // A managed profile named after the ArkASM server number covers it too.
                     if (Regex.IsMatch(
-                        p.Name ?? "", $@"(?i)\bServer\s*{n}\b(?!\s*[0-9])"))
+                        p.Name ?? "", $@"(?i)\bServer\s*0*{n}\b(?!\s*[0-9])"))
                     {
                         return true;
                     }

@@ -118,7 +118,7 @@ public static class LaunchArgsUtil
         // The key must follow ?, &, whitespace or a dash, so "Port" does not match inside
         // "QueryPort"; only the first occurrence is replaced.
         var rx = new Regex(@"(?<=[?&\s-])" + Regex.Escape(key) + @"=[^?&\s]*", RegexOptions.IgnoreCase);
-        if (rx.IsMatch(la)) return rx.Replace(la, key + "=" + value, 1);
+        if (rx.IsMatch(la)) return rx.Replace(la, _ => key + "=" + value, 1);
         // An empty argument string stays empty rather than gaining a lone option.
         if (la.Length == 0) return la;
         // A new option goes right after Port when present, otherwise straight after the first ? so
@@ -127,7 +127,7 @@ public static class LaunchArgsUtil
         if (port.Success)
             return la.Insert(port.Index + port.Length, "?" + key + "=" + value);
         var q = la.IndexOf('?');
-        if (q >= 0) return la[..q] + "?" + key + "=" + value + "&" + la[(q + 1)..];
+        if (q >= 0) return la[..q] + "?" + key + "=" + value + "?" + la[(q + 1)..];
         return la + "?" + key + "=" + value;
     }
 }

@@ -17,10 +17,12 @@ public class PlayerBackupService
 
     static void Log(string m) => SafeLog.Write($"[player-backups] {m}");
 
-    public List<PbEntry> LoadIndex()
+    /// <summary>An unreadable index reads as empty, except for a caller that saves it again
+    /// (forWrite), which gets the error, so the saved history is never replaced by an empty one.</summary>
+    public List<PbEntry> LoadIndex(bool forWrite = false)
     {
         try { if (File.Exists(IndexPath)) return JsonSerializer.Deserialize<List<PbEntry>>(File.ReadAllText(IndexPath)) ?? new List<PbEntry>(); }
-        catch (Exception ex) { Log($"index load failed: {ex.Message}"); }
+        catch (Exception ex) when (!forWrite) { Log($"index load failed: {ex.Message}"); }
         return new();
     }
     void SaveIndex(List<PbEntry> idx)
@@ -116,7 +118,7 @@ public class PlayerBackupService
     {
         return WithLock(() =>
         {
-            var idx = LoadIndex();
+            var idx = LoadIndex(forWrite: true);
             int copied = 0, scanned = 0; var errors = new List<string>();
             var ids = serverIds == null ? null : new HashSet<string>(serverIds, StringComparer.OrdinalIgnoreCase);
             foreach (var s in C.Servers.Where(x => x.Enabled && (ids == null || ids.Contains(x.Id))))
@@ -260,7 +262,7 @@ public class PlayerBackupService
         catch (Exception ex) { return (false, ex.Message); }
         return WithLock(() =>
         {
-            var idx = LoadIndex();
+            var idx = LoadIndex(forWrite: true);
             string preRel = "none (no live file)";
             // The live file is forced into the store first (force skips the hash dedup), and the
             // index is saved before it is overwritten, so the prior state can be recovered.

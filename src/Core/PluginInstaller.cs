@@ -65,6 +65,7 @@ public static class PluginInstaller
         if (sup.FindPid() != null) throw new Exception("Server is running - stop it first (graceful stop releases the DLLs).");
 
         string staging = Path.Combine(Path.GetTempPath(), "lorveto-stage-" + Guid.NewGuid().ToString("N"));
+        string stagingRoot = staging;
         Directory.CreateDirectory(staging);
         // Staging lives in the temp folder, so the loader never sees half-extracted files inside
         // Plugins.
@@ -95,11 +96,17 @@ public static class PluginInstaller
         catch (Exception ex)
         {
             log("Install failed: " + ex.Message + (backup != null ? " - rolling back" : ""));
-            // Restoring copies the backup over the target but does not delete files the new
-            // package added.
-            if (backup != null) await CopyWithRetry(backup, target, log);
+            // Files the new package added, absent from the backup, are deleted before the backup
+            // is copied back, so the folder is the old version again.
+            if (backup != null)
+            {
+                foreach (var f in Directory.GetFiles(target, "*", SearchOption.AllDirectories))
+                    if (!File.Exists(Path.Combine(backup, Path.GetRelativePath(target, f)))) File.Delete(f);
+                await CopyWithRetry(backup, target, log);
+            }
             throw;
         }
+        finally { try { Directory.Delete(stagingRoot, true); } catch { } }
         return backup;
     }
 

@@ -82,6 +82,14 @@ public static class ProcTree
                 // stays whole. The fields after ") " start with the state, so f[1] is ppid.
                 int a = s.IndexOf('('), b = s.LastIndexOf(')');
                 string comm = s.Substring(a + 1, b - a - 1);
+                // The kernel cuts comm to 15 characters, so a cut name is completed from the file
+                // name of the command line's first word, which may be a Windows path.
+                if (comm.Length == 15)
+                {
+                    string a0 = File.ReadAllText(Path.Combine(d, "cmdline")).Split('\0')[0];
+                    a0 = a0.Substring(a0.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+                    if (a0.StartsWith(comm, StringComparison.Ordinal)) comm = a0;
+                }
                 var f = s[(b + 2)..].Split(' ');
                 l.Add(new Entry(pid, int.Parse(f[1]), comm));
             }

@@ -140,8 +140,8 @@ namespace BradaBex.Core
             A(B("Dinos General and Taming","Taming","Special XP Multiplier","Special XP multiplier.", IniFileKind.GameUserSettings,"ServerSettings","SpecialXPMultiplier",SettingType.Float,"1"));
             // The label and the key on a row are independent. Writes use File, IniSection and Key,
             // not the label.
-            A(B("Dinos General and Taming","Behavior","Allow Tame Immunity Upload","Allow uploading recently tamed dinos.", IniFileKind.GameUserSettings,"ServerSettings","AllowRaidDinoFeeding",SettingType.Bool,"False"));
-            A(B("Dinos General and Taming","Behavior","Force Flyer Explode In Water","Flyers explode / die in water.", IniFileKind.GameUserSettings,"ServerSettings","bForceCanRideFliers",SettingType.Bool,"False"));
+            A(B("Dinos General and Taming","Behavior","Allow Raid Dino Feeding","Allow feeding raid dinos (Titanosaur) so they stay tamed.", IniFileKind.GameUserSettings,"ServerSettings","AllowRaidDinoFeeding",SettingType.Bool,"False"));
+            A(B("Dinos General and Taming","Behavior","Force Can Ride Fliers","Allow riding flyers on maps that disable them.", IniFileKind.GameUserSettings,"ServerSettings","bForceCanRideFliers",SettingType.Bool,"False"));
             A(B("Dinos General and Taming","Behavior","Disable Dino Decay PvE","Disable dino decay on PvE.", IniFileKind.GameUserSettings,"ServerSettings","DisableDinoDecayPvE",SettingType.Bool,"False"));
             A(B("Dinos General and Taming","Behavior","PvE Dino Decay Period Multiplier","Multiplier for PvE dino decay period.", IniFileKind.GameUserSettings,"ServerSettings","PvEDinoDecayPeriodMultiplier",SettingType.Float,"1"));
             A(B("Dinos General and Taming","Behavior","Auto Destroy Old Structures Multiplier","Auto-destroy old structures multiplier.", IniFileKind.GameUserSettings,"ServerSettings","AutoDestroyOldStructuresMultiplier",SettingType.Float,"0"));
@@ -197,7 +197,7 @@ namespace BradaBex.Core
             // rows stay distinct only through the category suffix.
             A(B("Decay and Spoil","Decay","Auto Destroy Structures","Auto-destroy decaying structures.", IniFileKind.GameUserSettings,"ServerSettings","AutoDestroyOldStructuresMultiplier",SettingType.Float,"0"));
             A(B("Decay and Spoil","Decay","Force All Structure Decay","Force structure decay timers.", IniFileKind.GameIni,"/script/shootergame.shootergamemode","ForceAllStructureDescent",SettingType.Bool,"False"));
-            A(B("Decay and Spoil","Decay","Use Tribe Structure Destruction Prevention","Tribe structure destruction prevention window.", IniFileKind.GameIni,"/script/shootergame.shootergamemode","bUseTameLimitForStructuresOnly",SettingType.Bool,"False"));
+            A(B("Decay and Spoil","Decay","Use Tame Limit For Structures Only","Tame limit counts only rafts and platform saddles with structures.", IniFileKind.GameIni,"/script/shootergame.shootergamemode","bUseTameLimitForStructuresOnly",SettingType.Bool,"False"));
 
             // Dedup IDs: entries sharing category, key and section get a numbered suffix plus the category.
             var dupGroups = L.GroupBy(x => x.Category + "|" + x.Key + "|" + x.IniSection)

@@ -60,9 +60,9 @@ namespace BradaBex.Core
             // These snapshots let the write step skip a file whose text ended up unchanged, so an
             // edit to only one file leaves the other untouched.
             string origGus = gus, origGame = game;   // unedited snapshots to detect changes
-            // The folder name has one-second resolution, so two saves of the same server within a
-            // second share a folder and the second copy overwrites the first.
-            string dir = Path.Combine(BackupRoot(), $"settings-{p.Id}-{DateTime.Now:yyyyMMdd-HHmmss}");
+            // The folder name carries milliseconds, so two saves of the same server within a second
+            // each keep their own backup.
+            string dir = Path.Combine(BackupRoot(), $"settings-{p.Id}-{DateTime.Now:yyyyMMdd-HHmmss-fff}");
             Directory.CreateDirectory(dir);
             try
             {
@@ -82,9 +82,9 @@ namespace BradaBex.Core
                     gus = Ini.Set(gus, v.Def.IniSection, v.Def.Key, val);
                 else
                     game = Ini.Set(game, v.Def.IniSection, v.Def.Key, val);
-                // Marking the value as saved before the disk write means that after a failed write
-                // the UI no longer shows it as dirty.
-                v.Current = val; v.Edited = val;
+                // The value is marked saved only after the disk write below, so after a failed
+                // write the UI still shows it as dirty.
+                v.Edited = val;
             }
 
             try
@@ -109,6 +109,7 @@ namespace BradaBex.Core
                 catch { }
                 return (false, dir, "Write failed (restored backup if possible): " + SafeLog.Redact(ex.Message));
             }
+            foreach (var v in dirty) v.Current = v.Edited;
             SafeLog.Write($"[{p.Id}] Server settings saved ({dirty.Count} key(s)). Backup {dir}. Apply on next restart.");
             return (true, dir, $"Saved {dirty.Count} setting(s). Backup: {dir}. Changes apply on next restart.");
         }
@@ -124,7 +125,7 @@ namespace BradaBex.Core
             // current ini, so secrets survive a raw round trip.
             gusText = Ini.Unmask(gusText ?? "", curGus);
             gameText = Ini.Unmask(gameText ?? "", curGame);
-            string dir = Path.Combine(BackupRoot(), $"settings-{p.Id}-{DateTime.Now:yyyyMMdd-HHmmss}");
+            string dir = Path.Combine(BackupRoot(), $"settings-{p.Id}-{DateTime.Now:yyyyMMdd-HHmmss-fff}");
             Directory.CreateDirectory(dir);
             try
             {
@@ -136,12 +137,22 @@ namespace BradaBex.Core
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(p.GusIni));
                 Directory.CreateDirectory(Path.GetDirectoryName(p.GameIni));
-                // Both files are always rewritten here, even when unchanged, and unlike Save a
-                // failure in the second write does not restore the first from backup.
+                // Both files are always rewritten here, even when unchanged; as in Save, a failure in
+                // the second write restores the first from backup.
                 File.WriteAllText(p.GusIni + ".arkxtmp", gusText); File.Move(p.GusIni + ".arkxtmp", p.GusIni, true);
                 File.WriteAllText(p.GameIni + ".arkxtmp", gameText); File.Move(p.GameIni + ".arkxtmp", p.GameIni, true);
             }
-            catch (Exception ex) { return (false, dir, "Write failed: " + SafeLog.Redact(ex.Message)); }
+            catch (Exception ex)
+            {
+                try
+                {
+                    string rg = Path.Combine(dir, "GameUserSettings.ini"), rgm = Path.Combine(dir, "Game.ini");
+                    if (File.Exists(rg)) File.Copy(rg, p.GusIni, true);
+                    if (File.Exists(rgm)) File.Copy(rgm, p.GameIni, true);
+                }
+                catch { }
+                return (false, dir, "Write failed (restored backup if possible): " + SafeLog.Redact(ex.Message));
+            }
             SafeLog.Write($"[{p.Id}] Raw ini saved. Backup {dir}. Apply on next restart.");
             return (true, dir, "Raw ini saved. Backup: " + dir + ". Changes apply on next restart.");
         }

@@ -233,7 +233,7 @@ public class Supervisor
         // want is External.
         if (Busy && !st.WantRunning && (si.Pid is not null || si.RconListening)) si.State = SrvState.Stopping;
         else if (si.Joinable && si.Pid is not null) si.State = SrvState.Running;
-        else if (si.Pid is not null) si.State = st.WantRunning ? (si.RconListening ? SrvState.Starting : SrvState.Loading) : SrvState.External;
+        else if (si.Pid is not null) si.State = st.WantRunning ? (si.RconListening ? SrvState.Loading : SrvState.Starting) : SrvState.External;
         else si.State = st.WantRunning ? (grace ? SrvState.Loading : SrvState.Crashed) : SrvState.Stopped;
         // Not listening on RCON with a live pid is the stuck-startup branch. StartingMin counts
         // from the recorded start, not from the process creation time.
@@ -315,7 +315,7 @@ public class Supervisor
                 UseShellExecute = false,
                 WindowStyle = hide ? ProcessWindowStyle.Minimized : ProcessWindowStyle.Normal,
             };
-            var pr = ServerLauncher.Launch(psi);
+            using var pr = ServerLauncher.Launch(psi);
             // Falls back to the local clock if the process is null or its StartTime can't be read.
             var startedAt = DateTime.Now;
             try { if (pr != null) startedAt = pr.StartTime; } catch { }

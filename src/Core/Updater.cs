@@ -145,7 +145,7 @@ public class Updater
         bool exited = await Task.Run(() => pr.WaitForExit(timeoutMin * 60_000));
         // Exit code -1 together with the "[timeout]" marker means the process was killed; the
         // whole process tree is killed so that no steamcmd child keeps the install locked.
-        if (!exited) { try { pr.Kill(entireProcessTree: true); } catch { } return (-1, sb + "\n[timeout]"); }
+        if (!exited) { try { pr.Kill(entireProcessTree: true); } catch { } lock (sb) return (-1, sb + "\n[timeout]"); }
         // The second, untimed wait lets the asynchronous output handlers finish, so the last lines
         // are not lost after the first wait returns.
         pr.WaitForExit();
@@ -283,6 +283,8 @@ public class Updater
     {
         GuardInstallDir();
         var pre = await Check();
+        // An unknown installed build is not "up to date": nothing is done, and that is a failure.
+        if (!force && pre.Installed == null && pre.Latest != null) return (false, "Installed build unknown (no appmanifest/buildid) - nothing done.");
         if (!force && !pre.UpdateAvailable)
             return (true, pre.Latest == null ? "Could not check latest build - nothing done." : $"Up to date (build {pre.Installed}).");
         var cmd = await EnsureSteamCmd();

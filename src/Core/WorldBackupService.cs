@@ -96,7 +96,7 @@ public class WorldBackupService
     /// <summary>Zip a server's SavedArks dir into the store. Copies via FileShare.ReadWrite so
     /// files the server still has open don't block the backup; racy/open files are skipped and logged,
     /// not fatal. Atomic: writes the zip as .zip.part then renames. Returns the path, or null if disabled.</summary>
-    public string? Backup(string serverId, string tag, DateTime? at = null)
+    public string? Backup(string serverId, string tag, DateTime? at = null, string? keep = null)
     {
         if (!C.Enabled) return null;
         var s = Find(serverId) ?? throw new Exception("Unknown server " + serverId);
@@ -113,6 +113,7 @@ public class WorldBackupService
         var dest = Path.Combine(dir, name);
         var part = dest + ".part";
         int files = 0; long bytes = 0;
+        var copy = part + ".copy";
         using (var fs = new FileStream(part, FileMode.Create))
         using (var za = new ZipArchive(fs, ZipArchiveMode.Create))
             foreach (var f in Directory.EnumerateFiles(saved, "*", SearchOption.AllDirectories))
@@ -122,22 +123,24 @@ public class WorldBackupService
                 try
                 {
                     // FileShare.ReadWrite | Delete lets the copy open files the running server
-                    // still holds open or is replacing.
-                    using var src = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                    var e = za.CreateEntry(rel.Replace('\\', '/'), CompressionLevel.Fastest);
+                    // still holds open or is replacing. The file is copied whole to a side file
+                    // first, so a read that fails partway adds no cut-short entry to the zip.
+                    using (var src = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (var dst = File.Create(copy)) src.CopyTo(dst);
+                    var e = za.CreateEntryFromFile(copy, rel.Replace('\\', '/'), CompressionLevel.Fastest);
                     e.LastWriteTime = File.GetLastWriteTime(f);
-                    using var dst = e.Open(); src.CopyTo(dst);
-                    files++; bytes += src.Length;
+                    files++; bytes += new FileInfo(copy).Length;
                 }
                 catch (IOException ex) { SafeLog.Write($"[world-backup] {s.Id}: skipped {rel}: {ex.Message}"); }
             }
+        File.Delete(copy);
         // The zip only gets its final .zip name after the archive is disposed and complete; List
         // and NewestZip match only ".zip", so a leftover .part is never listed or pruned.
         File.Move(part, dest, overwrite: true);
         SafeLog.Write($"[world-backup] {s.Id} ({tag}): {files} files, {bytes/1048576.0:0.0} MB -> {Path.GetFileName(dest)} ({new FileInfo(dest).Length/1048576.0:0.0} MB zipped)");
         // Pruning runs after every backup, so the zip just made is the newest and is never
-        // deleted.
-        Prune(s.Id, now);
+        // deleted; nor is keep, the zip a restore is about to open.
+        Prune(s.Id, now, keep);
         return dest;
     }
 
@@ -200,9 +203,9 @@ public class WorldBackupService
     }
 
     /// <summary>Apply the tiered policy to one server's zips and delete the rest. Returns count removed.</summary>
-    public int Prune(string serverId, DateTime now)
+    public int Prune(string serverId, DateTime now, string? keep = null)
     {
-        var del = ToDeleteAll(List(serverId), now, C);
+        var del = ToDeleteAll(List(serverId), now, C).Where(z => keep == null || Path.GetFullPath(z.Path) != Path.GetFullPath(keep)).ToList();
         foreach (var d in del)
             try { File.Delete(d.Path); } catch (Exception ex) { SafeLog.Write("[world-backup] prune failed: " + ex.Message); }
         if (del.Count > 0) SafeLog.Write($"[world-backup] pruned {del.Count} old zip(s) for {serverId}");
@@ -291,7 +294,7 @@ public class WorldBackupService
         string? safety;
         // The safety zip is taken before any overwrite; if it is skipped or throws, the restore
         // returns before touching the world.
-        try { safety = Backup(serverId, "pre-restore"); if (safety == null) return (false, "Safety zip skipped (world backups disabled) - restore aborted."); }
+        try { safety = Backup(serverId, "pre-restore", keep: path); if (safety == null) return (false, "Safety zip skipped (world backups disabled) - restore aborted."); }
         catch (Exception ex) { return (false, "Safety zip failed - restore aborted: " + SafeLog.Redact(ex.Message)); }
         // 2) Validate every entry stays under SavedArks; refuse escapes.
         var root = Path.GetFullPath(saved).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
