@@ -38,6 +38,7 @@ public class LaunchArgsTests
         Assert.Equal("TheIsland_WP?listen?Port=7781?RCONPort=27021?QueryPort=27015 -NoBattlEye", r);
         Assert.Equal("", LaunchArgsUtil.SetOption("", "Port", "1"));
         Assert.Equal("TheIsland_WP?RCONPort=27021?listen -NoBattlEye", LaunchArgsUtil.SetOption("TheIsland_WP?listen -NoBattlEye", "RCONPort", "27021"));
+        Assert.Equal("\"TheIsland_WP?SessionName=My Isle?RCONPort=27021\" -servergamelog", LaunchArgsUtil.SetOption("\"TheIsland_WP?SessionName=My Isle?RCONPort=27020\" -servergamelog", "RCONPort", "27021"));
     }
 }
 

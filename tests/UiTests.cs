@@ -84,6 +84,9 @@ public class UiTests
         {
             ((TextBox)Kit.Get(w, "tFolder")!).Text = s.Root;
             ((TextBox)Kit.Get(w, "tName")!).Text = "My Isle";
+            ((NumericUpDown)Kit.Get(w, "nGame")!).Value = s.Game;
+            ((NumericUpDown)Kit.Get(w, "nQuery")!).Value = s.Query;
+            ((NumericUpDown)Kit.Get(w, "nRcon")!).Value = s.RconPort;
             w.Show();
             await (Task)Kit.Call(w, "Finish")!;
             Assert.Equal(DialogResult.OK, w.DialogResult);
@@ -92,6 +95,10 @@ public class UiTests
         var p = cfg.Servers.Single();
         Assert.Equal(("server1", "My Isle", Path.Combine(s.Root, "ShooterGame", "Binaries", "Win64", "ArkAscendedServer.exe")), (p.Id, p.Name, p.ExePath));
         Assert.Equal(s.Root, p.Root);
+        // the server starts on the ports chosen, though the session name has a space
+        var up = await s.Cli("--start", "server1", "--timeout", "1");
+        await s.Cli("--kill", "server1", "--yes");
+        Assert.True(up.json.GetProperty("up").GetBoolean());
         using var shown = new Shown(new MainForm());
         Assert.Contains("server1", shown.F.Text);
         Assert.Same(Kit.Get(shown.F, "sup"), shown.F.SupFor("server1"));

@@ -117,7 +117,8 @@ public static class LaunchArgsUtil
         var la = launchArgs ?? "";
         // The key must follow ?, &, whitespace or a dash, so "Port" does not match inside
         // "QueryPort"; only the first occurrence is replaced.
-        var rx = new Regex(@"(?<=[?&\s-])" + Regex.Escape(key) + @"=[^?&\s]*", RegexOptions.IgnoreCase);
+        // The value ends before a quote too, so a quoted map URL keeps its closing quote.
+        var rx = new Regex(@"(?<=[?&\s-])" + Regex.Escape(key) + @"=[^?&\s""]*", RegexOptions.IgnoreCase);
         if (rx.IsMatch(la)) return rx.Replace(la, _ => key + "=" + value, 1);
         // An empty argument string stays empty rather than gaining a lone option.
         if (la.Length == 0) return la;

@@ -211,7 +211,8 @@ public class FirstRunWizard : Form
         // A blank backup field falls back to Backups under the data folder. The folder is created
         // now so later backups have a place to write.
         var backup = string.IsNullOrWhiteSpace(tBackup.Text) ? Path.Combine(ManagerConfig.BaseDir, "Backups") : tBackup.Text.Trim();
-        Directory.CreateDirectory(backup);
+        try { Directory.CreateDirectory(backup); }
+        catch (Exception ex) { MessageBox.Show(this, "The backup folder cannot be created: " + ex.Message, "DIY ASA Server Manager"); return; }
 
         var cfg = new ManagerConfig();
         var profile = new ServerProfile
@@ -224,7 +225,8 @@ public class FirstRunWizard : Form
             QueryPort = query,
             RconHost = "127.0.0.1",
             RconPort = rcon,
-            LaunchArgs = $"TheIsland_WP?listen?SessionName={Sanitize(name)}?Port={game}?QueryPort={query}?RCONEnabled=True?RCONPort={rcon} -WinLiveMaxPlayers=70 -servergamelog",
+            // The map URL is quoted, so a session name with spaces stays one argument.
+            LaunchArgs = $"\"TheIsland_WP?listen?SessionName={Sanitize(name)}?Port={game}?QueryPort={query}?RCONEnabled=True?RCONPort={rcon}\" -WinLiveMaxPlayers=70 -servergamelog",
             DiscordWebhook = discord,
             DiscordEnabled = discord.Length > 0
         };

@@ -66,10 +66,10 @@ public partial class MainForm : Form
             // Scheduled checks only run while watching and only on the primary host instance.
             if (watching && host.IsPrimary)
             {
-                // The check is skipped while a scheduled restart is running or an earlier update
-                // is still awaited. Because the handler is async, a tick can fire mid-await, and
-                // updBusy stops the overlap.
-                if (P.UpdateEnabled && !updBusy && !sch.InProgress)
+                // The check is skipped while a scheduled restart is running, an earlier update is
+                // still awaited, or an update started from this form (guiUpdBusy) runs. Because the
+                // handler is async, a tick can fire mid-await, and updBusy stops the overlap.
+                if (P.UpdateEnabled && !updBusy && !guiUpdBusy && !sch.InProgress)
                 {
                     // The interval is clamped to at least 10 minutes. A configured value of 3
                     // therefore checks every 10.
@@ -201,9 +201,18 @@ public partial class MainForm : Form
                      }),
                      ("Update now via SteamCMD", async () =>
                      {
+                         // The same busy checks as "Update AsaApi now"; guiUpdBusy then holds that
+                         // button and the timer's automatic update off while this one runs.
+                         if (sch.InProgress || guiUpdBusy || sup.Busy)
+                         {
+                             MessageBox.Show("Another restart/update is in progress - try again later.");
+                             return;
+                         }
                          if (Confirm($"Update {P.Name} through SteamCMD now? Players get {P.UpdateWarnMinutes} min warnings."))
                          {
-                             SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Item2);
+                             guiUpdBusy = true;
+                             try { SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Item2); }
+                             finally { guiUpdBusy = false; }
                          }
                      }),
                      ("Backup world now", async () =>

@@ -56,7 +56,8 @@ public partial class MainForm : Form
                 totalRam > 0 ? totalRam.ToString("0") : "-", "-",
                 $"{rows.Count} servers", "-", "-", "-", "-");
             dash.Rows[ti].DefaultCellStyle.BackColor = Color.FromArgb(220, 230, 250);
-            dash.Rows[ti].DefaultCellStyle.Font = new Font(dash.Font, FontStyle.Bold);
+            // One bold font serves every refresh.
+            dash.Rows[ti].DefaultCellStyle.Font = dashBold ??= new Font(dash.Font, FontStyle.Bold);
             dashStatus.Text = $"Updated {DateTime.Now:HH:mm:ss} - {rows.Count} servers, {totalPlayers} players, CPUΣ {totalCpu:0.0}%, RAMΣ {totalRam:0} MB.";
         }
         catch (Exception ex) { dashStatus.Text = "Dashboard error: " + SafeLog.Redact(ex.Message); }
@@ -129,7 +130,13 @@ public partial class MainForm : Form
         SafeLog.Write($"[{s2.P.Id}] {r.msg}");
     });
     private Task DashUpdate(Supervisor? s2) => DashLifecycleAsync(s2, "update", async () =>
-    { var r = await new Updater(s2!, cfg).Apply("dashboard", false, true); SafeLog.Write($"[{s2.P.Id}] update: {r.Message}"); });
+    {
+        // guiUpdBusy keeps this update, the AsaApi update and the timer's automatic update apart.
+        if (guiUpdBusy) { MessageBox.Show("Another update is in progress - try again later."); return; }
+        guiUpdBusy = true;
+        try { var r = await new Updater(s2!, cfg).Apply("dashboard", false, true); SafeLog.Write($"[{s2.P.Id}] update: {r.Message}"); }
+        finally { guiUpdBusy = false; }
+    });
 
     private async void Dash_CellClick(object? s, DataGridViewCellEventArgs e)
     {

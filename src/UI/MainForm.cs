@@ -32,7 +32,7 @@ namespace BradaBex.UI
         private bool guiUpdBusy;
         private StatusTabStrip strip=null!;private Panel contentHost=null!,allHost=null!;
         private string iniOriginal="";
-        private DataGridView dash=null!;private Label dashStatus=null!;private bool dashBusy;
+        private DataGridView dash=null!;private Label dashStatus=null!;private bool dashBusy;private Font? dashBold;
         private readonly Dictionary<string,ServerPanel> serverPanels=new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string,Control> contentById=new(StringComparer.OrdinalIgnoreCase);
         private string buildHintCache="";

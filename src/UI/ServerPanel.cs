@@ -33,6 +33,7 @@ public class ServerPanel : UserControl
     public ServerPanel(MainForm host, string id, ServerProfile? prof, PbServer? pb)
     {
         this.host=host; this.id=id; this.prof=prof; this.pb=pb;
+        Disposed+=(_,__)=>tips.Dispose();
         // A profile marks the server as managed by this tool; without one the panel is read-only.
         managed = prof!=null;
         Dock=DockStyle.Fill; BackColor=Bg; ForeColor=Fg; Font=new Font("Segoe UI",9.0f);
@@ -134,7 +135,9 @@ public class ServerPanel : UserControl
             try { await h(); } finally { busy=false; } };
         return b;
     }
-    private static void tip(Control c,string m)=>new ToolTip().SetToolTip(c,m);
+    // One tooltip for the whole panel, disposed with it.
+    private readonly ToolTip tips = new();
+    private void tip(Control c,string m)=>tips.SetToolTip(c,m);
 
     private void SaveFlag(string name, bool val, Action<bool> apply)
     {
