@@ -88,13 +88,10 @@ namespace BradaBex.UI
             // Check is a dry run. The button below runs the full warn → stop → steamcmd → start
             // sequence.
             B(p, "Check for update (dry run)", 12, 104, 210, async () => { var c = await new Updater(sup, cfg).Check(); L(p, $"[update-check] installed {c.Installed ?? "?"}, latest {c.Latest ?? "?"} ({c.LatestSource}), update {(c.UpdateAvailable ? "AVAILABLE" : "no")}, steamcmd {c.SteamCmd ?? "not found"}{(c.Problems.Count > 0 ? "; " + string.Join("; ", c.Problems) : "")}"); });
-            // guiUpdBusy keeps this update, the AsaApi update and the timer's automatic update apart.
             B(p, "Update now (warn → stop → steamcmd → start)", 230, 104, 330, async () =>
             {
-                if (sch.InProgress || guiUpdBusy || sup.Busy) { L(p, "Another restart/update is in progress - try again later."); return; }
-                guiUpdBusy = true;
-                try { var r = await new Updater(sup, cfg).Apply("manual", false, true); L(p, r.Message); }
-                finally { guiUpdBusy = false; }
+                if (sch.InProgress || sup.Busy || !await HoldingUpdBusy(async () => { var r = await new Updater(sup, cfg).Apply("manual", false, true); L(p, r.Message); }))
+                    L(p, "Another restart/update is in progress - try again later.");
             });
             // A null zip path means world backups are off for this server.
             B(p, "World backup now", 568, 104, 160, async () => { var z = await Task.Run(() => wbs.Backup(P.Id, "manual")); L(p, z != null ? "ZIP: " + z : "World backup skipped (disabled)"); });
@@ -109,16 +106,24 @@ namespace BradaBex.UI
             B(p, "Check AsaApi", 580, 140, 120, async () => { var r = await new AsaApiUpdater(sup).Check(true); L(p, $"[asaapi-check] installed {r.installed ?? "?"} ({r.detail}), latest {r.rel?.Tag ?? "?"}, downloaded, hash verified: {(r.hashOk ? "yes" : "no")}{(r.problem != null ? "; " + r.problem : "")}"); });
             B(p, "Update AsaApi now (warn → stop → install → start)", 708, 140, 360, async () =>
             {
-                if (sch.InProgress || guiUpdBusy || sup.Busy) { L(p, "Another restart/update is in progress - try again later."); return; }
-                guiUpdBusy = true;
-                try { var r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false); L(p, r.msg); }
-                finally { guiUpdBusy = false; }
+                if (sch.InProgress || sup.Busy || !await HoldingUpdBusy(async () => { var r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false); L(p, r.msg); }))
+                    L(p, "Another restart/update is in progress - try again later.");
             });
             L(p, "Settings (ExePath / LaunchArgs: copy from ArkASM). Secrets are masked; RCON password is read from GameUserSettings.ini. RestartCron e.g. \"0 5 * * *\".", 12, 176);
             // The PropertyGrid edits P in place. Changes reach the live profile object right away
             // but are only written to disk by "Save settings".
             var pg = new PropertyGrid { Left = 12, Top = 200, Width = 1100, Height = 300, SelectedObject = P, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, HelpVisible = false, ToolbarVisible = false };
             p.Controls.Add(pg);
+        }
+
+        /// <summary>Runs an update started from this window while holding guiUpdBusy, which keeps it apart from
+        /// the other updates and the timer's automatic update. False, without running it, while one already runs.</summary>
+        private async Task<bool> HoldingUpdBusy(Func<Task> update)
+        {
+            if (guiUpdBusy) return false;
+            guiUpdBusy = true;
+            try { await update(); return true; }
+            finally { guiUpdBusy = false; }
         }
 
         /// <summary>Dashboard/automation helpers share one Supervisor per server (lazy, reused).</summary>
@@ -217,14 +222,11 @@ namespace BradaBex.UI
             DoStop = async s => { var w = Scheduler.ParseWarn(s.P.StopWarnMinutes).DefaultIfEmpty(1).Max(); if (!Confirm($"Warn players and stop {s.P.Name} in {w} minutes?")) return; _ = Task.Run(async () => L(p, (await Scheduler.StopWithWarnings(s, "dashboard")).msg)); L(p, $"Stopping {s.P.Id} in {w} minutes (warnings)."); await Task.CompletedTask; };
             DoKill = async s => { if (Confirm($"Force kill {s.P.Name}? Save first if possible.")) { var r = await s.Kill("dashboard"); L(p, r.msg); } };
             // "Update (stopped)": the update only runs while the server is stopped; otherwise the
-            // reason is shown and the server is left as it was. guiUpdBusy keeps it apart from the other
-            // updates started from this form and from the timer's automatic update.
+            // reason is shown and the server is left as it was.
             DoUpdate = async s =>
             {
-                if (guiUpdBusy) { L(p, "Another update is in progress - try again later."); return; }
-                guiUpdBusy = true;
-                try { var r = await ServerOps.UpdateIfStopped(s, cfg, "dashboard", false); L(p, r.msg); }
-                finally { guiUpdBusy = false; }
+                if (!await HoldingUpdBusy(async () => { var r = await ServerOps.UpdateIfStopped(s, cfg, "dashboard", false); L(p, r.msg); }))
+                    L(p, "Another update is in progress - try again later.");
             };
             dash.CellContentClick += Dash_CellClick;
             dashTab.Enter += Dash_TabEnter;

@@ -131,11 +131,8 @@ public partial class MainForm : Form
     });
     private Task DashUpdate(Supervisor? s2) => DashLifecycleAsync(s2, "update", async () =>
     {
-        // guiUpdBusy keeps this update, the AsaApi update and the timer's automatic update apart.
-        if (guiUpdBusy) { MessageBox.Show("Another update is in progress - try again later."); return; }
-        guiUpdBusy = true;
-        try { var r = await new Updater(s2!, cfg).Apply("dashboard", false, true); SafeLog.Write($"[{s2.P.Id}] update: {r.Message}"); }
-        finally { guiUpdBusy = false; }
+        if (!await HoldingUpdBusy(async () => { var r = await new Updater(s2!, cfg).Apply("dashboard", false, true); SafeLog.Write($"[{s2.P.Id}] update: {r.Message}"); }))
+            MessageBox.Show("Another update is in progress - try again later.");
     });
 
     private async void Dash_CellClick(object? s, DataGridViewCellEventArgs e)
