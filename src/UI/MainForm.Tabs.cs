@@ -7,27 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BTN = System.Windows.Forms.Button;
-using DGV = System.Windows.Forms.DataGridView;
-using DGVALT = System.Windows.Forms.DataGridViewAutoSizeColumnMode;
-using DGVS = System.Windows.Forms.DataGridViewAutoSizeColumnsMode;
-using DGVSEL = System.Windows.Forms.DataGridViewSelectionMode;
-using DSK = System.Windows.Forms.DockStyle;
-using DGVC = System.Windows.Forms.DataGridViewColumn;
-using CB = System.Windows.Forms.ComboBox;
-using LBL = System.Windows.Forms.Label;
-using PN = System.Windows.Forms.Panel;
-using FLP = System.Windows.Forms.FlowLayoutPanel;
-using NUD = System.Windows.Forms.NumericUpDown;
-using CHK = System.Windows.Forms.CheckBox;
-using PG = System.Windows.Forms.PropertyGrid;
-using FORM = System.Windows.Forms.Form;
-using SC = System.IO.SearchOption;
-using GB = System.Windows.Forms.GroupBox;
-using NI = System.Windows.Forms.NotifyIcon;
-using SysIcon = System.Drawing.SystemIcons;
-using OFD = System.Windows.Forms.OpenFileDialog;
-using MB = System.Windows.Forms.MessageBox;
 using Panel = System.Windows.Forms.Panel;
 using Label = System.Windows.Forms.Label;
 using TextBox = System.Windows.Forms.TextBox;
@@ -42,7 +21,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace BradaBex.UI
 {
-    public partial class MainForm : FORM
+    public partial class MainForm : Form
     {
         async Task Tick()
         {
@@ -189,29 +168,29 @@ namespace BradaBex.UI
         /// plus a quick-action strip for the selected server.</summary>
         void BuildDashboard(Control p)
         {
-            var outer = new TableLayoutPanel { Dock = DSK.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(8) };
+            var outer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(8) };
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
             outer.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
             p.Controls.Add(outer);
 
-            var top = new Panel { Dock = DSK.Fill };
-            dashStatus = new Label { Dock = DSK.Fill, ForeColor = Color.Khaki, Text = "Live ArkASM servers are read-only. Start/Stop/Kill/Update act only on BradaBex-managed servers." };
+            var top = new Panel { Dock = DockStyle.Fill };
+            dashStatus = new Label { Dock = DockStyle.Fill, ForeColor = Color.Khaki, Text = "Live ArkASM servers are read-only. Start/Stop/Kill/Update act only on BradaBex-managed servers." };
             top.Controls.Add(dashStatus);
-            var refresh = new Button { Text = "Refresh", Width = 90, Dock = DSK.Right, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
+            var refresh = new Button { Text = "Refresh", Width = 90, Dock = DockStyle.Right, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
             top.Controls.Add(refresh);
             outer.Controls.Add(top, 0, 0);
 
-            dash = new DataGridView { Dock = DSK.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, ScrollBars = ScrollBars.Both };
+            dash = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, ScrollBars = ScrollBars.Both };
             // Each tuple is column name, header, whether the column fills spare space, and base
             // width. Only Server and Online stretch, with FillWeight 120; the others stay fixed at
             // their width.
             foreach (var (nm, hdr, fill, w) in new[] { ("id", "Id", false, 70), ("name", "Server", true, 140), ("m", "Managed", false, 70), ("st", "State", false, 80), ("pl", "Players", false, 55), ("map", "Map", false, 90), ("up", "Uptime", false, 70), ("cpu", "CPU%", false, 55), ("ram", "RAM MB", false, 70), ("pid", "PID", false, 60), ("who", "Online", true, 120) })
-                dash.Columns.Add(new DataGridViewTextBoxColumn { Name = nm, HeaderText = hdr, FillWeight = fill ? 120 : 40, Width = w, AutoSizeMode = fill ? DGVALT.Fill : DGVALT.None });
+                dash.Columns.Add(new DataGridViewTextBoxColumn { Name = nm, HeaderText = hdr, FillWeight = fill ? 120 : 40, Width = w, AutoSizeMode = fill ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None });
             // UseColumnTextForButtonValue is false, so the button caption comes from the cell
             // value set per row rather than from Text.
             foreach (var (nm, hdr) in new[] { ("bStart", "Start"), ("bStop", "Stop"), ("bKill", "Kill"), ("bUpd", "Update") })
-                dash.Columns.Add(new DataGridViewButtonColumn { Name = nm, HeaderText = hdr, Text = hdr, UseColumnTextForButtonValue = false, FlatStyle = FlatStyle.Flat, AutoSizeMode = DGVALT.None, Width = 70, FillWeight = 1 });
+                dash.Columns.Add(new DataGridViewButtonColumn { Name = nm, HeaderText = hdr, Text = hdr, UseColumnTextForButtonValue = false, FlatStyle = FlatStyle.Flat, AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = 70, FillWeight = 1 });
             outer.Controls.Add(dash, 0, 1);
 
             refresh.Click += async (_, __) => await DashTickAsync();
@@ -245,7 +224,7 @@ namespace BradaBex.UI
             };
 
             // Quick actions for the selected server
-            bar = new FlowLayoutPanel { Dock = DSK.Fill, WrapContents = false };
+            bar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
             void DashBtn(string text, Func<Task> act)
             {
                 var b = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Fg };
@@ -280,7 +259,7 @@ namespace BradaBex.UI
             B(p, "Run mod check now", 480, 94, 170, async () => { L(p, "[mods] " + await host.RunModCheck()); st.Text = host.Summary(); });
             B(p, "Messages tick now", 660, 94, 150, async () => { await host.Tick(); L(p, host.Summary()); st.Text = host.Summary(); });
             // World backups: restore selected
-            var g = new DataGridView { Left = 12, Top = 134, Width = 1100, Height = 300, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            var g = new DataGridView { Left = 12, Top = 134, Width = 1100, Height = 300, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             g.Columns.Add("s", "Server"); g.Columns.Add("t", "Time"); g.Columns.Add("g", "Tag"); g.Columns.Add("f", "File"); g.Columns.Add("z", "Size MB");
             p.Controls.Add(g);
             B(p, "Refresh", 12, 442, 100, async () => await ReloadBackups(g)).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
@@ -332,18 +311,18 @@ namespace BradaBex.UI
         /// <summary>Per-server Mods editor: lists the ActiveMods entries and lets the active event mod be chosen.</summary>
         void BuildMods(Control p)
         {
-            p.Controls.Add(new LBL { Left = 12, Top = 14, Width = 90, Text = "Server:" });
-            var cbS = new CB { Left = 100, Top = 10, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+            p.Controls.Add(new Label { Left = 12, Top = 14, Width = 90, Text = "Server:" });
+            var cbS = new ComboBox { Left = 100, Top = 10, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
             foreach (var sp in cfg.Servers) cbS.Items.Add(sp.Id);
             cbS.SelectedItem = P.Id;
             p.Controls.Add(cbS);
-            p.Controls.Add(new LBL { Left = 340, Top = 14, Width = 100, Text = "Active event:" });
-            var cbE = new CB { Left = 440, Top = 10, Width = 280, DropDownStyle = ComboBoxStyle.DropDownList };
+            p.Controls.Add(new Label { Left = 340, Top = 14, Width = 100, Text = "Active event:" });
+            var cbE = new ComboBox { Left = 440, Top = 10, Width = 280, DropDownStyle = ComboBoxStyle.DropDownList };
             foreach (var ev in AsaEvents.All) cbE.Items.Add(ev.Name);
             p.Controls.Add(cbE);
-            var info = new LBL { Left = 12, Top = 44, Width = 1100, Height = 60, ForeColor = Color.Khaki };
+            var info = new Label { Left = 12, Top = 44, Width = 1100, Height = 60, ForeColor = Color.Khaki };
             p.Controls.Add(info);
-            var g = new DataGridView { Left = 12, Top = 140, Width = 1100, Height = 420, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            var g = new DataGridView { Left = 12, Top = 140, Width = 1100, Height = 420, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Panel2, ForeColor = Color.Black, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             g.Columns.Add("id", "Mod ID"); g.Columns.Add("n", "Name"); g.Columns.Add("e", "Event mod");
             p.Controls.Add(g);
             // Setting SelectedItem inside Reload raises the combo events. This flag stops them
@@ -412,7 +391,7 @@ namespace BradaBex.UI
             // A null result from Prompt, meaning the dialog was cancelled, sends nothing.
             B(p, "Broadcast…", bx, 440, 140, () => { var m = Prompt("Server message (no <B>; trimmed to 1000 bytes):", "Broadcast"); return m != null ? SendRcon("ServerChat " + m) : Task.CompletedTask; }).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             // Live actions, gated per target by LiveActions: target server + player
-            var gb = new GB { Text = "Quick actions (live servers only if enabled in LiveActions)", Left = 12, Top = 478, Width = 1100, Height = 110, ForeColor = Fg, Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
+            var gb = new GroupBox { Text = "Quick actions (live servers only if enabled in LiveActions)", Left = 12, Top = 478, Width = 1100, Height = 110, ForeColor = Fg, Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
             p.Controls.Add(gb);
             // The target list starts with "all", then the ids from QuickActions.Targets. It
             // preselects the current profile. If P.Id is not among the targets, nothing is
@@ -434,7 +413,7 @@ namespace BradaBex.UI
 
         void BuildPlayers(Control p)
         {
-            players = new DataGridView { Left = 12, Top = 50, Width = 1100, Height = 400, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DGVS.Fill, SelectionMode = DGVSEL.FullRowSelect, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, BackgroundColor = Panel2, ForeColor = Color.Black };
+            players = new DataGridView { Left = 12, Top = 50, Width = 1100, Height = 400, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, BackgroundColor = Panel2, ForeColor = Color.Black };
             players.Columns.Add("i", "#"); players.Columns.Add("n", "Name"); players.Columns.Add("id", "Platform ID");
             p.Controls.Add(players);
             B(p, "Refresh", 12, 10, 100, LoadPlayersGrid);
