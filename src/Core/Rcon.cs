@@ -26,7 +26,7 @@ public static class Rcon
         }
         await Send(s, 2, 2, cmd, ct);
         // Reads only the first reply packet, so output split across several packets is truncated.
-        return (await Recv(s, ct)).Item3;
+        return (await Recv(s, ct)).body;
     }
 
     // Build one Valve RCON packet:

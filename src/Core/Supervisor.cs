@@ -641,7 +641,7 @@ public class Supervisor
                 if (WindowMin.Enabled(P, true))
                     {
                         var pass = WindowMin.Pass(new[] { si0.Pid ?? 0, st.Pid ?? 0, st.ChildPid ?? 0 }, false);
-                        if (pass.Item2 > 0) Log($"window: watcher minimized {pass.Item2} server window(s)");
+                        if (pass.minimized > 0) Log($"window: watcher minimized {pass.minimized} server window(s)");
                     }
             }
             catch (Exception ex) { Log("window minimize: " + SafeLog.Redact(ex.Message)); }

@@ -83,8 +83,8 @@ public partial class MainForm : Form
                         updBusy = guiUpdBusy = true;
                         try
                         {
-                            (bool, string) a = await new Updater(sup, cfg).Apply("auto", false, true);
-                            SafeLog.Write("[update] " + a.Item2);
+                            var a = await new Updater(sup, cfg).Apply("auto", false, true);
+                            SafeLog.Write("[update] " + a.Message);
                         }
                         catch (Exception x)
                         {
@@ -150,21 +150,21 @@ public partial class MainForm : Form
 
         foreach ((string name, Func<Task> act) in new (string, Func<Task>)[]
                  {
-                     ("Start now", async () => SafeLog.Write((await sup.Start("manual")).Item2)),
+                     ("Start now", async () => SafeLog.Write((await sup.Start("manual")).msg)),
                      ("Stop now (with warning)", async () =>
                      {
                          if (!Confirm($"Gracefully stop {P.Name}? Players online get warnings at {P.StopWarnMinutes} min."))
                          {
                              return;
                          }
-                         (bool, string) r = await Scheduler.StopWithWarnings(sup, "manual", null);
-                         SafeLog.Write(r.Item2);
+                         var r = await Scheduler.StopWithWarnings(sup, "manual");
+                         SafeLog.Write(r.msg);
                      }),
                      ("Restart now (no warning)", async () =>
                      {
                          if (Confirm($"Restart {P.Name} now (no warning)?"))
                          {
-                             SafeLog.Write((await sup.Restart("manual")).Item2);
+                             SafeLog.Write((await sup.Restart("manual")).msg);
                          }
                      }),
                      ("Restart now (with warning)", async () =>
@@ -185,7 +185,7 @@ public partial class MainForm : Form
                          Guard.Check(P);
                          // The save merges into the shared config file, so other servers' entries
                          // on disk are kept.
-                         ManagerConfig.SaveMerged(P, null);
+                         ManagerConfig.SaveMerged(P);
                          SafeLog.Write($"Settings for {P.Id} saved (merged into {ManagerConfig.CfgPath}; other server entries/sections kept from disk).");
                          return Task.CompletedTask;
                      }),
@@ -211,13 +211,13 @@ public partial class MainForm : Form
                          if (Confirm($"Update {P.Name} through SteamCMD now? Players get {P.UpdateWarnMinutes} min warnings."))
                          {
                              guiUpdBusy = true;
-                             try { SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Item2); }
+                             try { SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Message); }
                              finally { guiUpdBusy = false; }
                          }
                      }),
                      ("Backup world now", async () =>
                      {
-                         string bk = await Task.Run(() => wbs.Backup(P.Id, "manual", null));
+                         string bk = await Task.Run(() => wbs.Backup(P.Id, "manual"));
                          // A null backup path is reported as skipped because backups are disabled.
                          SafeLog.Write("[world-backup] " + (bk ?? "skipped (disabled)"));
                      }),
@@ -228,8 +228,8 @@ public partial class MainForm : Form
                      }),
                      ("Check for AsaApi update now", async () =>
                      {
-                         ValueTuple<AsaApiRelease?, string?, string, bool, string?> r = await new AsaApiUpdater(sup).Check(true);
-                         SafeLog.Write($"[asaapi-check] installed {r.Item2 ?? "?"} ({r.Item3}), latest {r.Item1?.Tag ?? "?"}, downloaded, hash verified: {(r.Item4 ? "yes" : "no")}{(r.Item5 != null ? "; " + r.Item5 : "")}");
+                         var r = await new AsaApiUpdater(sup).Check(true);
+                         SafeLog.Write($"[asaapi-check] installed {r.installed ?? "?"} ({r.detail}), latest {r.rel?.Tag ?? "?"}, downloaded, hash verified: {(r.hashOk ? "yes" : "no")}{(r.problem != null ? "; " + r.problem : "")}");
                          RefreshAsa();
                      }),
                      ("Update AsaApi now", async () =>
@@ -247,12 +247,12 @@ public partial class MainForm : Form
                          }
                          // The static hook is replaced before every manual update, so player-busy
                          // detection matches the mod-restart checks.
-                         AsaApiUpdater.BusyCheck = (Supervisor s0) => new ModUpdateWatcher(s0, cfg).BusyReasonNow();
+                         AsaApiUpdater.BusyCheck = s0 => new ModUpdateWatcher(s0, cfg).BusyReasonNow();
                          guiUpdBusy = true;
                          try
                          {
-                             (bool, string) r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false);
-                             SafeLog.Write("[asaapi] " + r.Item2);
+                             var r = await new AsaApiUpdater(sup).UpdateNow(whenStopped: false, force: false);
+                             SafeLog.Write("[asaapi] " + r.msg);
                          }
                          catch (Exception x)
                          {

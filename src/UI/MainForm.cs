@@ -309,7 +309,7 @@ namespace BradaBex.UI
                             try
                             {
                                 var su=SupFor(r.Id);
-                                string inst=new AsaApiUpdater(su).Installed().Item1;
+                                string inst=new AsaApiUpdater(su).Installed().version;
                                 hint=string.IsNullOrWhiteSpace(inst)?(su.P.LaunchVanilla?"vanilla":"-"):"AsaApi "+inst;
                             }
                             catch{hint="-";}
