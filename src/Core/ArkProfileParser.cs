@@ -32,7 +32,7 @@ public static class ArkProfileParser
     public static Result Parse(byte[] d, string fileName)
     {
         var r = new Result();
-        var licks = Path.GetFileNameWithoutExtension(fileName ?? "");
+        var stem = Path.GetFileNameWithoutExtension(fileName ?? "");
         try
         {
             // Tribe files only get name and id; Status is "parsed" as soon as a tribe name is
@@ -66,7 +66,7 @@ public static class ArkProfileParser
         }
         // Runs after the catch, so even a file that failed to scan gets an EOS id from a name like
         // 32 hex digits.
-        if (r.EosId == null && Hex32.IsMatch(licks)) r.EosId = licks.ToLowerInvariant();
+        if (r.EosId == null && Hex32.IsMatch(stem)) r.EosId = stem.ToLowerInvariant();
         return r;
     }
 

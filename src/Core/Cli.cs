@@ -125,7 +125,7 @@ public static class Cli
         {
             if (a.Length < 3) { Out(o, false, Help); return 1; }
             var cfgB = ManagerConfig.Load();
-            LiveActionsConfig lac3 = cfgB.LiveActions;
+            LiveActionsConfig liveActions = cfgB.LiveActions;
             // This stays null until Build succeeds. An ArgumentException from Build, such as
             // rejected message text, ends the verb before anything is sent.
             string customB = null;
@@ -135,7 +135,7 @@ public static class Cli
                 if (verb == "broadcast")
                 {
                     kindB = ActionKind.Broadcast;
-                    customB = QuickActions.Build(lac3, kindB, msg: string.Join(" ", a.Skip(2)));
+                    customB = QuickActions.Build(liveActions, kindB, msg: string.Join(" ", a.Skip(2)));
                 }
             }
             catch (ArgumentException e) { Out(o, false, e.Message); return 1; }
@@ -262,9 +262,9 @@ public static class Cli
         if (verb == "set-minimized" && a.Length >= 3 && a[1].Equals("all", StringComparison.OrdinalIgnoreCase))
         {
             if (a[2] != "on" && a[2] != "off") { Out(o, false, "--set-minimized <id|all> on|off"); return 1; }
-            var cgAll = ManagerConfig.Load();
+            var cfgAll = ManagerConfig.Load();
             var idsAll = new List<string>();
-            foreach (var sAll in cgAll.Servers) { sAll.StartMinimized = a[2] == "on"; ManagerConfig.SaveMerged(sAll); idsAll.Add(sAll.Id); }
+            foreach (var sAll in cfgAll.Servers) { sAll.StartMinimized = a[2] == "on"; ManagerConfig.SaveMerged(sAll); idsAll.Add(sAll.Id); }
             SafeLog.Write($"StartMinimized={a[2]} for {string.Join(",", idsAll)} (cli)");
             Out(o, true, $"StartMinimized={(a[2] == "on" ? "true" : "false")} for {string.Join(",", idsAll)}. Takes effect at each server's next launch; running windows unchanged.");
             return 0;
@@ -364,23 +364,23 @@ public static class Cli
                     // process. 'off' leaves the priority unmanaged.
                     if (a.Length < 3)
                     { Out(o, false, "--set-priority <id> Idle|BelowNormal|Normal|AboveNormal|off"); return 1; }
-                    if (!ProcPriority.TryParse(a[2], out var napp, out var serr))
-                    { Out(o, false, serr); return 1; }
+                    if (!ProcPriority.TryParse(a[2], out var priority, out var priorityError))
+                    { Out(o, false, priorityError); return 1; }
                     // An empty stored priority is shown as "off", the same word the command
                     // accepts for unmanaged.
                     var prevP = string.IsNullOrEmpty(p.ProcessPriority) ? "off" : p.ProcessPriority;
-                    p.ProcessPriority = napp?.ToString() ?? "";
+                    p.ProcessPriority = priority?.ToString() ?? "";
                     ManagerConfig.SaveMerged(p);
-                    SafeLog.Write($"[{p.Id}] ProcessPriority={napp?.ToString() ?? "off"} (was {prevP}) (cli)");
+                    SafeLog.Write($"[{p.Id}] ProcessPriority={priority?.ToString() ?? "off"} (was {prevP}) (cli)");
                     string appliedP = "server not running";
                     var livePid = sup.FindPid();
                     // The new priority is applied only when a process is running and a class was
                     // given. With "off" the live process keeps whatever priority it has.
                     if (livePid is { } lp)
-                        appliedP = napp is { } ap
+                        appliedP = priority is { } ap
                             ? $"PID {lp}: {ProcPriority.Apply(p, lp, "cli --set-priority", fresh: false)} (now {ProcPriority.GetPriority(lp)?.ToString() ?? "?"})"
                             : $"PID {lp} left at {ProcPriority.GetPriority(lp)?.ToString() ?? "?"} (off = not managed)";
-                    Out(o, true, $"{p.Id}: ProcessPriority={napp?.ToString() ?? "off"} (was {prevP}). {appliedP}. Running watchers pick it up within ~10 s; every launch applies it.");
+                    Out(o, true, $"{p.Id}: ProcessPriority={priority?.ToString() ?? "off"} (was {prevP}). {appliedP}. Running watchers pick it up within ~10 s; every launch applies it.");
                     return 0;
 
                 case "set-minimized":
@@ -520,17 +520,17 @@ public static class Cli
                     // AsaApi Loader status: installed build vs the latest
                     // release, plus (unless --no-download) the download check.
                     var noDl = a.Contains("--no-download");
-                    var (rel, installed, detail, hashOk, miss) = await new AsaApiUpdater(sup).Check(!noDl);
+                    var (rel, installed, detail, hashOk, problem) = await new AsaApiUpdater(sup).Check(!noDl);
                     var st = AsaApiState.Load(p.Id);
                     o.WriteLine(JsonSerializer.Serialize(new
                     {
-                        ok = miss == null, enabled = p.AsaApi?.Enabled ?? false,
+                        ok = problem == null, enabled = p.AsaApi?.Enabled ?? false,
                         repo = p.AsaApi?.Repo, installed, detail, latest = rel?.Tag, asset = rel?.AssetName,
                         size = rel?.Size, latestHash = rel?.Sha256,
                         downloaded = hashOk, pending = st.PendingZip,
-                        lastResult = st.LastResult, problem = miss
+                        lastResult = st.LastResult, problem
                     }));
-                    return miss == null ? 0 : 1;
+                    return problem == null ? 0 : 1;
                 }
 
                 case "asaapi-update":
@@ -605,10 +605,10 @@ public static class Cli
 
         var sch = new Scheduler(sup);
         // Player-ID history snapshots before every stop this process performs.
-        var pbask = new PlayerBackupService(ManagerConfig.Load().PlayerBackups);
-        Supervisor.BeforeStop = pbask.SnapshotBeforeStop;
+        var pbs = new PlayerBackupService(ManagerConfig.Load().PlayerBackups);
+        Supervisor.BeforeStop = pbs.SnapshotBeforeStop;
         // Player directory polling on the watchdog cadence.
-        var pdir = new PlayerDirectory(pbask.C);
+        var pdir = new PlayerDirectory(pbs.C);
         // Managed world backups; the scheduled zip runs on its own task.
         var wcfg = ManagerConfig.Load();
         var wb = new WorldBackupService(wcfg.WorldBackups, wcfg.PlayerBackups);
@@ -700,9 +700,9 @@ public static class Cli
             }
             // Player-ID history snapshot on its own cadence, independent of
             // world backups.
-            if (host.IsPrimary && pbask.Due(DateTime.Now))
+            if (host.IsPrimary && pbs.Due(DateTime.Now))
             {
-                try { await Task.Run(() => pbask.Snapshot("interval")); }
+                try { await Task.Run(() => pbs.Snapshot("interval")); }
                 catch (Exception e) { SafeLog.Write("player backup error: " + SafeLog.Redact(e.Message)); }
             }
             try

@@ -651,7 +651,7 @@ public class Supervisor
         if (si0.ExternalStart && si0.Pid is int expid && st.ExternalWarnedPid != expid)
         {
             Log("WARNING " + ExternalMessage(expid) + ". Watching only; nothing is restarted because of this.");
-            var step = ServerState.Load(P.Id); step.ExternalWarnedPid = expid; step.Save(P.Id);
+            var fresh = ServerState.Load(P.Id); fresh.ExternalWarnedPid = expid; fresh.Save(P.Id);
             st.ExternalWarnedPid = expid; // keep this tick's reasoning consistent too
         }
 

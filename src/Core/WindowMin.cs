@@ -100,9 +100,9 @@ public static class WindowMin
         // once per pass.
         foreach (int pid in pids.Where(x => x > 4).Distinct())
         {
-            List<IntPtr> insts;
-            try { insts = WindowsOf(pid) ?? new(); } catch { continue; }
-            foreach (IntPtr h in insts)
+            List<IntPtr> handles;
+            try { handles = WindowsOf(pid) ?? new(); } catch { continue; }
+            foreach (IntPtr h in handles)
             {
                 found++;
                 bool fresh;
@@ -142,9 +142,9 @@ public static class WindowMin
     {
         foreach (int pid in pids.Where(x => x > 4).Distinct())
         {
-            List<IntPtr> insts;
-            try { insts = WindowsOf(pid) ?? new(); } catch { continue; }
-            foreach (IntPtr h in insts) { try { if (!IsMinimized(h)) return false; } catch { } }
+            List<IntPtr> handles;
+            try { handles = WindowsOf(pid) ?? new(); } catch { continue; }
+            foreach (IntPtr h in handles) { try { if (!IsMinimized(h)) return false; } catch { } }
         }
         return true;
     }

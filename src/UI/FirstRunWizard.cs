@@ -156,8 +156,8 @@ public class FirstRunWizard : Form
             var args = "+force_install_dir \"" + tFolder.Text.Trim() + "\" +login anonymous +app_update 2430930 validate +quit";
             // Output is logged only after the process exits, so the log stays unchanged during a
             // long install.
-            var (code, _out) = await Updater.RunProc(scmd, args, 60);
-            foreach (var line in (_out ?? "").Split('\n')) if (!string.IsNullOrWhiteSpace(line)) Log(line.TrimEnd());
+            var (code, output) = await Updater.RunProc(scmd, args, 60);
+            foreach (var line in (output ?? "").Split('\n')) if (!string.IsNullOrWhiteSpace(line)) Log(line.TrimEnd());
             Log("SteamCMD exited with code " + code + ".");
             // Exit codes 0 and 7 are treated as success and add no warning. Any other code still
             // lets the user continue.

@@ -60,8 +60,8 @@ public partial class MainForm : Form
         pbBusy = true; pbStatus.Text = "Snapshot running…";
         try
         {
-            var (ok, total, errs) = await Task.Run(() => pbs.Snapshot(tag));
-            pbStatus.Text = $"Last snapshot {DateTime.Now:HH:mm} ({tag}): copied {ok} of {total} files, {errs.Count} error(s). Next in {cfg.PlayerBackups.IntervalMinutes} min.";
+            var (copied, scanned, errs) = await Task.Run(() => pbs.Snapshot(tag));
+            pbStatus.Text = $"Last snapshot {DateTime.Now:HH:mm} ({tag}): copied {copied} of {scanned} files, {errs.Count} error(s). Next in {cfg.PlayerBackups.IntervalMinutes} min.";
             PbReload();
         }
         catch (Exception ex) { pbStatus.Text = "Snapshot failed: " + SafeLog.Redact(ex.Message); }
@@ -174,7 +174,7 @@ public partial class MainForm : Form
         B(p, "Poll RCON now", 826, 10, 130, async () =>
         {
             if (dirBusy) return; dirBusy = true;
-            try { var (s, n) = await pdir.Poll(); SafeLog.Write($"RCON poll: {s} server(s) answered, {n} online."); DirReload(); }
+            try { var (answered, online) = await pdir.Poll(); SafeLog.Write($"RCON poll: {answered} server(s) answered, {online} online."); DirReload(); }
             finally { dirBusy = false; }
         });
         B(p, "Show backups", 964, 10, 120, () => {

@@ -197,7 +197,7 @@ namespace BradaBex.UI
             var dirTimer=new System.Windows.Forms.Timer{Interval=15000};    // RCON directory poll (watchdog owner only)
             dirTimer.Tick+=async(s,e)=>{
                 // dirBusy keeps a slow poll (longer than 15 s) from overlapping the next one.
-                if(watching&&host.IsPrimary&&!dirBusy&&pdir.PollDue(DateTime.Now)){dirBusy=true;try{var (ok,total)=await pdir.Poll();dirStatus.Text=$"Last RCON poll {DateTime.Now:HH:mm:ss}: {ok} server(s) answered, {total} online.";DirReload();}
+                if(watching&&host.IsPrimary&&!dirBusy&&pdir.PollDue(DateTime.Now)){dirBusy=true;try{var (answered,online)=await pdir.Poll();dirStatus.Text=$"Last RCON poll {DateTime.Now:HH:mm:ss}: {answered} server(s) answered, {online} online.";DirReload();}
                 catch(Exception ex){dirStatus.Text="Poll failed: "+SafeLog.Redact(ex.Message);}finally{dirBusy=false;}}};
             dirTimer.Start();
             var timer=new System.Windows.Forms.Timer{Interval=5000};
@@ -237,8 +237,8 @@ namespace BradaBex.UI
             var items=new List<(string id,string label,SrvDot dot)>{ ("all","All servers",SrvDot.Gray) };
             foreach(var p in cfg.Servers)
             {
-                string short_=LaunchArgsUtil.StripLabel(p.Name,p.Id,Dashboard.ManagedMap(p));
-                items.Add((p.Id,short_,SrvDot.Gray));
+                string label=LaunchArgsUtil.StripLabel(p.Name,p.Id,Dashboard.ManagedMap(p));
+                items.Add((p.Id,label,SrvDot.Gray));
                 if(!serverPanels.ContainsKey(p.Id))
                 {
                     var sp=new ServerPanel(this,p.Id,p,null){Dock=DockStyle.Fill,Visible=false};

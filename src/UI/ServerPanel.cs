@@ -46,8 +46,8 @@ public class ServerPanel : UserControl
         Controls.Add(root);
 
         var sf = new FlowLayoutPanel { Dock=DockStyle.Fill, WrapContents=true, AutoSize=false, BackColor=Bg };
-        lState=Sl("Server State: …"); lPlayers=Sl("Players -/-"); lVer=Sl("Version: -");
-        lPid=Sl("PID: -"); lMap=Sl("Map: -"); lNote=Sl(""); lNote.ForeColor=Color.Khaki;
+        lState=StatusLabel("Server State: …"); lPlayers=StatusLabel("Players -/-"); lVer=StatusLabel("Version: -");
+        lPid=StatusLabel("PID: -"); lMap=StatusLabel("Map: -"); lNote=StatusLabel(""); lNote.ForeColor=Color.Khaki;
         foreach (var l in new[]{lState,lPlayers,lVer,lPid,lMap,lNote}) sf.Controls.Add(l);
         root.Controls.Add(sf,0,0);
 
@@ -116,13 +116,13 @@ public class ServerPanel : UserControl
         if (!managed)
         {
             foreach (var c in new Control[]{bStart,bStop,bKill,bUpdate,bRestart,cbAutoRestart,
-                cbAutoUpdate,bSend,tRcon,cRcon}) { c.Enabled=false; tip(c,"Managed by ArkASM"); }
+                cbAutoUpdate,bSend,tRcon,cRcon}) { c.Enabled=false; Tip(c,"Managed by ArkASM"); }
             tOut.AppendText($"[{id}] Read-only: managed by ArkASM. " +
                             "Status/players refresh automatically.\r\n");
         }
     }
 
-    private static Label Sl(string t)=>new(){Text=t,AutoSize=true,ForeColor=Fg,
+    private static Label StatusLabel(string t)=>new(){Text=t,AutoSize=true,ForeColor=Fg,
         Margin=new Padding(0,2,16,2)};
 
     private Button Act(string t, Func<Task> h)
@@ -137,7 +137,7 @@ public class ServerPanel : UserControl
     }
     // One tooltip for the whole panel, disposed with it.
     private readonly ToolTip tips = new();
-    private void tip(Control c,string m)=>tips.SetToolTip(c,m);
+    private void Tip(Control c,string m)=>tips.SetToolTip(c,m);
 
     private void SaveFlag(string name, bool val, Action<bool> apply)
     {
@@ -197,10 +197,10 @@ public class ServerPanel : UserControl
         // A note starting with STUCK counts as transitional (orange) even when State says
         // otherwise. DotFrom matches STUCK anywhere in the note, so the label colour and the dot
         // can differ.
-        bool st = r.State is "Starting" or "Loading" or "Updating" ||
+        bool transitional = r.State is "Starting" or "Loading" or "Updating" ||
                   (r.Note??"").StartsWith("STUCK",StringComparison.OrdinalIgnoreCase);
         lState.Text = "Server State: " + r.State + (managed ? "" : " (ArkASM)");
-        lState.ForeColor = up ? Color.LightGreen : st ? Color.Orange : Color.IndianRed;
+        lState.ForeColor = up ? Color.LightGreen : transitional ? Color.Orange : Color.IndianRed;
         string map;
         // Managed servers take the map from the profile, others from the reported row; either
         // falls back to "?" when empty.
