@@ -151,8 +151,8 @@ public static class ArkProfileParser
                 {
                     int v = t + 8; // int64 size + 1 flags byte
                     // EnumProperty has an extra FName before the value
-                    if (v < d.Length && d[v] == 0) { yield return (type, (int)size, v + 1); }
-                    yield return (type, (int)size, v);
+                    if (v < d.Length && d[v] == 0) { yield return (type, size, v + 1); }
+                    yield return (type, size, v);
                 }
             }
             at = p;

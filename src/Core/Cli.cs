@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BradaBex.Core;
 
 namespace BradaBex.Core;
 
@@ -125,19 +124,11 @@ public static class Cli
         {
             if (a.Length < 3) { Out(o, false, Help); return 1; }
             var cfgB = ManagerConfig.Load();
-            LiveActionsConfig liveActions = cfgB.LiveActions;
             // This stays null until Build succeeds. An ArgumentException from Build, such as
             // rejected message text, ends the verb before anything is sent.
             string customB = null;
             ActionKind kindB = ActionKind.Broadcast;
-            try
-            {
-                if (verb == "broadcast")
-                {
-                    kindB = ActionKind.Broadcast;
-                    customB = QuickActions.Build(liveActions, kindB, msg: string.Join(" ", a.Skip(2)));
-                }
-            }
+            try { customB = QuickActions.Build(cfgB.LiveActions, kindB, msg: string.Join(" ", a.Skip(2))); }
             catch (ArgumentException e) { Out(o, false, e.Message); return 1; }
             // a[1] may be one server id or "all". The exit code is 0 only if every target reports
             // success.
@@ -377,7 +368,7 @@ public static class Cli
                     // The new priority is applied only when a process is running and a class was
                     // given. With "off" the live process keeps whatever priority it has.
                     if (livePid is { } lp)
-                        appliedP = priority is { } ap
+                        appliedP = priority != null
                             ? $"PID {lp}: {ProcPriority.Apply(p, lp, "cli --set-priority", fresh: false)} (now {ProcPriority.GetPriority(lp)?.ToString() ?? "?"})"
                             : $"PID {lp} left at {ProcPriority.GetPriority(lp)?.ToString() ?? "?"} (off = not managed)";
                     Out(o, true, $"{p.Id}: ProcessPriority={priority?.ToString() ?? "off"} (was {prevP}). {appliedP}. Running watchers pick it up within ~10 s; every launch applies it.");
@@ -815,7 +806,7 @@ public static class Cli
                 : $"{sup.P.Id} still starting after {timeoutMin} min ({last.State}{(last.Pid.HasValue ? ", PID " + last.Pid : "")}) - returning; the server keeps starting in the background.";
         o.WriteLine(JsonSerializer.Serialize(new
         {
-            ok = gone != true, id = sup.P.Id, verb, up, timeout,
+            ok = !gone, id = sup.P.Id, verb, up, timeout,
             state = last.State.ToString(), pid = last.Pid, rcon = last.RconOk,
             players = last.Players, minutes = em, timeoutMin,
             launch = SafeLog.Redact(launched), message = SafeLog.Redact(msg)

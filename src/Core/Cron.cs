@@ -79,11 +79,9 @@ namespace BradaBex.Core
                 int step = 1, slash = p.IndexOf('/');
                 if (slash >= 0)
                 {
-                    string s = p;
-                    int num = slash + 1;
                     // A non-numeric step throws from int.Parse, which TryParse reports as the
                     // error.
-                    step = int.Parse(s.Substring(num, s.Length - num));
+                    step = int.Parse(p.Substring(slash + 1));
                     if (step <= 0)
                     {
                         throw new FormatException("bad step");

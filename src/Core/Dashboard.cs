@@ -354,7 +354,7 @@ namespace BradaBex.Core
                             out int r) ? r : 0);
                     // The PID is found from the process listening on the RCON port, so a server
                     // without an RCON port gets no PID.
-                    int? pid = rcon <= 0 ? (int?)null : PortProbe.TcpListenPid(rcon);
+                    int? pid = rcon <= 0 ? null : PortProbe.TcpListenPid(rcon);
                     row.Pid = pid;
                     if (pid != null && managedPids.Contains(pid.Value))
                     {

@@ -52,11 +52,10 @@ namespace BradaBex.Core
         /// A valid LORVETO_DYNCFG_PORT environment value from 1 to 65535 overrides the configured
         /// port; otherwise the configured port is used.
         /// </summary>
-        public static int EffectivePort (DynamicConfigConfig c) 
-        { 
-            int p; 
+        public static int EffectivePort(DynamicConfigConfig c)
+        {
             // Example: "0", "70000" or "abc" all fall back to c.Port.
-            return !int.TryParse(Environment.GetEnvironmentVariable("LORVETO_DYNCFG_PORT"), out p) || p <= 0 || p >= 65536 ? c.Port : p; 
+            return !int.TryParse(Environment.GetEnvironmentVariable("LORVETO_DYNCFG_PORT"), out var p) || p <= 0 || p >= 65536 ? c.Port : p;
         }
     }
 

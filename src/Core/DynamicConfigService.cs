@@ -217,7 +217,7 @@ public class DynamicConfigService : IDisposable
             TcpClient c;
             // Stop cancels the token and closes the listener. Either ends the accept with an
             // exception, which ends the loop.
-            try { var t = await listener!.AcceptTcpClientAsync(); c = t; } catch { break; }
+            try { c = await listener!.AcceptTcpClientAsync(); } catch { break; }
             // Each connection is handled on its own task and always disposed. Handler errors are
             // swallowed so one bad client cannot stop the listener.
             _ = Task.Run(async () => { using (c) try { await Handle(c); } catch { } });

@@ -120,7 +120,7 @@ public static class ProcTree
 
     /// <summary>StartTime of a pid, or null when the pid is already gone/unreadable.</summary>
     public static Func<int, DateTime?> StartTimeOf = pid => {
-        try { using var p = Process.GetProcessById(pid); return p.HasExited ? (DateTime?)null : p.StartTime; }
+        try { using var p = Process.GetProcessById(pid); return p.HasExited ? null : p.StartTime; }
         catch { return null; }
     };
 

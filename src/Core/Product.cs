@@ -33,7 +33,7 @@ public static class Product
     {
         args = args ?? Array.Empty<string>();
         string? dir = null;
-        var rest = new System.Collections.Generic.List<string>();
+        var rest = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             string a = args[i];

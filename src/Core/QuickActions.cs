@@ -155,10 +155,8 @@ public static partial class QuickActions
             if (!a.Enabled || !string.IsNullOrEmpty(a.ManagedId)) continue;
             if (list.Any(x => x.Id.Equals(a.Id, StringComparison.OrdinalIgnoreCase))) continue;
             if (Dashboard.CoveredByManaged(cfg, a)) continue;
-            // Captures this iteration's server for the lambda that runs later.
-            var ss = a;
             list.Add(new RconTarget { Id = a.Id, Name = a.Name, Live = true,
-                Exec = (c, t) => LiveRcon(ss, c, t) });
+                Exec = (c, t) => LiveRcon(a, c, t) });
         }
         return list;
     }

@@ -194,9 +194,8 @@ public class Supervisor
         // Advertising for join means THIS process - and only since this boot started.
         var joinableNow = si.Pid is int && started is not null && Joinable.HasAdvertisingSince(P, started);
         // Cache: once learned for this process (or this boot), keep it.
-        bool cachedFor = st.JoinableAt != null && si.Pid is int cp
+        bool cacheValid = st.JoinableAt != null && si.Pid is int cp
             && (st.JoinableForPid == cp || (st.JoinableForPid == null && st.JoinableForStart == st.StartedAt && !mismatch));
-        bool cacheValid = cachedFor;
         // The cached readiness belongs to a pid. With no pid, or a different one, the cache is
         // dropped, both on disk and in this call's copy.
         if (si.Pid is not int cp2 || (st.JoinableForPid is int jfp && jfp != cp2))

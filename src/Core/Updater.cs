@@ -231,7 +231,7 @@ public class Updater
         };
         var st = ServerState.Load(P.Id);
         st.LastUpdateCheck = DateTime.Now;
-        st.LastUpdateResult = c.UpdateAvailable ? $"update {(c.Installed)}->{c.Latest}" : (c.Latest == null ? "check failed" : "up to date");
+        st.LastUpdateResult = c.UpdateAvailable ? $"update {c.Installed}->{c.Latest}" : (c.Latest == null ? "check failed" : "up to date");
         st.Save(P.Id);
         return c;
     }

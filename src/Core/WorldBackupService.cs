@@ -328,7 +328,7 @@ public class WorldBackupService
                     restored++;
                 }
         }
-        var msg = $"Restored {restored} file(s) from {Path.GetFileName(path)} into {s.Id}; safety zip {(Path.GetFileName(safety))}.";
+        var msg = $"Restored {restored} file(s) from {Path.GetFileName(path)} into {s.Id}; safety zip {Path.GetFileName(safety)}.";
         SafeLog.Write("[world-restore] " + msg);
         return (true, msg);
     }

@@ -87,9 +87,9 @@ public class FirstRunWizard : Form
         Controls.Add(tLog);
         y += 120;
 
-        var tip = new LinkLabel { Left = 16, Top = y, Width = 400, Height = 20, Text = "Tip jar (optional): https://tips.example/tip", LinkColor = Color.CornflowerBlue };
-        tip.Links.Add(tip.Text.IndexOf("http", StringComparison.Ordinal), "https://tips.example/tip".Length, "https://tips.example/tip");
-        tip.LinkClicked += (s, e) => { try { Process.Start(new ProcessStartInfo("https://tips.example/tip") { UseShellExecute = true }); } catch { } };
+        var tip = new LinkLabel { Left = 16, Top = y, Width = 400, Height = 20, Text = "Tip jar (optional): " + Product.TipUrl, LinkColor = Color.CornflowerBlue };
+        tip.Links.Add(tip.Text.IndexOf("http", StringComparison.Ordinal), Product.TipUrl.Length, Product.TipUrl);
+        tip.LinkClicked += (s, e) => { try { Process.Start(new ProcessStartInfo(Product.TipUrl) { UseShellExecute = true }); } catch { } };
         Controls.Add(tip);
 
         var save = new Button { Left = 520, Top = y - 2, Width = 110, Height = 28, Text = "Save and continue", BackColor = Color.FromArgb(60, 90, 70), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
@@ -161,8 +161,7 @@ public class FirstRunWizard : Form
             Log("SteamCMD exited with code " + code + ".");
             // Exit codes 0 and 7 are treated as success and add no warning. Any other code still
             // lets the user continue.
-            if (code == 0 || code == 7) { }
-            else Log("Install may have failed. You can still continue if the folder already has a server exe.");
+            if (code != 0 && code != 7) Log("Install may have failed. You can still continue if the folder already has a server exe.");
         }
         catch (Exception ex)
         {

@@ -383,9 +383,7 @@ namespace BradaBex.UI
             int bx = 12;
             foreach (var cmd in new[] { "ListPlayers", "SaveWorld", "GetChat", "DestroyWildDinos" })
             {
-                // The loop variable is copied into c so each button's lambda captures its own
-                // command.
-                var c = cmd; B(p, c, bx, 440, 140, async () => await OnQuickCommand(c)).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+                B(p, cmd, bx, 440, 140, async () => await OnQuickCommand(cmd)).Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
                 bx += 148;
             }
             // A null result from Prompt, meaning the dialog was cancelled, sends nothing.
