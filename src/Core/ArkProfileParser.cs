@@ -75,8 +75,7 @@ public static class ArkProfileParser
     {
         var b = System.Text.Encoding.ASCII.GetBytes(s);
         // Builds the on-disk FString form of s: int32 length including the terminator, then the
-        // bytes, then a zero. For "Abc" that is 03... wait, length 4, then 'A','b','c',0 for 8
-        // bytes in all.
+        // bytes, then a zero. For "Abc" that is the length 4, then 'A','b','c',0: 8 bytes in all.
         var o = new byte[b.Length + 5];
         BitConverter.GetBytes(b.Length + 1).CopyTo(o, 0);
         b.CopyTo(o, 4);

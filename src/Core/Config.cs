@@ -127,7 +127,7 @@ public class ManagerConfig
     {
         if (!File.Exists(CfgPath)) return false;
         var root = JsonNode.Parse(File.ReadAllText(CfgPath)) as JsonObject
-            ?? throw new InvalidDataException("bradabex.json is not a JSON object");
+            ?? throw new InvalidDataException("servermanager.json is not a JSON object");
         if (root.ContainsKey(name)) return false;
         // The timestamped backup is taken before any change. With overwrite false, a second call
         // in the same second throws rather than replacing that backup.
@@ -142,9 +142,9 @@ public class ManagerConfig
     /// <summary>Sets one key inside an existing section; returns the previous value as JSON.</summary>
     public static string SetSectionValue(string section, string key, object value)
     {
-        if (!File.Exists(CfgPath)) throw new FileNotFoundException("bradabex.json not found", CfgPath);
+        if (!File.Exists(CfgPath)) throw new FileNotFoundException("servermanager.json not found", CfgPath);
         var root = JsonNode.Parse(File.ReadAllText(CfgPath)) as JsonObject
-            ?? throw new InvalidDataException("bradabex.json is not a JSON object");
+            ?? throw new InvalidDataException("servermanager.json is not a JSON object");
         var sec = root[section] as JsonObject;
         if (sec == null) throw new InvalidDataException("section " + section + " is missing - run --vpn-config-init first");
         // Returns "(missing)" for an absent key and "null" for an explicit JSON null, so callers

@@ -38,7 +38,7 @@ namespace BradaBex.Core
 
             if (!string.IsNullOrEmpty(s.Id) && cfg.Get(s.Id) != null)
             {
-                return true; // an BradaBex entry already claims this exact id
+                return true; // a BradaBex entry already claims this exact id
             }
 
             // PerfectBackup autodetects the ArkASM number but not the managed id;
@@ -359,7 +359,7 @@ namespace BradaBex.Core
                     if (pid != null && managedPids.Contains(pid.Value))
                     {
                         // continue skips the rows.Add call below, so the duplicate never appears.
-                        continue; // the SAME process an BradaBex supervisor already owns
+                        continue; // the SAME process a BradaBex supervisor already owns
                     }
 
                     if (pid != null)

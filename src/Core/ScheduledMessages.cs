@@ -9,12 +9,12 @@ public class ScheduledEntry
     public bool Enabled { get; set; } = true;
     public string Text { get; set; } = "";            // in-game message to broadcast
     /// <summary>
-    /// Used instead of Text when set. Whether it runs is presumably limited by
+    /// Used instead of Text when set; it runs only when it starts with one of
     /// AllowedCommandPrefixes.
     /// </summary>
     public string Command { get; set; } = "";         // or a literal RCON command
     /// <summary>
-    /// Cron, when set, is presumably used in place of the interval.
+    /// Cron, when set, is used in place of the interval.
     /// </summary>
     public int IntervalMinutes { get; set; } = 60;
     public string Cron { get; set; } = "";            // 5-field cron

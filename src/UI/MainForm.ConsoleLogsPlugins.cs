@@ -36,7 +36,7 @@ public partial class MainForm : Form
         await RunRaw(cmd);
     }
 
-    // ───── Files tab
+    // ───── Logs tab
     void WireFiles()
     {
         cLogFile.SelectedIndexChanged += (_, _) => ShowLog();

@@ -238,8 +238,8 @@ namespace BradaBex.UI
             outer.Controls.Add(bar, 0, 2);
 
             // The dashboard refreshes every 15 s and once when the form is first shown.
-            // DashTickSafe is assumed to tolerate overlapping calls from Refresh, the timer and
-            // Shown.
+            // DashTickAsync drops a call from Refresh, the timer or Shown that overlaps one still
+            // running.
             var dashTimer = new Timer { Interval = 15000 }; dashTimer.Tick += async (_, __) => await DashTickAsync(); dashTimer.Start();
             Shown += async (_, __) => await DashTickAsync();
         }

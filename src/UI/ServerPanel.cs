@@ -149,7 +149,7 @@ public class ServerPanel : UserControl
             // stays applied in memory while the error is shown.
             apply(val);
             host.BackupAndSaveProfile(prof);
-            SafeLog.Write($"[{prof.Id}] {name}={val} saved to bradabex.json. " +
+            SafeLog.Write($"[{prof.Id}] {name}={val} saved to servermanager.json. " +
                           "If a headless --watch owns this server, restart that watcher (or the GUI watchdog) to apply.");
             Append($"Saved {name}={val}. Watcher reload needed if --watch is running separately.\r\n");
         } catch (Exception ex) {
