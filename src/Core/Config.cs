@@ -7,7 +7,7 @@ namespace BradaBex.Core;
 public class ManagerConfig
 {
     public static string BaseDir { get; set; } = Product.DefaultDataDir;
-    public static string CfgPath => Path.Combine(BaseDir, "servermanager.json");
+    public static string CfgPath => Path.Combine(BaseDir, Product.ConfigFileName);
     public static string StateDir => Path.Combine(BaseDir, "state");
     public static string BackupDir => Path.Combine(BaseDir, "backups");
 
