@@ -422,6 +422,8 @@ public class WatchdogTests
         var exe = Path.Combine(t.Dir, "ArkAscendedServer.exe");
         File.Copy("/bin/sleep", exe);
         using var pr = System.Diagnostics.Process.Start(exe, "30")!;
+        // Mono returns from Process.Start before the child has exec'd; until then /proc names the parent.
+        SpinWait.SpinUntil(() => ProcTree.IsServerExe(ProcTree.NameOf(pr.Id), null), 5000);
         var p = new ServerProfile { Id = "s1", ExePath = exe, GamePort = 7, QueryPort = 9, RconPort = 13 };
         new ServerState { WantRunning = true, Pid = pr.Id, StartedAt = pr.StartTime, Launches = { new LaunchRec { Pid = pr.Id, At = pr.StartTime } } }.Save("s1");
         Supervisor.Now = () => DateTime.Now.AddMinutes(p.StuckStartupMin + 1);
