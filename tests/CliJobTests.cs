@@ -23,6 +23,9 @@ public class CliJobTests
     {
         using var s = new StandIn();
         await Saved(s);
+        var ark = Path.Combine(SavedArks(s), "TheIsland_WP.ark");
+        var arkTime = new DateTime(2026, 1, 2, 3, 4, 6); // zip entry times hold even seconds
+        File.SetLastWriteTime(ark, arkTime);
         var b = await s.Cli("--world-backup");
         Assert.Equal(0, b.code);
         var zip = b.json.GetProperty("backups")[0].GetString()!;
@@ -30,7 +33,6 @@ public class CliJobTests
         Assert.Equal(Path.GetFileName(zip), list.json[0].GetProperty("file").GetString());
         Assert.Equal(0, (await s.Cli("--world-prune")).code); // inside KeepAllDays: nothing goes
         Assert.True(File.Exists(zip));
-        var ark = Path.Combine(SavedArks(s), "TheIsland_WP.ark");
         var saved = File.ReadAllText(ark);
         File.WriteAllText(ark, "broken");
         var r = await s.Cli("--restore", "isle", Path.GetFileName(zip));
@@ -47,6 +49,7 @@ public class CliJobTests
         r = await s.Cli("--restore", "isle", Path.GetFileName(zip), "--yes");
         Assert.Equal(0, r.code);
         Assert.Equal(saved, File.ReadAllText(ark));
+        Assert.Equal(arkTime, File.GetLastWriteTime(ark)); // the entry kept the file's own time
     }
 
     [Fact]

@@ -127,8 +127,8 @@ public class WorldBackupService
                     // first, so a read that fails partway adds no cut-short entry to the zip.
                     using (var src = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     using (var dst = File.Create(copy)) src.CopyTo(dst);
-                    var e = za.CreateEntryFromFile(copy, rel.Replace('\\', '/'), CompressionLevel.Fastest);
-                    e.LastWriteTime = File.GetLastWriteTime(f);
+                    File.SetLastWriteTime(copy, File.GetLastWriteTime(f));
+                    za.CreateEntryFromFile(copy, rel.Replace('\\', '/'), CompressionLevel.Fastest);
                     files++; bytes += new FileInfo(copy).Length;
                 }
                 catch (IOException ex) { SafeLog.Write($"[world-backup] {s.Id}: skipped {rel}: {ex.Message}"); }
