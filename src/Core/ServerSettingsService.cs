@@ -98,15 +98,7 @@ namespace BradaBex.Core
             }
             catch (Exception ex)
             {
-                try
-                {
-                    // Only files that existed at backup time are restored; an ini newly created by
-                    // this save stays in place after a rollback.
-                    string rg = Path.Combine(dir, "GameUserSettings.ini"), rgm = Path.Combine(dir, "Game.ini"); // roll back partial write from backup
-                    if (File.Exists(rg)) File.Copy(rg, gusPath, true);
-                    if (File.Exists(rgm)) File.Copy(rgm, gamePath, true);
-                }
-                catch { }
+                RestoreBackup(dir, gusPath, gamePath);
                 return (false, dir, "Write failed (restored backup if possible): " + SafeLog.Redact(ex.Message));
             }
             foreach (var v in dirty) v.Current = v.Edited;
@@ -144,17 +136,24 @@ namespace BradaBex.Core
             }
             catch (Exception ex)
             {
-                try
-                {
-                    string rg = Path.Combine(dir, "GameUserSettings.ini"), rgm = Path.Combine(dir, "Game.ini");
-                    if (File.Exists(rg)) File.Copy(rg, p.GusIni, true);
-                    if (File.Exists(rgm)) File.Copy(rgm, p.GameIni, true);
-                }
-                catch { }
+                RestoreBackup(dir, p.GusIni, p.GameIni);
                 return (false, dir, "Write failed (restored backup if possible): " + SafeLog.Redact(ex.Message));
             }
             SafeLog.Write($"[{p.Id}] Raw ini saved. Backup {dir}. Apply on next restart.");
             return (true, dir, "Raw ini saved. Backup: " + dir + ". Changes apply on next restart.");
+        }
+
+        static void RestoreBackup(string dir, string gusPath, string gamePath)
+        {
+            try
+            {
+                // Only files that existed at backup time are restored; an ini newly created by
+                // this save stays in place after a rollback.
+                string rg = Path.Combine(dir, "GameUserSettings.ini"), rgm = Path.Combine(dir, "Game.ini"); // roll back partial write from backup
+                if (File.Exists(rg)) File.Copy(rg, gusPath, true);
+                if (File.Exists(rgm)) File.Copy(rgm, gamePath, true);
+            }
+            catch { }
         }
     }
 }

@@ -208,12 +208,9 @@ public partial class MainForm : Form
                              MessageBox.Show("Another restart/update is in progress - try again later.");
                              return;
                          }
-                         if (Confirm($"Update {P.Name} through SteamCMD now? Players get {P.UpdateWarnMinutes} min warnings."))
-                         {
-                             guiUpdBusy = true;
-                             try { SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Message); }
-                             finally { guiUpdBusy = false; }
-                         }
+                         if (Confirm($"Update {P.Name} through SteamCMD now? Players get {P.UpdateWarnMinutes} min warnings.")
+                             && !await HoldingUpdBusy(async () => SafeLog.Write("[update] " + (await new Updater(sup, cfg).Apply("manual", false, true)).Message)))
+                             MessageBox.Show("Another restart/update is in progress - try again later.");
                      }),
                      ("Backup world now", async () =>
                      {
